@@ -91,6 +91,28 @@ public sealed class AppSettings
 
     public bool IsPackEnabled(string packId) => !Packs.TryGetValue(packId, out var on) || on;
 
+    /// <summary>The categories that are on, of those given (a missing key is on).</summary>
+    public HashSet<string> EnabledCategories(IEnumerable<string> categoryIds) =>
+        categoryIds.Where(c => !Categories.TryGetValue(c, out var on) || on).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The packs that are on; packs the policy names are on whatever the user chose.</summary>
+    public HashSet<string> EnabledPacks(IEnumerable<string> packIds, IEnumerable<string>? policyPacks) =>
+        packIds.Where(IsPackEnabled).Concat(policyPacks ?? []).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The least severity that warns in this app: strict flags everything, relaxed only high and
+    /// critical, anything else the general level; null when checks are off there.
+    /// </summary>
+    public Severity? MinSeverityFor(string app) =>
+        AppStrictness.FirstOrDefault(kv => MonitorPolicy.Normalize(kv.Key).Equals(MonitorPolicy.Normalize(app), StringComparison.OrdinalIgnoreCase))
+            .Value?.Trim().ToLowerInvariant() switch
+        {
+            "strict" => Severity.Low,
+            "relaxed" => Severity.High,
+            "off" => null,
+            _ => MinSeverityEnum,
+        };
+
     /// <summary>True while the detector is snoozed in this app (or snoozed for ever).</summary>
     public bool IsSnoozed(string detectorId, string app) =>
         Snoozes.TryGetValue($"det:{detectorId}@{MonitorPolicy.Normalize(app)}", out var until)

@@ -440,5 +440,22 @@ namespace BravoVel.Desktop.Services
                 }
                 return new SyncResult(merged, applied, netDiff, written ?? net?.UpdatedAt, dropped);
             });
+
+        /// <summary>
+        /// One round of the app's sync: settings that differ from the last synced baseline are a
+        /// local change and win their conflicts (the first round, with no baseline, takes the
+        /// extension's). Returns the settings with what the extension changed applied and the new
+        /// baseline and stamp, and the names of the settings the extension changed.
+        /// </summary>
+        public static (AppSettings Settings, List<string> Applied) SyncApp(AppSettings current, AdminPolicy? policy)
+        {
+            var local = FromApp(current);
+            var baseline = current.SharedBase;
+            var r = SyncFromDesktop(baseline!, local, baseline != null && !SameSettings(baseline, local));
+            var (next, applied) = r.AppliedKeys.Count > 0 ? ApplyTo(current, r.Merged, policy) : (current.Clone(), new List<string>());
+            next.SharedBase = r.Merged;
+            next.SharedSyncAt = r.WrittenAt ?? current.SharedSyncAt;
+            return (next, applied);
+        }
     }
 }

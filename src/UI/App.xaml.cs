@@ -243,8 +243,8 @@ public sealed partial class App : WpfApplication, IClipSyncHost
             }
 
             var toast = new ClipboardToast(threat,
-                () => ShowClipDetails(threat, source, title, ClearAndLog),
-                ClearAndLog);
+                ClearAndLog,
+                () => ShowClipDetails(threat, source, title, ClearAndLog));
             toast.Show();
         }
         catch { /* no clipboard access (e.g. another process holds it) */ }
@@ -301,7 +301,7 @@ public sealed partial class App : WpfApplication, IClipSyncHost
                         && (!_aiVisitAt.TryGetValue(aiApp, out var seen) || DateTime.UtcNow - seen > TimeSpan.FromMinutes(30)))
                     {
                         _aiVisitAt[aiApp] = DateTime.UtcNow;
-                        _company.NoteAiUse(p);
+                        _company.NoteAiUse(p, prompt: false);
                     }
                 }
                 // Updated only for real apps. A switch to BravoVel, Explorer or the shell and
