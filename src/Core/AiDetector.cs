@@ -354,6 +354,7 @@ public sealed class AiDetector
         return new DetectionResult
         {
             OriginalText = regex.OriginalText,
+            Partial = regex.Partial,
             Findings = regex.Findings.Concat(ai.Where(a => !regex.Findings.Any(f => f.Start < a.Start + a.Length && a.Start < f.Start + f.Length)))
                                      .OrderBy(f => f.Start).ToList(),
         };
@@ -365,7 +366,7 @@ public static class SeverityExt
     /// <summary>
     /// Null or unrecognised text parses as Low.
     /// </summary>
-    public static Severity Parse(string? s) => (s ?? "").ToLowerInvariant() switch
+    public static Severity Parse(this string? s) => (s ?? "").ToLowerInvariant() switch
     {
         "critical" => Severity.Critical, "high" => Severity.High, "medium" => Severity.Medium, _ => Severity.Low,
     };
