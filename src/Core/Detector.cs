@@ -58,8 +58,8 @@ public sealed class Detector
             if (Compile(c.Pattern, c.CaseSensitive) is not { } re) continue;
             var id = string.IsNullOrWhiteSpace(c.Id) ? "custom" : c.Id.Trim();
             // Blank or unknown severities count as High, the default everywhere a rule is made.
-            var sev = (c.Severity ?? "").Trim().ToLowerInvariant() is "low" or "medium" or "high" or "critical"
-                ? SeverityExt.Parse(c.Severity.Trim()) : Severity.High;
+            var word = (c.Severity ?? "").Trim().ToLowerInvariant();
+            var sev = word is "low" or "medium" or "high" or "critical" ? word.Parse() : Severity.High;
             custom.Add(new Rule(id, string.IsNullOrWhiteSpace(c.Name) ? id : c.Name, "custom", "", sev, re, null, null,
                 string.IsNullOrEmpty(c.Mask) ? "full" : c.Mask));
         }
