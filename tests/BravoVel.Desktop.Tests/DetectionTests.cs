@@ -131,6 +131,13 @@ public class DetectionTests
         Assert.Equal(("custom", Severity.High, "[REDACTED:ORDER_ID]"), (custom.Category, custom.Severity, custom.MaskedPreview));
         Assert.Equal(["order_id"], Ids(det.Scan(text, new HashSet<string> { "custom" })));
 
+        // A rule that runs out of time is skipped and the result says it is incomplete.
+        det.Configure(null, null, [new CustomRule { Id = "slow", Pattern = @"(x+x+)+y" }], null);
+        var slow = det.Scan(text + " " + new string('x', 40));
+        Assert.True(slow.Partial);
+        Assert.DoesNotContain("slow", Ids(slow));
+        Assert.Contains("aws_access_key", Ids(slow));
+
         // Each Configure replaces the last one.
         det.Configure(null, null, null, null);
         Assert.Equal(Ids(all), Ids(det.Scan(text)));
