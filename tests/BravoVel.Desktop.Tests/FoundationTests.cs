@@ -55,6 +55,7 @@ public class FoundationTests
         var sig = SharedIntegrity.Sign("x|1", file);
         Assert.Equal(SharedIntegrity.Check.Valid, SharedIntegrity.Verify("x|1", sig, file));
         Assert.Equal(SharedIntegrity.Check.Invalid, SharedIntegrity.Verify("x|2", sig, file));
+        File.WriteAllText(file, "{}");                   // written after the key: no excuse for lacking a signature
         Assert.Equal(SharedIntegrity.Check.Unsigned, SharedIntegrity.Verify("x|1", "", file));
 
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-30));
