@@ -82,7 +82,7 @@ public sealed class AboutWindow : Window
         stack.Children.Add(_updateStatus);
 
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0) };
-        _check = Theme.MakeButton(Loc.T("about.check"), accent: true); _check.Click += async (_, _) => await CheckForUpdates();
+        _check = Theme.MakeButton(Loc.T("about.check"), primary: true); _check.Click += async (_, _) => await CheckForUpdates();
         // Hidden until a check reports an available update.
         _download = Theme.MakeButton(Loc.T("about.download")); _download.Visibility = Visibility.Collapsed; _download.Margin = new Thickness(6, 0, 0, 0);
         _download.Click += (_, _) => OpenUrl("https://github.com/example-owner/bravovel-releases/releases/latest/download/BravoVel-Setup.exe");

@@ -242,8 +242,8 @@ public sealed class AlertWindow : Window
         // Buttons
         var buttons = new JustifiedWrapPanel { Margin = new Thickness(0, 18, 0, 0) };
         var mask = Theme.MakeButton(Loc.T(labelMode ? "label.removeFile" : "alert.maskSend"), primary: true);
-        // In label mode the primary action yields Skip, not Mask.
-        mask.Click += (_, _) => Close(labelMode ? AlertResult.Skip : AlertResult.Mask);
+        // In label mode the primary action removes the labelled files instead of masking.
+        mask.Click += (_, _) => Close(labelMode ? AlertResult.RemoveFile : AlertResult.Mask);
         var edit = Theme.MakeButton(Loc.T(labelMode ? "label.cancel" : "alert.edit"));
         edit.Click += (_, _) => Close(AlertResult.Edit);
         // In label mode, "Send anyway" never asks for a reason and there is no "Not sensitive"

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Threading;
 using BravoVel.Desktop.Core;
 using BravoVel.Desktop.Interop;

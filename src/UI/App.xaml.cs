@@ -11,7 +11,7 @@ using NSize = System.Drawing.Size;
 using KC = System.Windows.Input.Key;
 using MKeyInterop = System.Windows.Input.KeyInterop;
 using MM = System.Windows.Input.ModifierKeys;
-using MB = System.Windows.MouseButton;
+using MB = System.Windows.Input.MouseButton;
 using MEventArgs = System.Windows.Input.MouseButtonEventArgs;
 
 namespace BravoVel.Desktop.UI;
@@ -135,7 +135,7 @@ public sealed partial class App : WpfApplication, IClipSyncHost
         // Masking is forced by policy or by AlwaysMask. initialMask is set only when AlwaysMask is
         // a local preference that policy does not enforce.
         var window = new AlertWindow(result, _rules, appName, ForceRedaction || _policy.DisableOverride || _settings.Current.AlwaysMask, _currentTitle, _policy,
-            maskEdit: maskEdit, initialMask: _settings.Current.AlwaysMask && !ForceRedaction && !_policy.DisableOverride)
+            offerMaskEdit: maskEdit, alwaysMaskByUser: _settings.Current.AlwaysMask && !ForceRedaction && !_policy.DisableOverride)
         {
             RequireReason = _company.RequireOverrideReason,
             PauseModes = AlertPauseModes(),
@@ -382,8 +382,8 @@ public sealed partial class App : WpfApplication, IClipSyncHost
         var result = LabelResult(marked);
         OpsLog.Info("paste.label", new { app = appName, files = files.Count, labelled = marked.Count });
 
-        var window = new AlertWindow(result, _rules, appName, ForceRedaction || _policy.DisableOverride || _settings.Current.AlwaysMask, _currentTitle, _policy, labelled: true,
-            maskEdit: false, initialMask: _settings.Current.AlwaysMask && !ForceRedaction && !_policy.DisableOverride);
+        var window = new AlertWindow(result, _rules, appName, ForceRedaction || _policy.DisableOverride || _settings.Current.AlwaysMask, _currentTitle, _policy, labelMode: true,
+            offerMaskEdit: false, alwaysMaskByUser: _settings.Current.AlwaysMask && !ForceRedaction && !_policy.DisableOverride);
         window.ShowDialog();
 
         switch (window.Result)

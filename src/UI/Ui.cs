@@ -100,18 +100,18 @@ public static partial class Ui
         LinkButton(text, () => AboutWindow.OpenUrl(url), url);
 
     /// Accent or neutral button with optional leading glyph.
-    public static Button Button(string text, Action click, bool accent = false, bool danger = false, string? glyph = null)
+    public static Button Button(string text, Action click, bool primary = false, bool danger = false, string? chevron = null)
     {
         // The margin is reset to zero so the caller's container alone decides spacing.
-        var b = Theme.MakeButton(text, accent, danger); b.Margin = new Thickness(0);
+        var b = Theme.MakeButton(text, primary, danger); b.Margin = new Thickness(0);
         // Without a glyph the content stays as MakeButton built it, and the accessible name comes
         // from that content.
-        if (glyph is not null)
+        if (chevron is not null)
         {
             var sp = new StackPanel { Orientation = Orientation.Horizontal };
             // The right margin of 8 is the gap before the label. The top margin of 1 lines the
             // glyph up with the label text.
-            sp.Children.Add(new TextBlock { Text = glyph, FontFamily = Theme.IconFont, FontSize = 14,
+            sp.Children.Add(new TextBlock { Text = chevron, FontFamily = Theme.IconFont, FontSize = 14,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 8, 0), LineStackingStrategy = LineStackingStrategy.BlockLineHeight, LineHeight = 14 });
             sp.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
             b.Content = sp;
@@ -168,9 +168,9 @@ public static partial class Ui
     }
 
     /// Value picker.
-    public static ComboBox Combo(IEnumerable<string> items, int selected, string name, double minWidth = 180)
+    public static ComboBox Combo(IEnumerable<string> items, int selected, string name, double width = 180)
     {
-        var c = new ComboBox { MinWidth = minWidth, VerticalAlignment = VerticalAlignment.Center };
+        var c = new ComboBox { MinWidth = width, VerticalAlignment = VerticalAlignment.Center };
         foreach (var i in items) c.Items.Add(i);
         // The clamp keeps the index valid. With 3 items, 99 becomes 2 and -5 becomes -1 (no
         // selection). With no items both bounds are -1, so the result is -1 and Clamp does not
@@ -183,7 +183,7 @@ public static partial class Ui
     /// When <paramref name="below"/> is set (e.g. a Reset button) it renders as a panel INSIDE the same
     /// single card, separated by a divider — never a second card floating in the gap below.
     public static Border Row(string? glyph, string title, string? description, UIElement? control,
-        UIElement? below = null, string? badge = null)
+        UIElement? below = null, string? byOrg = null)
     {
         // Three columns: glyph (auto), text (star, takes the slack) and control (auto). The glyph
         // stays in column 0 by default.
@@ -208,10 +208,10 @@ public static partial class Ui
             Text = title, Foreground = Theme.TextBrush, FontSize = 14,
             TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center
         });
-        if (badge is not null)
+        if (byOrg is not null)
         {
             // Badges here are always amber with a lock glyph, whatever their text.
-            var b = Badge(badge, Theme.P.Amber, Icons.Lock);
+            var b = Badge(byOrg, Theme.P.Amber, Icons.Lock);
             b.Margin = new Thickness(8, 0, 0, 0);
             titleRow.Children.Add(b);
         }
@@ -418,7 +418,7 @@ public static partial class Ui
     public enum Info { Informational, Success, Warning, Error }
 
     /// Severity strip (e.g. "protection is active", "needs attention", errors).
-    public static Border InfoBar(Info kind, string title, string message, UIElement? action = null)
+    public static Border InfoBar(Info kind, string title, string? message = null, UIElement? action = null)
     {
         var p = Theme.P;
         const string Success = Icons.Accept, Warning = Icons.Warning, Error = Icons.Error, Informational = Icons.Info;
