@@ -123,9 +123,9 @@ public static class SelfTestSync
                 all.Count.ToString());
             Check("Heartbeats: status lines per browser (Chrome off in one profile → warn, Firefox on)",
                 Heartbeat.StatusLines(now) is { Count: 2 } lines
-                && lines.Any(l => l.Label.StartsWith("Chrome", StringComparison.Ordinal) && l.Ok)
-                && lines.Any(l => l.Label.StartsWith("Firefox", StringComparison.Ordinal) && !l.Ok),
-                string.Join(" | ", Heartbeat.StatusLines(now)!.Select(l => l.Label)));
+                && lines.Any(l => l.Text.StartsWith("Chrome", StringComparison.Ordinal) && l.Lost)
+                && lines.Any(l => l.Text.StartsWith("Firefox", StringComparison.Ordinal) && !l.Lost),
+                string.Join(" | ", Heartbeat.StatusLines(now)!.Select(l => l.Text)));
             // The only "enabled":false in the file comes from the p2 entry. Flipping it keeps the
             // JSON valid but should break the signature. Without that entry, Replace would change
             // nothing.
@@ -301,7 +301,7 @@ public static class SelfTestSync
             // TryWrite signs the new content, so the file is trusted again after the rejections
             // above.
             Check(writeFollowsLabel,
-                SharedSettings.TryWrite(new SharedSettingsModel { MinSeverity = "low" }, SharedIo.NowMs(), "browser").Ok
+                SharedSettings.TryWrite(new SharedSettingsModel { MinSeverity = "low" }, SharedIo.NowMs(), "browser").Written
                 && SharedSettings.Read() is { } nowTrusted && nowTrusted.Source == "browser",
                 "");
 
@@ -337,7 +337,7 @@ public static class SelfTestSync
                 "");
 
             // --- App status -------------------------------------------------
-            AppStatus.Write(enabled: true, paused: true, enterprise: false);
+            AppStatus.Write(enabled: true, paused: true, companyLinked: false);
             var status = AppStatus.Read();
             // Read must strip "sig" from what it returns.
             Check("App status: written signed, read back (paused → not protecting)",

@@ -50,7 +50,7 @@ public static class BrowserEventStore
 
     /// <summary>Size-check incoming events, tag them as browser-sourced, store-key dedupe, merge,
     /// order, cap, atomic write. One cross-process lock. Returns the number actually added.</summary>
-    public static int Append(IEnumerable<JsonNode> incoming) => SharedIo.WithLock(FilePath, () =>
+    public static int Append(params IEnumerable<JsonNode> incoming) => SharedIo.WithLock(FilePath, () =>
     {
         var cur = ReadObjects();
         var known = new HashSet<string>(cur.Select(KeyOf), StringComparer.Ordinal);

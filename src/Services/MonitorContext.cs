@@ -219,18 +219,18 @@ public static class MonitorPolicy
             ? EnterMode.Document
             : EnterMode.Chat;
 
-    /// <param name="windowTitle">
+    /// <param name="title">
     /// The foreground window's title, consulted only for a browser fallback match: a title
     /// naming an AI assistant means chat mode, anything else document mode.
     /// </param>
     public static EnterMode EnterModeFor(
-        MonitorContext c, MonitorMatch match, IReadOnlyDictionary<string, string>? overrides, string? windowTitle = null)
+        MonitorContext c, MonitorMatch match, IReadOnlyDictionary<string, string>? overrides = null, string? title = null)
     {
         // The title alone decides here; user overrides and the focus checks below are never
         // consulted for a browser match.
         if (match == MonitorMatch.BrowserFallback)
         {
-            return LooksLikeAiChat(windowTitle) ? EnterMode.Chat : EnterMode.Document;
+            return LooksLikeAiChat(title) ? EnterMode.Chat : EnterMode.Document;
         }
 
         // Normalized once, so the override keys and the lists below are compared against the same

@@ -7,6 +7,8 @@ namespace BravoVel.Desktop.Services
 {
     public sealed record SharedSettingsModel
     {
+        /// <summary>The extension's own on/off switch: read from a push so it can be dropped, never copied or synced.</summary>
+        public bool? Enabled { get; set; }
         public string? Language { get; set; }
         public string? MinSeverity { get; set; }
         public Dictionary<string, bool>? Categories { get; set; }
@@ -46,6 +48,7 @@ namespace BravoVel.Desktop.Services
         {
             DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
             PropertyNameCaseInsensitive = true,
+            PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase,
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
@@ -206,6 +209,7 @@ namespace BravoVel.Desktop.Services
             if (m.MinSeverity is { } ms && Severities.Contains(ms.ToLowerInvariant())) dest.MinSeverity = ms.ToLowerInvariant();
             else if (m.MinSeverity != null) AddDrop("minSeverity", dropped);
             dest.OfflineMode = m.OfflineMode;
+            if (m.Enabled != null) AddDrop("enabled", dropped);
 
             dest.Categories = NormClampMap(m.Categories);
             dest.Packs = NormClampMap(m.Packs);
@@ -412,7 +416,7 @@ namespace BravoVel.Desktop.Services
         public sealed record SyncResult(SharedSettingsModel Merged, List<string> AppliedKeys, List<string> WrittenKeys, long? WrittenAt, List<string> Dropped);
 
         /// <summary>手元の操作を反映し、共有ファイルと突き合わせてから書き戻す。整合した内容と変化のあった設定を返す。</summary>
-        public static SyncResult SyncFromDesktop(SharedSettingsModel baseline, SharedSettingsModel local, bool localChange)
+        public static SyncResult SyncFromDesktop(SharedSettingsModel? baseline, SharedSettingsModel local, bool localChange)
             => SharedIo.WithLock(FilePath, () =>
             {
                 var net = Read();
