@@ -16,7 +16,11 @@ public static class NativeHost
     /// <summary>The protocol this host speaks; hello reports it so version skew is visible.</summary>
     public const int Protocol = 2;
 
-    /// <summary>The extension origins that may start the host (written into the browser manifest).</summary>
+    /// <summary>
+    /// The extension origins that may start the host (written into the browser manifest). The code
+    /// names no published extension id (AppDiscovery's store links hold placeholders too), so this
+    /// is a placeholder in the 32-letter id format until the published ids replace it.
+    /// </summary>
     public static readonly IReadOnlyList<string> AllowedOrigins =
     [
         "chrome-extension://blcaljlhpodoegcmcaloinoelpkeoimh/",
