@@ -455,7 +455,7 @@ namespace BravoVel.Desktop.Services
         {
             var local = FromApp(current);
             var baseline = current.SharedBase;
-            var r = SyncFromDesktop(baseline!, local, baseline != null && !SameSettings(baseline, local));
+            var r = SyncFromDesktop(baseline, local, baseline != null && !SameSettings(baseline, local));
             var (next, applied) = r.AppliedKeys.Count > 0 ? ApplyTo(current, r.Merged, policy) : (current.Clone(), new List<string>());
             next.SharedBase = r.Merged;
             next.SharedSyncAt = r.WrittenAt ?? current.SharedSyncAt;
