@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace BravoVel.Desktop.Core;
 
 /// <summary>
-/// Family Encryption is ONE feature with two faces: a protection <see cref="Band"/> (off / contain /
-/// standard / strict) plus the gate that may weaken it. The gate is a PIN stored as a salted hash with
+/// Family Encryption is ONE feature with two faces: a protection <see cref="Band"/> (off / u13 /
+/// 13-15 / 16-17) plus the gate that may weaken it. The gate is a PIN stored as a salted hash with
 /// an iteration count, a wrong-guess counter with a lockout time, and a temporary unlock window.
 /// </summary>
 public sealed class FamilyState

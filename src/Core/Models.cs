@@ -4,8 +4,8 @@ namespace BravoVel.Desktop.Core;
 
 /// <summary>The outcome of checking one section of text.</summary>
 public sealed record AgeResult(
-    bool Block,
-    string? Id = null,
+    bool Blocked,
+    string? Category = null,
     string? Label = null,
     bool Always = false,
     bool SelfHarm = false,

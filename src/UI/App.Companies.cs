@@ -542,7 +542,7 @@ public sealed partial class App
             {
                 // The note never opens over a block or beside another note.
                 if (_familyWindowOpen || _familyNote != null) return;
-                var w = new FamilyWindow(_age!, r, _family, sidebar: true) { ShowActivated = false };
+                var w = new FamilyWindow(_age!, r, _family, support: true) { ShowActivated = false };
                 w.Closed += (_, _) => _familyNote = null;
                 _familyNote = w;
                 w.Show();
@@ -556,7 +556,7 @@ public sealed partial class App
             _familyWindowOpen = true;
             try
             {
-                _ = new FamilyWindow(_age!, r, _family, sidebar: false).ShowDialog();
+                _ = new FamilyWindow(_age!, r, _family, support: false).ShowDialog();
             }
             finally { _familyWindowOpen = false; }
         }

@@ -17,14 +17,14 @@ namespace BravoVel.Desktop.UI;
 public sealed class FamilyWindow : Window
 {
     /// <summary>
-    /// This becomes true only after a Saved unlock, and it stays true even if the window is then
+    /// This becomes true only after a successful unlock, and it stays true even if the window is then
     /// closed with OK.
     /// </summary>
     public bool Unlocked { get; private set; }
 
     // Families in the middle of a recovery get a calm
     // support screen instead of the block screen.
-    public FamilyWindow(AgeGuard guard, AgeResult result, FamilyStore? store, bool support = false)
+    public FamilyWindow(AgeGuard guard, AgeResult result, FamilyStore? store = null, bool support = false)
     {
         var lang = Loc.Current;
         string T(string key, IDictionary<string, string>? vars = null) => guard.Message(key, lang, vars);
@@ -151,7 +151,7 @@ public sealed class FamilyWindow : Window
                     // failed PIN never stays in the field.
                     var change = store.Unlock(pin.Password, mode);
                     pin.Clear();
-                    if (change == FamilyChange.Saved)
+                    if (change == FamilyChange.Ok)
                     {
                         Unlocked = true;
                         // UnlockUntil is Unix milliseconds. It is shown as local short time, for
@@ -161,7 +161,7 @@ public sealed class FamilyWindow : Window
                     }
                     else
                     {
-                        // Any result other than Saved or LockedOut is reported as a wrong PIN.
+                        // Any result other than Ok or LockedOut is reported as a wrong PIN.
                         msg.Text = change == FamilyChange.LockedOut ? T("lockedOut") : T("wrongPin");
                     }
                 };

@@ -947,7 +947,7 @@ public sealed class SetupWindow : Window
             var r = f.SetBand(_band, cur.Password, string.IsNullOrEmpty(neu.Password) ? null : neu.Password);
             // Cleared whatever the result, so a failed attempt has to be typed again.
             cur.Clear(); neu.Clear(); confirm.Clear();   // never retained
-            if (r != FamilyChange.Changed)
+            if (r != FamilyChange.Ok)
             {
                 msg.Content = Ui.InfoBar(Ui.Info.Error, r switch
                 {
