@@ -1,3 +1,5 @@
+using BravoVel.Desktop.Interop;
+
 namespace BravoVel.Desktop.Services;
 
 /// <summary>
