@@ -187,6 +187,18 @@ public class FamilyTests
         Assert.All(new[] { "off", "u13", "13-15", "16-17" }, v => Assert.Contains($"<string>{v}</string>", admx));
     }
 
+    [Fact]
+    public void A_company_band_is_kept_a_registry_band_wins_and_family_state_stays_out_of_the_shared_settings()
+    {
+        var cp = CompanyPolicy.Parse(new JsonObject { ["ageProtection"] = "13-15" }, "Acme");
+        Assert.Equal("13-15", cp.UnlockedView().AgeProtection);
+        Assert.Null(CompanyPolicy.Parse(new JsonObject { ["ageProtection"] = "adults" }, "Acme").AgeProtection);
+        Assert.Equal("u13", AdminPolicy.Merge(AdminPolicy.FromValues(ageProtection: "u13"), cp).AgeProtection);
+        Assert.Equal("13-15", AdminPolicy.Merge(AdminPolicy.FromValues(), cp).AgeProtection);
+        Assert.DoesNotContain(SharedSettings.AppKeys, k => k.Contains("Family", StringComparison.OrdinalIgnoreCase) || k is "AgeProtection" or "Band" or "PinHash");
+        Assert.DoesNotContain(typeof(AppSettings).GetProperties(), p => p.Name.Contains("Family") || p.Name is "AgeProtection" or "Band" or "PinHash" or "Salt");
+    }
+
     private static MonitorContext In(string process) => new(process, process, process, [process]);
 
     [Fact]
