@@ -185,6 +185,6 @@ public static class AppDiscovery
     {
         "msedge"  => "https://microsoftedge.microsoft.com/addons/detail/bravovel-%E2%80%94-ai-search-l/EDGE_EXTENSION_ID",
         "firefox" => "https://addons.mozilla.org/en-US/firefox/addon/bravovel-ai-search-leak-guard/",
-        _         => "https://product.example/",
+        _         => "https://extension.example/",
     };
 }

@@ -29,7 +29,7 @@ namespace BravoVel.Desktop.Services
         public long? LinkChangedAt { get; set; }
         // machine id + สะสมการใช้ AI
         public string MachineId { get; set; } = "";
-        public string Server { get; set; } = "https://www.company-portal.example";
+        public string Server { get; set; } = CompanyLink.DefaultServer;
         /// <summary>
         /// Same default of 6 as PolicyResponse.SyncHours, so both start from the same interval.
         /// </summary>

@@ -23,7 +23,7 @@ namespace BravoVel.Desktop.Services
     /// statistics while the company collects them.</summary>
     public sealed class CompanyLink
     {
-        public const string DefaultServer = "https://www.bravovel.example";
+        public const string DefaultServer = "https://www.bravovel.site";
         public const int OverrideIterations = 210_000;
         public const int DefaultSyncHours = 6;
         /// <summary>Cap on aggregate report rows per report.</summary>
@@ -369,7 +369,7 @@ namespace BravoVel.Desktop.Services
         /// current policy is saved. Nothing is saved when the round-trip fails, so the
         /// machine keeps its previous state.</summary>
         public async Task<CompanyResult> LinkAsync(
-            string rawId, string server = null, long? fromBrowserAt = null, CancellationToken ct = default, string enrollToken = null)
+            string rawId, string server = null, long? fromBrowserAt = null, CancellationToken ct = default, string token = null)
         {
             string id = NormalizeId(rawId);
             if (id == null) return CompanyResult.Fail("invalid_id");
@@ -388,8 +388,8 @@ namespace BravoVel.Desktop.Services
                 bool wasAllowed = NetworkGuard.IsHostAllowed(host);
                 NetworkGuard.AllowHost(host, "company link (user linked this PC)");
                 var (status, body, netError) = await PostAsync(
-                    "/api/client/policy", PolicyRequest(id, enrollToken), "companyLink",
-                    enrollToken == null
+                    "/api/client/policy", PolicyRequest(id, token), "companyLink",
+                    token == null
                         ? "{companyId, machineId, kind:desktop, label, version, os, hostName}"
                         : "{companyId, machineId, kind:desktop, label, version, os, hostName, enrollToken}",
                     ct).ConfigureAwait(false);
@@ -438,7 +438,7 @@ namespace BravoVel.Desktop.Services
                     plan = result.Plan,
                     status = result.Status,
                     previousCompanyId,
-                    source = fromBrowserAt != null ? "browser" : enrollToken != null ? "enrollment" : "user",
+                    source = fromBrowserAt != null ? "browser" : token != null ? "enrollment" : "user",
                 });
                 SaveAndNotify();
                 // A link that came from the browser is not echoed back to it.

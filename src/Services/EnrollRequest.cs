@@ -10,6 +10,6 @@ public sealed record EnrollRequest(string CompanyId, string? Token, string? Serv
 
     /// <summary>The host the token points at, or the default server's host when none is given; empty when the
     /// address is not valid.</summary>
-    public string ServerHost => Uri.TryCreate(Server ?? "https://www.redaction.example",
+    public string ServerHost => Uri.TryCreate(Server ?? CompanyLink.DefaultServer,
         UriKind.Absolute, out var u) ? u.Host : "";
 }

@@ -16,7 +16,7 @@ public static class EnrollmentLink
     public const string Scheme = "bravovel";
     public static string PendingPath => Path.Combine(SettingsStore.Dir, PendingFileName);
     /// <summary>Our web hosts (bare + www) whose <c>/enroll</c> path is accepted.</summary>
-    private static readonly string[] WebHosts = { "enroll.example", "www.enroll.example" };
+    private static readonly string[] WebHosts = { "bravovel.site", "www.bravovel.site" };
 
     /// <summary>One-shot IPC drop for the running instance (secondary→primary).</summary>
     public const string PendingFileName = "enroll-request.json";
@@ -136,8 +136,8 @@ public static class EnrollmentLink
         if (!allow) return null;
         var n = u.GetLeftPart(UriPartial.Authority);
         // Our bare domain goes to its www host; any other host is kept as is.
-        return n.Equals("https://enroll.example", StringComparison.OrdinalIgnoreCase)
-            ? "https://www.enroll.example" : n;
+        return n.Equals("https://bravovel.site", StringComparison.OrdinalIgnoreCase)
+            ? "https://www.bravovel.site" : n;
     }
 
     public static bool IsUriArg(string? a) => a != null && a.Trim('"').StartsWith("bravovel:", StringComparison.OrdinalIgnoreCase);

@@ -24,8 +24,8 @@ public sealed class OutlookAddin
 {
     // Keep in sync with manifest.xml.
     public const string AddinId = "11ae8547-d1c5-41c4-a45b-57582088c966";
-    public const string Host = "www.addin-publisher.example";
-    public const string Origin = "https://www.addin-publisher.example";
+    public const string Host = "www.bravovel.example";
+    public const string Origin = "https://" + Host;
     public const string Base = Origin + "/office";
     public const string ManifestUrl = Base + "/manifest.xml";
     public const string ShaUrl = Base + "/manifest.xml.sha256";
@@ -33,9 +33,9 @@ public sealed class OutlookAddin
     public const string InfoPage = Base + "/";
     public const string DefaultRegistryPath = @"Software\Microsoft\Office\16.0\WEF\Developer";
 
-    public string RegistryPath { get; init; }
-    public string Dir { get; init; }
-    public string WefCacheDir { get; init; }
+    public string RegistryPath { get; init; } = DefaultRegistryPath;
+    public string Dir { get; init; } = Path.Combine(SettingsStore.Dir, "office");
+    public string WefCacheDir { get; init; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Office\16.0\Wef");
     public Func<string, CancellationToken, Task<string>> Fetch { get; init; }
 
     public string ManifestPath => Path.Combine(Dir, "manifest.xml");
@@ -48,7 +48,7 @@ public sealed class OutlookAddin
     private static readonly Regex UrlRe = new(@"https?://[^\s""'<>]+", RegexOptions.Compiled);
     private static readonly string[] AllowedOther =
     {
-        "https://github.com/example-publisher/example-project/issues",
+        "https://github.com/seldebex/bravovel-releases/issues",
     };
 
     public sealed record Result(bool Ok, string Message, string? Error = null);
@@ -63,9 +63,9 @@ public sealed class OutlookAddin
         string Summary);
 
     /// <summary>Installs (or repairs) the per-user registration after downloading and verifying the manifest.</summary>
-    public async Task<Result> InstallAsync(string reason, bool networkForbidden = false, CancellationToken ct = default)
+    public async Task<Result> InstallAsync(string reason, bool enforcedOffline = false, CancellationToken ct = default)
     {
-        if (networkForbidden)
+        if (enforcedOffline)
             return new Result(false, "Offline mode is enforced by your administrator, so the add-in manifest can't be downloaded.", "offline_policy");
 
         string xml;
