@@ -1,0 +1,232 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using CompanyConsole;
+
+namespace BravoVel.Desktop.Tests;
+
+public class CompanyTests : IDisposable
+{
+    private const string Company = "VG-7K2M-Q9XD-4HTP";
+    private const string ExpiredCompany = "VG-AAAA-BBBB-CCCC";
+    private const string Password = "open sesame";
+    private static readonly string GoodToken = Token(DateTimeOffset.UtcNow.AddDays(7));
+    private static readonly string ExpiredToken = Token(DateTimeOffset.UtcNow.AddDays(-1));
+
+    private static string Token(DateTimeOffset expires)
+    {
+        const string digits = "0123456789abcdefghijklmnopqrstuvwxyz";
+        var s = "";
+        for (var v = expires.ToUnixTimeSeconds(); v > 0; v /= 36) s = digits[(int)(v % 36)] + s;
+        return "vge1." + Company + "." + s + ".0.AbCdEfGhIjKlMnOpQrSt_-";
+    }
+
+    /// <summary>The stand-in console on a free loopback port, with one active and one expired company.</summary>
+    private static CompanyConsoleServer StartConsole(TempDir dir)
+    {
+        var file = Path.Combine(dir.Path, "companies.json");
+        File.WriteAllText(file, new JsonArray(
+            new JsonObject
+            {
+                ["id"] = Company, ["name"] = "Rollout Ltd", ["plan"] = "team", ["status"] = "active",
+                ["settings"] = new JsonObject
+                {
+                    ["minimumSeverity"] = "high", ["allowlist"] = new JsonArray("example.com"),
+                    ["forceRedaction"] = true, ["offlineMode"] = true, ["monitoredApps"] = new JsonArray("slack"),
+                },
+                ["settingsUpdatedAt"] = 1760000000000, ["overridePassword"] = Password,
+                ["enrollments"] = new JsonArray(
+                    new JsonObject { ["token"] = GoodToken, ["expiresAt"] = DateTimeOffset.UtcNow.AddDays(7).ToString("o") },
+                    new JsonObject { ["token"] = ExpiredToken, ["expiresAt"] = DateTimeOffset.UtcNow.AddDays(-1).ToString("o") }),
+            },
+            new JsonObject { ["id"] = ExpiredCompany, ["name"] = "Lapsed Inc", ["status"] = "expired", ["settings"] = new JsonObject() }
+        ).ToJsonString());
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return CompanyConsoleServer.Start(port, file);
+    }
+
+    /// <summary>A link leaves the console's host allowed through the offline guard; other tests start without it.</summary>
+    public void Dispose() => NetworkGuard.DisallowHost("127.0.0.1");
+
+    [Fact]
+    public void The_enrollment_self_test_passes()
+    {
+        using var dir = new TempDir();
+        var failed = new List<string>();
+        SelfTestEnroll.Run((name, ok, detail) => { if (!ok) failed.Add(name + ": " + detail); });
+        Assert.Empty(failed);
+    }
+
+    [Fact]
+    public async Task Linking_by_id_stores_the_company_and_refusals_carry_their_error()
+    {
+        using var dir = new TempDir();
+        using var console = StartConsole(dir);
+        var link = new CompanyLink();
+
+        Assert.Equal("unknown_company", (await link.LinkAsync("VG-0000-0000-0000", console.Url)).Error);
+        Assert.Equal("expired", (await link.LinkAsync(ExpiredCompany, console.Url)).Error);
+        Assert.False(link.IsLinked);
+
+        var result = await link.LinkAsync(Company, console.Url);
+        Assert.True(result.Ok, result.Error);
+        var reloaded = new CompanyLink();
+        Assert.Equal(Company, reloaded.State.Id);
+        Assert.Equal("Rollout Ltd", reloaded.State.Name);
+        Assert.Equal(console.Url, reloaded.State.Server);
+    }
+
+    [Fact]
+    public async Task An_enrollment_link_is_handed_over_and_links_while_an_expired_one_is_refused()
+    {
+        using var dir = new TempDir();
+        using var console = StartConsole(dir);
+        var link = new CompanyLink();
+
+        // What Program.Main writes and the running app takes.
+        var expired = EnrollmentLink.Parse("bravovel://enroll?t=" + ExpiredToken + "&s=" + console.Url)!;
+        Assert.True(expired.IsExpired(DateTimeOffset.UtcNow));
+        Assert.Equal("enrollment_expired", (await link.LinkAsync(expired.CompanyId, expired.Server!, token: expired.Token!)).Error);
+
+        Assert.True(EnrollmentLink.WritePending(EnrollmentLink.Parse("bravovel://enroll?t=" + GoodToken + "&s=" + console.Url)!, null));
+        var req = EnrollmentLink.TakePending()!;
+        Assert.Equal(console.Url, req.Server);
+        var result = await link.LinkAsync(req.CompanyId, req.Server!, token: req.Token!);
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal(Company, link.State.Id);
+    }
+
+    [Fact]
+    public async Task A_sync_applies_the_company_settings_through_the_policy_and_the_merge()
+    {
+        using var dir = new TempDir();
+        using var console = StartConsole(dir);
+        var link = new CompanyLink();
+        Assert.True((await link.LinkAsync(Company, console.Url)).Ok);
+        Assert.True((await link.SyncAsync()).Ok);
+
+        var now = DateTime.UtcNow;
+        var policy = link.EffectivePolicy(now)!;
+        var merged = AdminPolicy.Merge(AdminPolicy.FromValues(), policy);
+        Assert.True(merged.ForceRedaction);
+        Assert.True(merged.LockSettings);
+        Assert.True(merged.OfflineMode);
+        Assert.Equal(["slack"], merged.MonitoredApps!);
+        Assert.Equal("Rollout Ltd", merged.ManagedBy);
+        // A value the seat's own registry policy sets wins over the company's.
+        Assert.False(AdminPolicy.Merge(AdminPolicy.FromValues(forceRedaction: false), policy).ForceRedaction);
+
+        Assert.True(link.ShouldApplyValues(now));
+        var (settings, keys) = policy.ApplyValues(new AppSettings());
+        Assert.Equal("high", settings.MinSeverity);
+        Assert.Equal(["example.com"], settings.Allowlist);
+        Assert.True(settings.OfflineMode);
+        Assert.NotEmpty(keys);
+        link.MarkValuesApplied();
+        Assert.False(link.ShouldApplyValues(now));
+    }
+
+    [Fact]
+    public async Task The_statistics_report_reaches_the_console()
+    {
+        using var dir = new TempDir();
+        using var console = StartConsole(dir);
+        var link = new CompanyLink();
+        Assert.True((await link.LinkAsync(Company, console.Url)).Ok);
+        var at = DateTime.UtcNow.AddSeconds(1);
+        link.UtcNow = () => at.AddMinutes(1);
+        link.Events = () => [new HistoryEvent
+        {
+            Ts = at.ToLocalTime().ToString("o"), App = "slack", Action = "masked", Severity = "High", Count = 2,
+            DetectorIds = ["email"], Categories = ["pii"],
+        }];
+
+        var result = await link.ReportAsync();
+        Assert.True(result.Ok, result.Error);
+        var report = Assert.Single(console.Reports);
+        Assert.Equal(link.State.MachineId, report["machineId"]!.GetValue<string>());
+        var row = Assert.Single(report["stats"]!.AsArray())!;
+        Assert.Equal("email", row["detector"]!.GetValue<string>());
+        Assert.Equal(2, row["count"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public async Task The_override_password_unlocks_and_unlinks_and_a_wrong_one_does_not()
+    {
+        using var dir = new TempDir();
+        using var console = StartConsole(dir);
+        var link = new CompanyLink();
+        Assert.True((await link.LinkAsync(Company, console.Url)).Ok);
+
+        Assert.Equal("wrong_password", link.Unlock("open sesame!").Error);
+        Assert.False(link.IsUnlocked(DateTime.UtcNow));
+        Assert.True(link.Unlock(Password).Ok);
+        Assert.True(link.IsUnlocked(DateTime.UtcNow));
+        Assert.False(link.EffectivePolicy(DateTime.UtcNow)!.LockSettings);
+        link.Lock();
+        Assert.True(link.IsLocked(DateTime.UtcNow));
+
+        Assert.Equal("wrong_password", link.Unlink("guess").Error);
+        Assert.True(link.IsLinked);
+        Assert.True(link.Unlink(Password).Ok);
+        Assert.False(link.IsLinked);
+    }
+
+    [Fact]
+    public async Task The_Outlook_add_in_writes_only_a_fetched_manifest_that_passes_its_checks()
+    {
+        using var dir = new TempDir();
+        const string good =
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n"
+            + "<OfficeApp xmlns=\"http://schemas.microsoft.com/office/appforoffice/1.1\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:type=\"MailApp\">\n"
+            + "  <Id>" + OutlookAddin.AddinId + "</Id><Version>1.0.0.0</Version><ProviderName>ObroTia</ProviderName><DefaultLocale>en-US</DefaultLocale>\n"
+            + "  <DisplayName DefaultValue=\"BravoVel\"/><SupportUrl DefaultValue=\"https://github.com/seldebex/bravovel-releases/issues\"/>\n"
+            + "  <AppDomains><AppDomain>https://www.bravovel.example</AppDomain></AppDomains>\n"
+            + "  <FormSettings><Form xsi:type=\"ItemEdit\"><DesktopSettings><SourceLocation DefaultValue=\"https://www.bravovel.example/office/taskpane.html\"/></DesktopSettings></Form></FormSettings>\n"
+            + "</OfficeApp>\n";
+        var served = good.Replace("https://www.bravovel.example/office/taskpane.html", "https://evil.example/x.html");
+        var fetches = 0;
+        var addin = new OutlookAddin
+        {
+            RegistryPath = @"Software\BravoVel-Test\" + Guid.NewGuid().ToString("N"),
+            Dir = Path.Combine(dir.Path, "office"),
+            WefCacheDir = Path.Combine(dir.Path, "Wef"),
+            Fetch = (url, _) =>
+            {
+                fetches++;
+                return Task.FromResult(url.EndsWith(".sha256") ? OutlookAddin.Sha256(served) + "  manifest.xml\n" : served);
+            },
+        };
+
+        Assert.Equal("offline_policy", (await addin.InstallAsync("test", enforcedOffline: true)).Error);
+        Assert.Equal(0, fetches);
+        // Tampered, with a checksum that matches it: the host rule refuses it.
+        Assert.Equal("verify", (await addin.InstallAsync("test")).Error);
+        Assert.False(File.Exists(addin.ManifestPath));
+
+        served = good;
+        var result = await addin.InstallAsync("test");
+        Assert.NotEqual("verify", result.Error);   // the registry step that follows needs Windows
+        Assert.Equal(good, File.ReadAllText(addin.ManifestPath));
+    }
+
+    [Fact]
+    public async Task Update_and_breach_checks_stay_offline_and_parse_versions_and_hash_prefixes()
+    {
+        NetworkGuard.OfflineMode = true;
+        Assert.True((await UpdateChecker.CheckAsync(allowOnceWhileOffline: false)).Blocked);
+        var breach = await new HibpClient().CheckAsync("password");
+        Assert.True(breach.Blocked);
+        Assert.False(breach.Ok);
+
+        Assert.Equal(new Version(1, 2, 0), UpdateChecker.ParseVersion("v1.2-rc1"));
+        Assert.Null(UpdateChecker.ParseVersion("latest"));
+        Assert.Equal(1, UpdateChecker.Compare("v1.0.1", "1.0.0"));
+        Assert.Equal(0, UpdateChecker.Compare("1.0", "1.0.0"));
+        Assert.Null(UpdateChecker.Compare("nightly", "1.0.0"));
+        Assert.Equal("5BAA6", HibpClient.PrefixFor("password"));
+    }
+}
