@@ -108,7 +108,7 @@ public static partial class Loc
             ["outlook.status"] = "Check status",
             ["outlook.addFromFile"] = "Add in Outlook (any version)…",
             ["outlook.guide"] = "IT deployment guide",
-            ["outlook.working"] = "Downloading and checking the manifest from addin-host.example…",
+            ["outlook.working"] = "Downloading and checking the manifest from bravovel.example…",
             ["outlook.honest"] = "Outlook doesn't offer a supported silent install for one user. \"Install for classic Outlook\" registers the add-in the way Office developer tools do (one registry value, removed by Remove); Outlook may still only load add-ins installed in your mailbox. New Outlook, Outlook on the web and Mac: use \"Add in Outlook\" (opens aka.ms/olksideload → My add-ins → Add from file) or ask IT to deploy it from the Microsoft 365 admin center, which also switches the send check on for everyone.",
             ["outlook.byPolicy"] = "Managed by your organization (OutlookAddin policy).",
             ["settings.hibp"] = "Check a password against breaches",

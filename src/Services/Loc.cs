@@ -150,7 +150,7 @@ public static partial class Loc
             ["outlook.status"] = "Vérifier l'état",
             ["outlook.title"] = "Complément Outlook",
             ["outlook.what"] = "Vérifie chaque e-mail dans Outlook quand vous appuyez sur Envoyer (Smart Alerts) et masque ce que vous choisissez, dans Outlook. Fonctionne dans Outlook sur le web, le nouvel Outlook et Outlook classique pour Windows, et Outlook pour Mac.",
-            ["outlook.working"] = "Téléchargement et vérification du manifeste depuis product-site.example…",
+            ["outlook.working"] = "Téléchargement et vérification du manifeste depuis bravovel.example…",
             ["redact.done"] = "{0} élément(s) sensible(s) caviardé(s). Enregistré sous {1}.",
             ["redact.failed"] = "Le document n'a pas pu être caviardé. Les détails figurent dans le journal des opérations.",
             ["redact.labelNote"] = "Ce document porte l'étiquette de confidentialité Microsoft {0} ; la copie caviardée la conserve.",

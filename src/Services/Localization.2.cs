@@ -215,7 +215,7 @@ public static partial class Loc
         ["outlook.status"] = "状態を確認",
         ["outlook.title"] = "Outlook アドイン",
         ["outlook.what"] = "Outlook で [送信] を押すたびにメールを確認し (Smart Alerts)、選んだ内容を Outlook 内でマスクします。Outlook on the web、Windows 用の新しい Outlook とクラシック Outlook、Mac 用 Outlook で動作します。",
-        ["outlook.working"] = "vendor.example からマニフェストをダウンロードして確認しています…",
+        ["outlook.working"] = "bravovel.example からマニフェストをダウンロードして確認しています…",
         ["redact.done"] = "{0} 件の機密項目を墨消ししました。{1} として保存しました。",
         ["redact.failed"] = "文書を墨消しできませんでした。詳細は操作ログにあります。",
         ["redact.labelNote"] = "この文書には Microsoft の秘密度ラベル {0} が付いています。墨消ししたコピーにも引き継がれます。",

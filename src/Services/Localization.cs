@@ -258,7 +258,7 @@ public static partial class Loc
         ["outlook.status"] = "Comprobar estado",
         ["outlook.title"] = "Complemento de Outlook",
         ["outlook.what"] = "Comprueba cada correo en Outlook al pulsar Enviar (Smart Alerts) y enmascara lo que elijas, dentro de Outlook. Funciona en Outlook en la web, el nuevo Outlook y Outlook clásico para Windows y Outlook para Mac.",
-        ["outlook.working"] = "Descargando y comprobando el manifiesto desde downloads.example…",
+        ["outlook.working"] = "Descargando y comprobando el manifiesto desde bravovel.example…",
         ["redact.done"] = "Se censuraron {0} elemento(s) sensible(s). Guardado como {1}.",
         ["redact.failed"] = "No se pudo censurar el documento. Los detalles están en el registro de operaciones.",
         ["redact.labelNote"] = "Este documento lleva la etiqueta de confidencialidad de Microsoft {0}; la copia censurada la conserva.",
