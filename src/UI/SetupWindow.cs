@@ -520,7 +520,7 @@ public sealed class SetupWindow : Window
 
     // ----- shared lead-in ----------------------------------------------------
 
-    static StackPanel Header(string title, string subtitle, string glyph = null, Color? color = null)
+    internal static StackPanel Header(string title, string subtitle, string glyph = null, Color? color = null)
     {
         var sp = new StackPanel { Margin = new Thickness(0, 0, 0, 18) };
         if (glyph != null)
@@ -1046,7 +1046,7 @@ public sealed class SetupWindow : Window
     /// Index order is shared by the combo items and by apply; reordering this array changes what a
     /// saved index means.
     /// </summary>
-    static readonly string[] DeviceModes = { "off", "monitor", "warn", "block" };
+    internal static readonly string[] DeviceModes = { "off", "monitor", "warn", "block" };
 
     // ---- Extras ------------------------------------------------------------
 
@@ -1137,7 +1137,7 @@ public sealed class SetupWindow : Window
         return sp;
     }
 
-    static bool SafeGitEnabled()
+    internal static bool SafeGitEnabled()
     {
         try { return CommitScanner.IsEnabled(); }
         catch { return false; }
@@ -1288,9 +1288,9 @@ public sealed class SetupWindow : Window
         return sp;
     }
 
-    static readonly (string Hex, string Name)[] ProtectColors =
+    internal static readonly (string Hex, string Name)[] ProtectColors =
         { ("#22c55e", "green"), ("#3b82f6", "blue"), ("#14b8a6", "teal"), ("#a855f7", "purple") };
-    static readonly (string Hex, string Name)[] AlertColors =
+    internal static readonly (string Hex, string Name)[] AlertColors =
         { ("#ef4444", "red"), ("#f97316", "orange"), ("#eab308", "yellow"), ("#ec4899", "pink") };
 
     internal static FrameworkElement Swatches((string Hex, string Name)[] colors, string current, Action<string> chosen, string group)
