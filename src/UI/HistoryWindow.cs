@@ -200,7 +200,7 @@ public sealed class HistoryWindow : Window
         _events.ItemsSource = shown.Select(e => new EventRow(e,
             e.LocalTime == DateTime.MinValue ? "" : e.LocalTime.ToString("g"),
             Loc.T(e.IsBrowser ? "history.sourceBrowser" : "history.sourceDesktop"),
-            e.App, e.WindowTitle, Explanations.ActionLabel(e.Action, e.Method), e.Severity, e.Count,
+            e.App, e.WindowTitle, Explanations.ActionLabel(e.Action, e.Method ?? ""), e.Severity, e.Count,
             string.Join(", ", e.Categories.Distinct().Select(id => Loc.Category(id, _ctx.Rules.Categories.TryGetValue(id, out var d) ? d.Label : null))),
             string.Join(", ", e.DetectorIds), e.MaskedPreview)).ToList();
         _status.Text = all.Count == 0 ? Loc.T("history.empty") : Loc.T("history.totalBlocked", _history.Data.TotalBlocked);

@@ -58,7 +58,7 @@ public static class ScreenshotRenderer
             var ctx = new UiContext
             {
                 Settings = store, Rules = det.Rules, Policy = new AdminPolicy(), Detector = det, Family = family, Age = age,
-                Company = new CompanyLink(null, null),
+                Company = new CompanyLink(),
                 DetectApps = () => AppDiscovery.Catalog.Take(4).ToList(),
                 Browsers = () => new[] { "msedge", "chrome" },
                 SetAutoStart = _ => { },

@@ -23,7 +23,7 @@ public sealed class SettingsWindow : Window
     /// Cleared by the Closed handler, so after the window closes the next request creates a fresh
     /// one.
     /// </summary>
-    static SettingsWindow _open;
+    static SettingsWindow? _open;
 
     /// <summary>The sections in rail order: each has a nav.&lt;id&gt; title and may have a page.&lt;id&gt; subtitle.</summary>
     public static IReadOnlyList<string> Sections { get; } =
@@ -45,9 +45,9 @@ public sealed class SettingsWindow : Window
     readonly Dictionary<string, FrameworkElement> _pages = new();
     readonly List<(string Section, string Title, string Hint)> _index = new();
     readonly Dictionary<string, (Border Marker, Border Bar, TextBlock Label)> _railItems = new();
-    ContentControl _page;
-    ScrollViewer _scroll;
-    TextBox _search;
+    ContentControl _page = null!;
+    ScrollViewer _scroll = null!;
+    TextBox _search = null!;
     string _section = "home";
     /// <summary>The section whose page is being built; rows file their search entries under it.</summary>
     string _building = "home";
@@ -55,7 +55,7 @@ public sealed class SettingsWindow : Window
     (string Section, string Text)? _note;
 
     /// <summary>At most one settings window; a second ask brings it forward on the asked section.</summary>
-    public static void ShowSingle(UiContext ctx, string section = null)
+    public static void ShowSingle(UiContext ctx, string? section = null)
     {
         if (_open is { IsVisible: true })
         {
@@ -69,7 +69,7 @@ public sealed class SettingsWindow : Window
         _open.Activate();
     }
 
-    public SettingsWindow(UiContext ctx, string section = null)
+    public SettingsWindow(UiContext ctx, string? section = null)
     {
         _ctx = ctx;
         Title = Loc.T("settings.title");
@@ -247,7 +247,7 @@ public sealed class SettingsWindow : Window
     }
 
     /// <summary>Rebuilds once the current handler has returned, with a confirmation on the given page.</summary>
-    void RebuildWith(string section, string note)
+    void RebuildWith(string section, string? note)
     {
         _note = note is null ? null : (section, note);
         Dispatcher.BeginInvoke(new Action(Rebuild));
@@ -286,7 +286,7 @@ public sealed class SettingsWindow : Window
         return sp;
     }
 
-    void Index(string title, string hint) => _index.Add((_building, title, hint ?? ""));
+    void Index(string title, string? hint) => _index.Add((_building, title, hint ?? ""));
 
     /// <summary>The control of a setting; a value the policy pins cannot be changed here.</summary>
     void Bind(string setting, FrameworkElement control, bool pinned = false)
@@ -299,11 +299,11 @@ public sealed class SettingsWindow : Window
     /// A row filed in the search index. With a setting, its control (or the element below, when
     /// there is no control) is bound to it; byOrg shows the organisation's badge and locks it.
     /// </summary>
-    Border Row(string glyph, string title, string hint, FrameworkElement control, string setting = null,
-        bool byOrg = false, FrameworkElement below = null)
+    Border Row(string? glyph, string title, string? hint, FrameworkElement? control, string? setting = null,
+        bool byOrg = false, FrameworkElement? below = null)
     {
         Index(title, hint);
-        if (setting != null) Bind(setting, control ?? below, byOrg);
+        if (setting != null) Bind(setting, (control ?? below)!, byOrg);
         return Ui.Row(glyph, title, hint, control, below, byOrg: byOrg ? Loc.T("ui.byOrg") : null);
     }
 
@@ -395,7 +395,7 @@ public sealed class SettingsWindow : Window
         IReadOnlyList<string> installed;
         try { installed = _ctx.Browsers(); } catch { installed = Array.Empty<string>(); }
         var browsers = installed.Concat(hb.Select(b => b.Browser)).Where(b => !string.IsNullOrEmpty(b)).Distinct().ToList();
-        string uncovered = browsers.FirstOrDefault(b => Heartbeat.CoverageFor(hb, b, now, "promptGuard") == BrowserCoverage.None);
+        string? uncovered = browsers.FirstOrDefault(b => Heartbeat.CoverageFor(hb, b, now, "promptGuard") == BrowserCoverage.None);
 
         // What to fix, most important first.
         var fixes = new List<UIElement>();
@@ -450,8 +450,8 @@ public sealed class SettingsWindow : Window
                     _ => Ui.Button(Loc.T("setup.browser.get"), () => UiContext.Open(AppDiscovery.ExtensionPage(browser)), chevron: Ui.Icons.OpenInNew),
                 };
                 if (control is Button get) AutomationProperties.SetName(get, Loc.T("setup.browser.getFor", name));
-                string desc = cov == BrowserCoverage.None && s.CoverBrowsersWithoutExtension ? Loc.T("home.appCovers") : null;
-                return ((string)Ui.Icons.Globe, name, desc, control);
+                string? desc = cov == BrowserCoverage.None && s.CoverBrowsersWithoutExtension ? Loc.T("home.appCovers") : null;
+                return ((string?)Ui.Icons.Globe, name, desc, (UIElement?)control);
             })));
         }
 
@@ -578,7 +578,7 @@ public sealed class SettingsWindow : Window
         void Fill()
         {
             var apps = managed ? p.MonitoredApps : _ctx.Settings.Current.MonitoredApps.ToArray();
-            list.Content = Ui.ListCard(apps.Select(a => ((string)Ui.Icons.Apps, a, (string)null, managed ? null : (UIElement)RemoveButton(a))));
+            list.Content = Ui.ListCard(apps!.Select(a => ((string?)Ui.Icons.Apps, a, (string?)null, managed ? null : (UIElement?)RemoveButton(a))));
         }
         Button RemoveButton(string app)
         {
@@ -618,7 +618,7 @@ public sealed class SettingsWindow : Window
             if (e.Key == System.Windows.Input.Key.Enter && Add(name.Text)) { e.Handled = true; name.Clear(); }
         };
         // The app in front after three seconds is the one to protect: time to switch to it.
-        Button current = null;
+        Button current = null!;
         current = Ui.Button(Loc.T("settings.addCurrent"), () =>
         {
             current.IsEnabled = false;
@@ -634,7 +634,7 @@ public sealed class SettingsWindow : Window
                 }
                 timer.Stop();
                 current.IsEnabled = true;
-                string process = Foreground.ProcessName();
+                string? process = Interop.Foreground.ProcessName();
                 if (process == null || MonitorPolicy.IsSelf(process)) status.Text = Loc.T("settings.addCurrentNone");
                 else Add(process);
             };
@@ -664,12 +664,12 @@ public sealed class SettingsWindow : Window
                 sp.Children.Add(Note(Loc.T("s.apps.foundText")));
                 sp.Children.Add(Ui.ListCard(found.Select(a =>
                 {
-                    Button protect = null;
+                    Button protect = null!;
                     protect = Ui.Button(Loc.T("s.apps.addNamed", a.Name), () =>
                     {
                         if (Add(a.Process)) protect.IsEnabled = false;
                     });
-                    return ((string)Ui.Icons.Apps, a.Name, (string)null, (UIElement)protect);
+                    return ((string?)Ui.Icons.Apps, a.Name, (string?)null, (UIElement?)protect);
                 })));
             }
         }
@@ -696,7 +696,7 @@ public sealed class SettingsWindow : Window
         var addin = new OutlookAddin();
         bool outlookByPolicy = p.OutlookAddin != null;
         var outlookStatus = Note(outlookByPolicy ? Loc.T("outlook.byPolicy") : Loc.T("outlook.honest"));
-        Button install = null;
+        Button install = null!;
         install = Ui.Button(Loc.T("outlook.install"), async () =>
         {
             install.IsEnabled = false;
@@ -743,7 +743,7 @@ public sealed class SettingsWindow : Window
         {
             string label = Loc.Category(id, rules.Categories.TryGetValue(id, out var d) ? d.Label : null);
             bool on = !s.Categories.TryGetValue(id, out var v) || v;
-            return ((string)null, label, (string)null, (UIElement)Toggle(on, label, (w, x) => w.Categories[id] = x));
+            return ((string?)null, label, (string?)null, (UIElement?)Toggle(on, label, (w, x) => w.Categories[id] = x));
         }));
         Bind("Categories", categories);
         sp.Children.Add(categories);
@@ -757,7 +757,7 @@ public sealed class SettingsWindow : Window
         {
             string label = Loc.Pack(id, rules.Packs.TryGetValue(id, out var d) ? d.Label : null);
             bool on = packsByOrg ? p.EnabledPacks.Contains(id, StringComparer.OrdinalIgnoreCase) : s.IsPackEnabled(id);
-            return ((string)null, label, (string)null, (UIElement)Toggle(on, label, (w, x) => w.Packs[id] = x));
+            return ((string?)null, label, (string?)null, (UIElement?)Toggle(on, label, (w, x) => w.Packs[id] = x));
         }));
         Bind("Packs", packs, packsByOrg);
         sp.Children.Add(packs);
@@ -799,7 +799,7 @@ public sealed class SettingsWindow : Window
         {
             if (undo) return;
             // Enable refuses, with a reason, when git is missing or another tool owns the hooks.
-            string err = CommitScanner.Enable(Environment.ProcessPath ?? "");
+            string? err = CommitScanner.Enable(Environment.ProcessPath ?? "");
             if (err == null) return;
             UiContext.Ask(this, err, "BravoVel", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK);
             undo = true;
@@ -1049,12 +1049,12 @@ public sealed class SettingsWindow : Window
             sp.Children.Add(Note(Loc.T("company.notLinked")));
             var id = Ui.TextField("", "VG-XXXX-XXXX-XXXX", Loc.T("company.idLabel"), 230);
             id.CharacterCasing = CharacterCasing.Upper;
-            Button link = null;
+            Button link = null!;
             link = Ui.Button(Loc.T("company.link"), async () =>
             {
                 link.IsEnabled = false;
                 status.Content = Ui.InfoBar(Ui.Info.Informational, Loc.T("company.linking"));
-                var r = await c.LinkAsync(id.Text);
+                var r = await c!.LinkAsync(id.Text);
                 link.IsEnabled = true;
                 if (r.Ok) RebuildWith("company", Loc.T("company.linkedTo", c.State.Name ?? c.State.Id ?? ""));
                 else Fail(r);
@@ -1071,7 +1071,7 @@ public sealed class SettingsWindow : Window
         string name = st.Name ?? st.Id;
         var now = DateTime.UtcNow;
         sp.Children.Add(Ui.InfoBar(Ui.Info.Success, Loc.T("company.linkedTo", name),
-            Loc.T("company.status", Loc.TryT("company.status." + (st.Status ?? "active")) ?? st.Status)));
+            Loc.T("company.status", Loc.TryT("company.status." + (st.Status ?? "active")) ?? st.Status ?? "")));
         var facts = new List<string>();
         if (!string.IsNullOrEmpty(st.Plan)) facts.Add(Loc.T("company.plan", st.Plan));
         if (!string.IsNullOrEmpty(st.EndsAt)) facts.Add(Loc.T("company.endsAt", st.EndsAt));
@@ -1081,12 +1081,12 @@ public sealed class SettingsWindow : Window
         if (c.StoredPolicy?.AdminMessage is { Length: > 0 } message)
             sp.Children.Add(Ui.InfoBar(Ui.Info.Informational, Loc.T("s.company.message"), message));
 
-        Button sync = null;
+        Button sync = null!;
         sync = Ui.Button(Loc.T("company.syncNow"), async () =>
         {
             sync.IsEnabled = false;
             status.Content = Ui.InfoBar(Ui.Info.Informational, Loc.T("company.syncing"));
-            var r = await (_ctx.SyncCompany?.Invoke() ?? c.SyncAsync());
+            CompanyResult? r = _ctx.SyncCompany is { } syncCompany ? await syncCompany() : await c.SyncAsync();
             sync.IsEnabled = true;
             if (r?.Ok == true) RebuildWith("company", Loc.T("company.synced"));
             else Fail(r ?? CompanyResult.Fail("server"));
@@ -1101,7 +1101,7 @@ public sealed class SettingsWindow : Window
         if (c.StoredPolicy?.LockSettings != true)
             sp.Children.Add(Row(Ui.Icons.Lock, Loc.T("s.company.notLocked"), Loc.T("company.notLockedNote"), null));
         else if (c.IsUnlocked(now))
-            sp.Children.Add(Row(Ui.Icons.Lock, Loc.T("company.unlockedUntil", st.UnlockedUntil?.ToLocalTime().ToString("g")), null,
+            sp.Children.Add(Row(Ui.Icons.Lock, Loc.T("company.unlockedUntil", st.UnlockedUntil?.ToLocalTime().ToString("g") ?? ""), null,
                 Ui.Button(Loc.T("company.lock"), () =>
                 {
                     c.Lock();
@@ -1109,21 +1109,21 @@ public sealed class SettingsWindow : Window
                 })));
         else
         {
-            Button unlock = null;
+            Button unlock = null!;
             unlock = Ui.Button(Loc.T("company.unlock"), async () =>
             {
                 unlock.IsEnabled = false;
                 var r = await c.UnlockFreshAsync(password.Password);
                 password.Clear();
                 unlock.IsEnabled = true;
-                if (r.Ok) RebuildWith("company", Loc.T("company.unlockedUntil", c.State.UnlockedUntil?.ToLocalTime().ToString("g")));
+                if (r.Ok) RebuildWith("company", Loc.T("company.unlockedUntil", c.State.UnlockedUntil?.ToLocalTime().ToString("g") ?? ""));
                 else Fail(r);
             });
             sp.Children.Add(Row(Ui.Icons.Key, Loc.T("company.overridePassword"), Loc.T("company.lockedNote"), Inline(password, unlock)));
         }
 
         sp.Children.Add(Ui.GroupHeader(Loc.T("s.company.unlink")));
-        Button unlink = null;
+        Button unlink = null!;
         unlink = Ui.Button(Loc.T("company.unlink"), async () =>
         {
             if (c.IsLocked(DateTime.UtcNow) && st.Status != "deleted" && password.Password.Length == 0)
@@ -1189,7 +1189,7 @@ public sealed class SettingsWindow : Window
         var password = Ui.Secret(Loc.T("settings.hibpPlaceholder"), 240);
         password.ToolTip = Loc.T("settings.hibpPlaceholder");
         var result = Note("");
-        Button check = null;
+        Button check = null!;
         check = Ui.Button(Loc.T("settings.hibpCheck"), async () =>
         {
             if (!_ctx.Settings.Current.HibpEnabled)
