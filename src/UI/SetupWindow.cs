@@ -491,6 +491,12 @@ public sealed class SetupWindow : Window
     {
         Title = Loc.T("setup.windowTitle");
         Theme.InitWindowColors(this);
+        // Build puts the same progress bar, caption, rail and page into new containers; WPF
+        // refuses an element whose old container still holds it.
+        if (_progressTrack.Parent is Panel track) track.Children.Remove(_progressTrack);
+        if (_stepCaption.Parent is Panel caption) caption.Children.Remove(_stepCaption);
+        if (_rail.Parent is ContentControl rail) rail.Content = null;
+        if (_page.Parent is ContentControl page) page.Content = null;
         Build();
         // Page controls are rebuilt from settings and fields. Edits held only in the current
         // page's controls and not yet applied are rebuilt from the saved values; answers kept in
