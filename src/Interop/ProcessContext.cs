@@ -66,7 +66,7 @@ public static class ProcessContext
         return chain;
     }
 
-    private static (uint Id, string Name)? ParentOf(uint pid)
+    internal static (uint Id, string Name)? ParentOf(uint pid)
     {
         try
         {

@@ -1,8 +1,7 @@
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using BravoVel.Desktop.Interop;
 
 namespace BravoVel.Desktop.Services;
 
@@ -262,67 +261,10 @@ public static class NativeHost
     /// </summary>
     private static string? FindParentBrowser()
     {
-        try
-        {
-            Func<int, (int Parent, string Name)?> info = OperatingSystem.IsWindows() ? WindowsProcesses()
-                : OperatingSystem.IsLinux() ? LinuxProcess : _ => null;
-            var pid = info(Environment.ProcessId)?.Parent ?? 0;
-            for (var hop = 0; hop < 4 && pid > 0 && info(pid) is { } p; hop++, pid = p.Parent)
-            {
-                var name = Path.GetFileNameWithoutExtension(p.Name);
-                if (!name.Equals("cmd", StringComparison.OrdinalIgnoreCase) && !name.Equals("conhost", StringComparison.OrdinalIgnoreCase))
-                    return Heartbeat.NormalizeBrowser(name);
-            }
-        }
-        catch (Exception ex) { OpsLog.Error("native-host.parentUnknown", ex); }
+        var pid = (uint)Environment.ProcessId;
+        for (var hop = 0; hop < 4 && ProcessContext.ParentOf(pid) is { } p; hop++, pid = p.Id)
+            if (!p.Name.Equals("cmd", StringComparison.OrdinalIgnoreCase) && !p.Name.Equals("conhost", StringComparison.OrdinalIgnoreCase))
+                return Heartbeat.NormalizeBrowser(p.Name);
         return null;
     }
-
-    /// <summary>/proc/&lt;pid&gt;/stat is "pid (comm) state ppid …"; comm may itself hold spaces and parentheses.</summary>
-    private static (int Parent, string Name)? LinuxProcess(int pid)
-    {
-        var stat = SharedIo.ReadText($"/proc/{pid}/stat");
-        if (stat is null) return null;
-        int open = stat.IndexOf('('), close = stat.LastIndexOf(')');
-        return (int.Parse(stat[(close + 2)..].Split(' ')[1]), stat[(open + 1)..close]);
-    }
-
-    /// <summary>Parent and image name of every process, from one Toolhelp snapshot.</summary>
-    [SupportedOSPlatform("windows")]
-    private static Func<int, (int Parent, string Name)?> WindowsProcesses()
-    {
-        var map = new Dictionary<int, (int Parent, string Name)>();
-        var snap = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
-        if (snap == -1) return _ => null;
-        try
-        {
-            var pe = new ProcessEntry32 { dwSize = (uint)Marshal.SizeOf<ProcessEntry32>() };
-            for (var ok = Process32FirstW(snap, ref pe); ok; ok = Process32NextW(snap, ref pe))
-                map[(int)pe.th32ProcessID] = ((int)pe.th32ParentProcessID, pe.szExeFile);
-        }
-        finally { CloseHandle(snap); }
-        return pid => map.TryGetValue(pid, out var e) ? e : null;
-    }
-
-    private const uint TH32CS_SNAPPROCESS = 0x2;
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct ProcessEntry32
-    {
-        public uint dwSize;
-        public uint cntUsage;
-        public uint th32ProcessID;
-        public nint th32DefaultHeapID;
-        public uint th32ModuleID;
-        public uint cntThreads;
-        public uint th32ParentProcessID;
-        public int pcPriClassBase;
-        public uint dwFlags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string szExeFile;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern nint CreateToolhelp32Snapshot(uint flags, uint processId);
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool Process32FirstW(nint snapshot, ref ProcessEntry32 entry);
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool Process32NextW(nint snapshot, ref ProcessEntry32 entry);
-    [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
 }
