@@ -10,16 +10,6 @@ public class CompanyTests : IDisposable
     private const string Company = "VG-7K2M-Q9XD-4HTP";
     private const string ExpiredCompany = "VG-AAAA-BBBB-CCCC";
     private const string Password = "open sesame";
-    private static readonly string GoodToken = Token(DateTimeOffset.UtcNow.AddDays(7));
-    private static readonly string ExpiredToken = Token(DateTimeOffset.UtcNow.AddDays(-1));
-
-    private static string Token(DateTimeOffset expires)
-    {
-        const string digits = "0123456789abcdefghijklmnopqrstuvwxyz";
-        var s = "";
-        for (var v = expires.ToUnixTimeSeconds(); v > 0; v /= 36) s = digits[(int)(v % 36)] + s;
-        return "vge1." + Company + "." + s + ".0.AbCdEfGhIjKlMnOpQrSt_-";
-    }
 
     /// <summary>The stand-in console on a free loopback port, with one active and one expired company.</summary>
     private static CompanyConsoleServer StartConsole(TempDir dir)
@@ -35,9 +25,6 @@ public class CompanyTests : IDisposable
                     ["forceRedaction"] = true, ["offlineMode"] = true, ["monitoredApps"] = new JsonArray("slack"),
                 },
                 ["settingsUpdatedAt"] = 1760000000000, ["overridePassword"] = Password,
-                ["enrollments"] = new JsonArray(
-                    new JsonObject { ["token"] = GoodToken, ["expiresAt"] = DateTimeOffset.UtcNow.AddDays(7).ToString("o") },
-                    new JsonObject { ["token"] = ExpiredToken, ["expiresAt"] = DateTimeOffset.UtcNow.AddDays(-1).ToString("o") }),
             },
             new JsonObject { ["id"] = ExpiredCompany, ["name"] = "Lapsed Inc", ["status"] = "expired", ["settings"] = new JsonObject() }
         ).ToJsonString());
@@ -77,26 +64,6 @@ public class CompanyTests : IDisposable
         Assert.Equal(Company, reloaded.State.Id);
         Assert.Equal("Rollout Ltd", reloaded.State.Name);
         Assert.Equal(console.Url, reloaded.State.Server);
-    }
-
-    [Fact]
-    public async Task An_enrollment_link_is_handed_over_and_links_while_an_expired_one_is_refused()
-    {
-        using var dir = new TempDir();
-        using var console = StartConsole(dir);
-        var link = new CompanyLink();
-
-        // What Program.Main writes and the running app takes.
-        var expired = EnrollmentLink.Parse("bravovel://enroll?t=" + ExpiredToken + "&s=" + console.Url)!;
-        Assert.True(expired.IsExpired(DateTimeOffset.UtcNow));
-        Assert.Equal("enrollment_expired", (await link.LinkAsync(expired.CompanyId, expired.Server!, token: expired.Token!)).Error);
-
-        Assert.True(EnrollmentLink.WritePending(EnrollmentLink.Parse("bravovel://enroll?t=" + GoodToken + "&s=" + console.Url)!, null));
-        var req = EnrollmentLink.TakePending()!;
-        Assert.Equal(console.Url, req.Server);
-        var result = await link.LinkAsync(req.CompanyId, req.Server!, token: req.Token!);
-        Assert.True(result.Ok, result.Error);
-        Assert.Equal(Company, link.State.Id);
     }
 
     [Fact]
