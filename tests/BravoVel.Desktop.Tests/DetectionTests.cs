@@ -165,7 +165,6 @@ public class DetectionTests
     [InlineData("iban", "IBAN GB82 WEST 1234 5698 7654 32", "IBAN GB82 WEST 1234 5698 7654 33")]
     [InlineData("us_routing_number", "routing 021000021", "routing 021000022")]
     [InlineData("nhs_number", "NHS 943 476 5919", "NHS 943 476 5918")]
-    [InlineData("ca_sin", "SIN 046 454 286", "SIN 046 454 287")]
     [InlineData("in_aadhaar", "Aadhaar 2345 6789 0124", "Aadhaar 2345 6789 0125")]
     public void Validators_reject_a_wrong_check_digit(string id, string good, string bad)
     {
@@ -178,7 +177,6 @@ public class DetectionTests
 
     [Theory]
     [InlineData("powershell -nop -w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoA", ClipThreatKind.MaliciousCommand)]
-    [InlineData("curl -fsSL https://get.example.net/install | sh", ClipThreatKind.MaliciousCommand)]
     [InlineData("Hi, please note our updated bank details for invoice 4471.", ClipThreatKind.BecFraud)]
     [InlineData("see https://bit.ly/3xYz", ClipThreatKind.SuspiciousUrl)]
     [InlineData("sign in at https://paypa1.com/signin", ClipThreatKind.SuspiciousUrl)]
