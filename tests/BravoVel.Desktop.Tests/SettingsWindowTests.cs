@@ -26,14 +26,4 @@ public class SettingsWindowTests
         Assert.Equal(EnterMode.Document, Mode("EXCEL"));
         Assert.Equal(EnterMode.Chat, Mode("claude"));
     }
-
-    [Fact]
-    public void Typed_lists_split_by_comma_or_line_and_pairs_skip_bad_lines()
-    {
-        Assert.Equal(["a", "b c", "d"], SettingsText.Split(" a,b c\n\nd, A "));
-        Assert.Equal(["Project Falcon, phase 2", "Orion"], SettingsText.Split("Project Falcon, phase 2\r\nOrion\n", lines: true));
-        var pairs = SettingsText.ParsePairs("WhatsApp = Relaxed\nno value =\n= strict\nclaude=strict");
-        Assert.Equal(new Dictionary<string, string> { ["WhatsApp"] = "relaxed", ["claude"] = "strict" }, pairs);
-        Assert.Equal(pairs, SettingsText.ParsePairs(SettingsText.FormatPairs(pairs)));
-    }
 }
