@@ -33,6 +33,18 @@ public class FoundationTests
     }
 
     [Fact]
+    public void Clone_is_deep_and_DiffKeys_names_exactly_the_changed_properties()
+    {
+        var a = new AppSettings();
+        var b = a.Clone();
+        b.MinSeverity = "low";
+        b.Packs["web3"] = false;
+        b.Snoozes["det:email@slack"] = -1;
+        Assert.Empty(a.Packs);
+        Assert.Equal(["Packs", "MinSeverity", "Snoozes"], SettingsStore.DiffKeys(a, b));
+    }
+
+    [Fact]
     public void Signed_files_verify_tampered_ones_are_invalid_and_old_unsigned_ones_are_legacy()
     {
         using var dir = new TempDir();
