@@ -95,9 +95,9 @@ public sealed class AppSettings
     public HashSet<string> EnabledCategories(IEnumerable<string> categoryIds) =>
         categoryIds.Where(c => !Categories.TryGetValue(c, out var on) || on).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>The packs that are on; packs the policy names are on whatever the user chose.</summary>
+    /// <summary>The packs that are on; a list the policy sets overwrites the user's choice.</summary>
     public HashSet<string> EnabledPacks(IEnumerable<string> packIds, IEnumerable<string>? policyPacks) =>
-        packIds.Where(IsPackEnabled).Concat(policyPacks ?? []).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        (policyPacks?.Any() == true ? policyPacks : packIds.Where(IsPackEnabled)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// The least severity that warns in this app: strict flags everything, relaxed only high and

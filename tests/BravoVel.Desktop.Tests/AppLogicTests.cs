@@ -4,7 +4,7 @@ namespace BravoVel.Desktop.Tests;
 public class AppLogicTests
 {
     [Fact]
-    public void Categories_and_packs_are_enabled_by_the_settings_and_policy_packs_are_always_on()
+    public void Categories_and_packs_are_enabled_by_the_settings_and_a_policy_pack_list_overwrites_them()
     {
         var s = new AppSettings();
         s.Categories["PII"] = false;
@@ -14,9 +14,9 @@ public class AppLogicTests
 
         Assert.Equal(["financial", "secret"], s.EnabledCategories(categories).Order());
         Assert.Equal(["core", "web3"], s.EnabledPacks(packs, null).Order());
-        // A pack the policy names is on although the user turned it off; the user's other choices stand.
-        var forced = s.EnabledPacks(packs, AdminPolicy.FromValues(enabledPacks: ["LEGAL"]).EnabledPacks);
-        Assert.True(forced.SetEquals(["core", "legal", "web3"]));
+        // The policy's list overwrites the user's: a pack it names is on although the user turned it off.
+        var forced = s.EnabledPacks(packs, AdminPolicy.FromValues(enabledPacks: ["core", "LEGAL"]).EnabledPacks);
+        Assert.True(forced.SetEquals(["core", "legal"]));
     }
 
     [Fact]
