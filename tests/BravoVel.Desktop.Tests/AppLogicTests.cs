@@ -20,6 +20,31 @@ public class AppLogicTests
     }
 
     [Fact]
+    public void Listed_apps_are_protected_every_app_spares_exclusions_and_a_snooze_holds_in_its_app_only()
+    {
+        var teams = new MonitorContext("ms-teams.exe", null, "msedgewebview2.exe", ["ms-teams"]);
+        var notepad = new MonitorContext("notepad.exe", null, null, []);
+        Assert.Equal(MonitorMatch.Listed, MonitorPolicy.Decide(teams, ["MS-Teams"], false, []));
+        Assert.Equal(MonitorMatch.None, MonitorPolicy.Decide(notepad, ["ms-teams"], false, []));
+        Assert.Equal(MonitorMatch.EveryApp, MonitorPolicy.Decide(notepad, [], true, []));
+        Assert.Equal(MonitorMatch.None, MonitorPolicy.Decide(notepad, [], true, ["Notepad.exe"]));
+
+        var s = new AppSettings();
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        s.Snoozes["det:email@" + MonitorPolicy.Normalize("Slack.exe")] = now + 60_000;
+        s.Snoozes["det:iban@slack"] = now - 1;          // expired
+        s.Snoozes["det:phone@slack"] = -1;              // for ever
+        var r = new DetectionResult
+        {
+            OriginalText = "x",
+            Findings = [new("email", "pii", "E-mail", Severity.Medium, 0, 1, "", "full"), new("iban", "financial", "IBAN", Severity.High, 0, 1, "", "full"),
+                        new("phone", "pii", "Phone", Severity.Medium, 0, 1, "", "full")],
+        };
+        Assert.Equal(["iban"], r.WithoutSnoozed(s, "slack").Findings.Select(f => f.DetectorId));
+        Assert.Equal(3, r.WithoutSnoozed(s, "teams").Findings.Count);
+    }
+
+    [Fact]
     public void Per_app_strictness_sets_the_minimum_severity_or_turns_checks_off()
     {
         var s = new AppSettings { MinSeverity = "medium" };

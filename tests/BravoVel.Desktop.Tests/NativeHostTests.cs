@@ -19,6 +19,20 @@ public class NativeHostTests
         Assert.Empty(failed);
     }
 
+    [Fact]
+    public void The_browser_hands_over_its_company_link_and_its_events()
+    {
+        using var dir = new TempDir();
+        string Push(long at) => NativeHost.Handle("""{"type":"pushCompanyLink","link":{"id":"VG-ABCD-EFGH-JKMN","server":"http://127.0.0.1:5178","updatedAt":""" + at + ""","source":"desktop","linked":true}}""");
+        Assert.True(JsonNode.Parse(Push(2000))!["applied"]!.GetValue<bool>());
+        Assert.False(JsonNode.Parse(Push(1000))!["applied"]!.GetValue<bool>());    // an older link never wins
+        Assert.Equal("browser", SharedCompanyLink.Read()!.Source);
+
+        var reply = JsonNode.Parse(NativeHost.Handle("""{"type":"pushEvents","events":[{"at":1,"hash":"a","site":"chat.example","kind":"prompt","action":"masked"},{"at":2,"hash":"b","site":"chat.example","kind":"prompt","action":"sent"}]}"""))!;
+        Assert.Equal(2, reply["added"]!.GetValue<int>());
+        Assert.All(BrowserEventStore.ReadAsHistory(), e => Assert.True(e.IsBrowser));
+    }
+
     private static void Frame(Stream s, string json)
     {
         var bytes = Encoding.UTF8.GetBytes(json);
