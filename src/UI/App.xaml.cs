@@ -132,7 +132,7 @@ public sealed partial class App : WpfApplication, IClipSyncHost
 
     AlertResult ShowAlert(DetectionResult result, string appName, bool maskEdit = false)
     {
-        // Masking is forced by policy or by AlwaysMask. initialMask is set only when AlwaysMask is
+        // Masking is forced by policy or by AlwaysMask. alwaysMaskByUser is set only when AlwaysMask is
         // a local preference that policy does not enforce.
         var window = new AlertWindow(result, _rules, appName, ForceRedaction || _policy.DisableOverride || _settings.Current.AlwaysMask, _currentTitle, _policy,
             offerMaskEdit: maskEdit, alwaysMaskByUser: _settings.Current.AlwaysMask && !ForceRedaction && !_policy.DisableOverride)
