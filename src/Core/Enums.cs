@@ -28,4 +28,4 @@ public enum FamilyInput { Off, NoApp, Self, Password, Console, BrowserCovered, A
 /// The choice made in the warning. The default (a window closed without a choice) is Edit, which
 /// does not send.
 /// </summary>
-public enum AlertResult { Edit, Mask, MaskEdit, SendAnyway, NotSensitive, Snoozed, Paused, RemoveFile, Skip }
+public enum AlertResult { Edit, Mask, MaskEdit, SendAnyway, NotSensitive, Snoozed, Paused, RemoveFile }
