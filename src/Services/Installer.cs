@@ -84,11 +84,20 @@ public static class Installer
         new OutlookAddin().Remove("uninstall");
         CommitScanner.Disable();
         OpsLog.Info("installer.uninstalled", new { dir = InstallDir });
+        if (!silent) Tell("BravoVel has been removed.", MessageBoxImage.Information);
+        // The tray copy started by the install holds the folder open, so it is ended first.
+        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(InstalledExe)))
+            try
+            {
+                if (p.Id != Environment.ProcessId &&
+                    string.Equals(p.MainModule?.FileName, InstalledExe, StringComparison.OrdinalIgnoreCase))
+                    p.Kill();
+            }
+            catch { /* gone already, or not ours to end */ }
         // The installed copy may be the one running: a shell removes the folder after it has exited.
         if (Directory.Exists(InstallDir))
             Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 3 /nobreak >nul & rmdir /s /q \"" + InstallDir + "\"")
             { UseShellExecute = false, CreateNoWindow = true });
-        if (!silent) Tell("BravoVel has been removed.", MessageBoxImage.Information);
         return 0;
     }
 

@@ -233,13 +233,13 @@ public sealed partial class App : WpfApplication, IClipSyncHost
                 return;
             }
 
-            // Shared by the toast and the details window. It logs a high-severity "cleared" event
-            // with the already-masked detail.
+            // Shared by the toast and the details window. It logs a high-severity
+            // "blocked-clipboard" event with the already-masked detail.
             void ClearAndLog()
             {
                 // A failed Clear still writes the event.
                 try { WpfClipboard.Clear(); } catch { }
-                _history.Add(NewEvent(source, title, "cleared", "high", 1, [cat], [detId], threat.Detail));
+                _history.Add(NewEvent(source, title, "blocked-clipboard", "high", 1, [cat], [detId], threat.Detail));
             }
 
             var toast = new ClipboardToast(threat,

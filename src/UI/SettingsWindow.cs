@@ -429,7 +429,11 @@ public sealed class SettingsWindow : Window
             Fix(Ui.Icons.Family, Loc.T("home.fix.pin"), Loc.T("home.fix.pinText"), Loc.T("home.fix.pinGo"), () => Navigate("family"));
         if (_ctx.Company is { IsLinked: true } c && c.State.LastError is { } err)
             Fix(Ui.Icons.Work, Loc.T("home.fix.company"), Loc.T("company.lastError", CompanyLink.ErrorText(err)), Loc.T("company.syncNow"),
-                () => Navigate("company"));
+                async () =>
+                {
+                    _ = _ctx.SyncCompany is { } syncCompany ? await syncCompany() : await c.SyncAsync();
+                    RebuildWith("home", null);
+                });
         sp.Children.Add(Ui.GroupHeader(Loc.T("home.fixes")));
         if (fixes.Count == 0)
             sp.Children.Add(Ui.InfoBar(Ui.Info.Success, Loc.T("home.allGood"), Loc.T("home.allGoodText")));
