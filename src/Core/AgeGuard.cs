@@ -140,8 +140,9 @@ public sealed class AgeGuard
     public string Fold(string? text)
     {
         var s = text ?? "";
-        // Caps the text that goes through the regexes at maxChars (20000 by default).
-        if (s.Length > _maxChars) s = s[.._maxChars];
+        // Caps the text that goes through the regexes at maxChars (20000 by default), never
+        // between the two halves of a surrogate pair.
+        if (s.Length > _maxChars) s = s[..(char.IsHighSurrogate(s[_maxChars - 1]) ? _maxChars - 1 : _maxChars)];
 
         var vis = new StringBuilder(s.Length);
         // Invisible characters go first, so they cannot split a word.

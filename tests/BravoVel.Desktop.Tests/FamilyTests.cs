@@ -78,6 +78,8 @@ public class FamilyTests
     {
         Assert.Equal("p o r n|porn", string.Join("|", Guard.Variants("p.o.r.n")));
         Assert.Equal("sexual_explicit", Guard.Check("PORNOGRAFÍA", "u13").Category);
+        // The cap (20000 characters) falls inside an emoji: the text is cut before it.
+        Assert.True(Guard.Check("free porn " + new string('a', 19989) + "😀", "u13").Blocked);
     }
 
     [Fact]
