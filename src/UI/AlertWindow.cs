@@ -201,7 +201,7 @@ public sealed class AlertWindow : Window
                 var clickable = new Border
                 {
                     Child = row, Background = Brushes.Transparent, CornerRadius = new CornerRadius(6), Cursor = Cursors.Hand,
-                    ToolTip = Loc.T(forceRedaction ? "alert.findingHint" : "alert.findingHintSnooze")
+                    ToolTip = Loc.T(forceRedaction || labelMode ? "alert.findingHint" : "alert.findingHintSnooze")
                 };
                 clickable.MouseEnter += delegate { clickable.Background = Theme.HoverBrush; };
                 clickable.MouseLeave += delegate { clickable.Background = Brushes.Transparent; };
@@ -209,7 +209,7 @@ public sealed class AlertWindow : Window
                 if (!forceRedaction && !labelMode)
                     clickable.ContextMenu = SnoozeMenu(f, appName);
                 AutomationProperties.SetName(clickable, RulesI18n.Name(f) + ", " + RulesI18n.Severity(f.Severity) + ", " + f.MaskedPreview);
-                AutomationProperties.SetHelpText(clickable, Loc.T(forceRedaction ? "alert.findingHint" : "alert.findingHintSnooze"));
+                AutomationProperties.SetHelpText(clickable, Loc.T(forceRedaction || labelMode ? "alert.findingHint" : "alert.findingHintSnooze"));
                 Ui.Activatable(clickable, () =>
                 {
                     // Each activation toggles the detail, and the chevron shows its state.

@@ -52,6 +52,9 @@ public sealed class BorderOverlay : Window
     /// <summary>Scale from physical pixels to DIPs for the current monitor.</summary>
     private (double sx, double sy) Scale()
     {
+        // The handle, and with it the presentation source, is made before the first Show, so the
+        // first frame is scaled too.
+        new WindowInteropHelper(this).EnsureHandle();
         var src = PresentationSource.FromVisual(this);
         if (src?.CompositionTarget != null)
         {

@@ -38,8 +38,9 @@ public sealed class JustifiedWrapPanel : WrapPanel
         // Orphan-tile fix: WPF WrapPanel packs greedily, so a row can end up
         // with a single child while the previous row still has three — visually
         // a lone tile floating mid-page. Re-distribute one child from the
-        // previous row when that yields a balanced (>= 2) last row.
-        if (rows.Count >= 2 && rows[rows.Count - 1].Count == 1 && rows[rows.Count - 2].Count >= 3)
+        // previous row when that yields a balanced (>= 2) last row that still fits the width.
+        if (rows.Count >= 2 && rows[rows.Count - 1].Count == 1 && rows[rows.Count - 2].Count >= 3
+            && rows[rows.Count - 2][^1].DesiredSize.Width + Gap + rows[rows.Count - 1][0].DesiredSize.Width <= width)
         {
             var prev = rows[rows.Count - 2];
             var orphan = prev[prev.Count - 1];

@@ -177,6 +177,9 @@ public sealed class PairPhoneWindow : Window
             _qr.Visibility = Visibility.Collapsed;
             _status.Text = Loc.T("clipsync.noNetwork");
             _newCode.Visibility = Visibility.Visible;   // retry once a network appears
+            // The session ends here, so no countdown replaces the message.
+            _server.EndPairing();
+            _session = null;
             return;                                     // never emit a dead QR
         }
         _qr.Source = QrImage(_session.Payload.Encode());
