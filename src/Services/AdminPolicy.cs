@@ -68,9 +68,13 @@ namespace BravoVel.Desktop.Services
             || OfflineMode is not null
             || (EnabledPacks is { Length: > 0 })
             || AlwaysOn
+            || (MinimumSeverity is not null)
+            || (OutlookAddin is not null)
+            || AiDetection != "optional"
             || (ProtectedLabels is { Length: > 0 })
             || (UsbMode is not null)
             || (PrintMode is not null)
+            || (PrintBlockedApps is { Length: > 0 })
             || (AgeProtection is not null)
             || (ManagedBy is not null);
 
@@ -331,6 +335,7 @@ namespace BravoVel.Desktop.Services
             PrintMode = o.PrintMode;
             PrintBlockedApps = o.PrintBlockedApps?.ToArray();
             AgeProtection = o.AgeProtection;
+            OutlookAddin = o.OutlookAddin;
             ManagedBy = o.ManagedBy;
             // The set is cleared first so a repeated copy does not keep keys from an earlier
             // source.

@@ -165,7 +165,7 @@ public sealed class AiModel : IDisposable
                     }
                     // Uses half the cores, clamped to 1..4. For example, 16 cores give 4, and 1
                     // core gives 0, which becomes 1.
-                    var opts = new SessionOptions { IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 4), GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+                    using var opts = new SessionOptions { IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 4), GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
                     _session = new InferenceSession(bytes, opts);
                     // The lambda captures this local, so it keeps the session it was built with
                     // even after _session is reset.
@@ -173,7 +173,7 @@ public sealed class AiModel : IDisposable
                     _detector = new AiDetector(File.ReadAllText(VocabPath), ids => Run(s, ids));
                     return _detector;
                 }
-                catch (Exception e) { OpsLog.Error("ai.load-failed", e); return null; }
+                catch (Exception e) { _session?.Dispose(); _session = null; OpsLog.Error("ai.load-failed", e); return null; }
             }
         }
     }

@@ -52,7 +52,7 @@ public static class BrowserEventStore
     /// order, cap, atomic write. One cross-process lock. Returns the number actually added.</summary>
     public static int Append(params IEnumerable<JsonNode> incoming) => SharedIo.WithLock(FilePath, () =>
     {
-        var cur = ReadObjects();
+        var cur = ReadObjects(rethrow: true);
         var known = new HashSet<string>(cur.Select(KeyOf), StringComparer.Ordinal);
         var incomingNew = new List<JsonObject>();
         foreach (var n in incoming)
@@ -115,10 +115,11 @@ public static class BrowserEventStore
     });
 
     /// <summary>
-    /// A missing or unreadable file gives an empty list. Malformed or non-object lines are skipped,
-    /// so they vanish from the file at the next rewrite.
+    /// A missing file gives an empty list, and so does an unreadable one unless <paramref name="rethrow"/>
+    /// is set (Append sets it, so a failed read never rewrites the file with only the new rows).
+    /// Malformed or non-object lines are skipped, so they vanish from the file at the next rewrite.
     /// </summary>
-    public static List<JsonObject> ReadObjects()
+    public static List<JsonObject> ReadObjects(bool rethrow = false)
     {
         var list = new List<JsonObject>();
         try
@@ -128,7 +129,7 @@ public static class BrowserEventStore
                 try { if (JsonNode.Parse(line) is JsonObject o) list.Add(o); } catch { /* malformed → skip */ }
             }
         }
-        catch { }
+        catch when (!rethrow) { }
         return list;
     }
 

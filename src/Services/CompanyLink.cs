@@ -267,7 +267,7 @@ namespace BravoVel.Desktop.Services
             try { j = string.IsNullOrWhiteSpace(body) ? null : JsonNode.Parse(body) as JsonObject; }
             catch { /* non-JSON body */ }
             if (j == null)
-                return new PolicyResponse(false, status == 404 ? "unknown_company" : "server",
+                return new PolicyResponse(false, "server",
                     null, null, null, null, null, null, null, DefaultSyncHours);
             // Only a JSON boolean true counts. A string "true" or a missing field is treated as
             // failure.

@@ -133,6 +133,7 @@ public static class Heartbeat
     /// cap means a misconfigured one cannot grow the file without limit.</summary>
     public const int MaxEntries = 24;
     private static string? _cacheDir;   // invalidate the cache when the settings directory changes
+    private static int _cacheGen;       // bumped by Invalidate
     private static readonly object CacheGate = new();
 
     /// <summary>
@@ -151,18 +152,20 @@ public static class Heartbeat
     /// </summary>
     public static void Invalidate()
     {
-        lock (CacheGate) _cacheAt = DateTime.MinValue;
+        lock (CacheGate) { _cacheAt = DateTime.MinValue; _cacheGen++; }
     }
 
     public static IReadOnlyList<HeartbeatEntry> ReadAll()
     {
         // The cache serves only the same settings directory and lasts under 2 seconds. Changing
         // directory forces a re-read.
-        lock (CacheGate) if (_cacheDir == SettingsStore.Dir && DateTime.UtcNow - _cacheAt < TimeSpan.FromSeconds(2)) return _cache;
+        int gen;
+        lock (CacheGate) { if (_cacheDir == SettingsStore.Dir && DateTime.UtcNow - _cacheAt < TimeSpan.FromSeconds(2)) return _cache; gen = _cacheGen; }
         // The file is read outside CacheGate so slow disk access never blocks Cached(). Concurrent
-        // readers may both read, and the last to finish fills the cache.
+        // readers may both read, and the last to finish fills the cache, unless an Invalidate ran
+        // since its read began.
         var list = ReadFile(out var rejected).Values.ToList();
-        lock (CacheGate) { _cache = list; _cacheAt = DateTime.UtcNow; _cacheDir = SettingsStore.Dir; LastRejected = rejected; }
+        lock (CacheGate) if (gen == _cacheGen) { _cache = list; _cacheAt = DateTime.UtcNow; _cacheDir = SettingsStore.Dir; LastRejected = rejected; }
         return list;
     }
 

@@ -76,7 +76,8 @@ public static class NetworkGuard
     /// per-host allowlist, and both apply again once it is back on.
     /// </summary>
     public static bool OfflineMode { get => _offline; set => _offline = value; }
-    public static int BlockedCount { get; private set; }
+    public static int BlockedCount => _blockedCount;
+    private static int _blockedCount;
 
     /// <summary>
     /// Pre-authorize the next outbound call to <paramref name="host"/>
@@ -145,7 +146,7 @@ public static class NetworkGuard
             return;
         }
         // Only rejected calls are counted. Allowed and granted calls never change BlockedCount.
-        BlockedCount++;
+        Interlocked.Increment(ref _blockedCount);
         OpsLog.Warn("network.blocked", new { target });
         throw new OfflineModeException(target);
     }
@@ -159,7 +160,7 @@ public static class NetworkGuard
     /// Callers MUST use this rather than `new HttpClient()`.
     /// </summary>
     public static HttpClient CreateHttpClient(TimeSpan timeout)
-        => new(new GuardHandler(new SocketsHttpHandler()))
+        => new(new GuardHandler(new SocketsHttpHandler { AllowAutoRedirect = false }))
         {
             // Timeout applies to each request sent through this client.
             Timeout = timeout,
@@ -167,25 +168,61 @@ public static class NetworkGuard
 
     /// <summary>
     /// The gate runs before the inner SocketsHttpHandler sees the request, so a blocked host never
-    /// gets a connection attempt.
+    /// gets a connection attempt. The inner handler follows no redirect itself: each hop is
+    /// followed here and passes the gate too.
     /// </summary>
     private sealed class GuardHandler : DelegatingHandler
     {
         public GuardHandler(HttpMessageHandler inner) : base(inner) { }
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             // A request with no URI is checked under the literal "(unknown)". While offline it is
             // blocked unless that exact string was allowed or granted.
             NetworkGuard.EnsureAllowed(request.RequestUri?.Host ?? "(unknown)");
-            return base.SendAsync(request, ct);
+            var response = await base.SendAsync(request, ct).ConfigureAwait(false);
+            for (int hop = 0; hop < MaxRedirects && NextHop(request, response); hop++)
+                response = await base.SendAsync(request, ct).ConfigureAwait(false);
+            return response;
         }
 
         // Synchronous Send goes through the same gate.
         protected override HttpResponseMessage Send(HttpRequestMessage request, CancellationToken ct)
         {
             NetworkGuard.EnsureAllowed(request.RequestUri?.Host ?? "(unknown)");
-            return base.Send(request, ct);
+            var response = base.Send(request, ct);
+            for (int hop = 0; hop < MaxRedirects && NextHop(request, response); hop++)
+                response = base.Send(request, ct);
+            return response;
+        }
+
+        /// <summary>The inner handler's own redirect limit.</summary>
+        const int MaxRedirects = 50;
+
+        /// <summary>
+        /// Readies <paramref name="request"/> for the redirect <paramref name="response"/> asks for,
+        /// as the inner handler would follow it: never from https to http, a POST turned into a GET
+        /// on 300-302 and any method but HEAD on 303, without its Authorization. A hop to another
+        /// host passes the gate first. False when the response is no redirect to follow.
+        /// </summary>
+        static bool NextHop(HttpRequestMessage request, HttpResponseMessage response)
+        {
+            int status = (int)response.StatusCode;
+            if (status is not (300 or 301 or 302 or 303 or 307 or 308) || response.Headers.Location is not { } location
+                || request.RequestUri is not { } from) return false;
+            var to = location.IsAbsoluteUri ? location : new Uri(from, location);
+            if ((to.Scheme != Uri.UriSchemeHttps && to.Scheme != Uri.UriSchemeHttp)
+                || (from.Scheme == Uri.UriSchemeHttps && to.Scheme == Uri.UriSchemeHttp)) return false;
+            response.Dispose();
+            if (!string.Equals(to.Host, from.Host, StringComparison.OrdinalIgnoreCase)) NetworkGuard.EnsureAllowed(to.Host);
+            if ((status == 303 && request.Method != HttpMethod.Head) || (status is 300 or 301 or 302 && request.Method == HttpMethod.Post))
+            {
+                request.Method = HttpMethod.Get;
+                request.Content = null;
+            }
+            request.RequestUri = to;
+            request.Headers.Authorization = null;
+            return true;
         }
     }
 }

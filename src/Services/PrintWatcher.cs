@@ -46,7 +46,9 @@ public sealed class PrintWatcher : IDisposable
     {
         if (_timer != null) return;
         _primed = false;
-        _timer = new System.Threading.Timer(_ => Poll(), null, TimeSpan.Zero, PollInterval);
+        // Started only once assigned, so the first tick never sees a null timer and quits.
+        _timer = new System.Threading.Timer(_ => Poll(), null, Timeout.Infinite, Timeout.Infinite);
+        _timer.Change(TimeSpan.Zero, PollInterval);
         OpsLog.Info("print.watch-started");
     }
 

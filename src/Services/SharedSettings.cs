@@ -169,8 +169,9 @@ namespace BravoVel.Desktop.Services
         {
             if (d == null) return null;
             // Only the first 200 entries are considered, and that count is taken before invalid
-            // keys are filtered out.
-            return d.Take(200).Where(kv => IdRe.IsMatch(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+            // keys are filtered out. A key repeated in another case is dropped; the first is kept.
+            return d.Take(200).Where(kv => IdRe.IsMatch(kv.Key)).DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>前後の空白を除き、空・長すぎる項目を捨て、短すぎる項目は記録して捨て、重複を除く。</summary>

@@ -123,7 +123,7 @@ public static class UiaReader
             }
             return false;
         }
-        catch (Exception ex) { return true; }
+        catch (Exception ex) { return false; }
     }
 
     private static bool IsEditable(AutomationElement el)
@@ -174,6 +174,7 @@ public static class UiaReader
             if (AccessibleObjectFromWindow(hwnd, OBJID_CLIENT, ref IID_IAccessible, out object obj) != 0
                 || obj is not Accessibility.IAccessible acc) return null;
             object? focus = null;
+            var owner = acc;
             try { focus = acc.accFocus; } catch (Exception ex) { }
             // Follows the accFocus chain at most four levels. It stops on self-reference or on a
             // non-IAccessible result.
@@ -187,13 +188,14 @@ public static class UiaReader
                 object? deeper = null;
                 try { deeper = child.accFocus; } catch (Exception ex) { }
                 if (deeper is null || deeper == child) break;
+                owner = child;
                 focus = deeper;
             }
             // accFocus can return a simple child id instead of an object. That value is then read
-            // from the parent.
+            // from the object that returned the id.
             if (focus is int childId)
             {
-                try { var v = acc.get_accValue(childId); if (!string.IsNullOrEmpty(v)) return v; }
+                try { var v = owner.get_accValue(childId); if (!string.IsNullOrEmpty(v)) return v; }
                 catch (Exception ex) { }
             }
         }

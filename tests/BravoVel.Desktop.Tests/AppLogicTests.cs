@@ -20,6 +20,18 @@ public class AppLogicTests
     }
 
     [Fact]
+    public void A_shared_map_with_a_key_in_two_cases_keeps_the_first_spelling()
+    {
+        var clean = SharedSettings.Clean(new SharedSettingsModel
+        {
+            Categories = new() { ["PII"] = false, ["pii"] = true },
+            Packs = new() { ["finance"] = true, ["Finance"] = false },
+        });
+        Assert.False(Assert.Single(clean.Categories!).Value);
+        Assert.Equal("finance", Assert.Single(clean.Packs!).Key);
+    }
+
+    [Fact]
     public void Listed_apps_are_protected_every_app_spares_exclusions_and_a_snooze_holds_in_its_app_only()
     {
         var teams = new MonitorContext("ms-teams.exe", null, "msedgewebview2.exe", ["ms-teams"]);

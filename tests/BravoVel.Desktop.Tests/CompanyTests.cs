@@ -142,6 +142,73 @@ public class CompanyTests : IDisposable
         Assert.False(link.IsLinked);
     }
 
+    /// <summary>Answers every request with one status and body, as a gateway in front of the console may.</summary>
+    private sealed class Reply(HttpStatusCode status, string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
+    }
+
+    [Fact]
+    public async Task Only_the_consoles_own_unknown_company_answer_marks_a_locked_link_deleted()
+    {
+        using var dir = new TempDir();
+        using (var console = StartConsole(dir))
+            Assert.True((await new CompanyLink().LinkAsync(Company, console.Url)).Ok);
+
+        var gateway = new CompanyLink(null, new HttpClient(new Reply(HttpStatusCode.NotFound, "<html><body>404 Not Found</body></html>")));
+        Assert.Equal("server", (await gateway.SyncAsync()).Error);
+        Assert.Equal("active", gateway.State.Status);
+        Assert.Equal("wrong_password", gateway.Unlink("guess").Error);
+
+        var deleted = new CompanyLink(null, new HttpClient(new Reply(HttpStatusCode.NotFound, """{"ok":false,"error":"unknown_company"}""")));
+        Assert.Equal("unknown_company", (await deleted.SyncAsync()).Error);
+        Assert.Equal("deleted", deleted.State.Status);
+        Assert.True(deleted.Unlink(null).Ok);
+    }
+
+    [Fact]
+    public void An_OutlookAddin_policy_survives_the_merge_with_or_without_a_company()
+    {
+        var registry = AdminPolicy.FromValues();
+        typeof(AdminPolicy).GetProperty(nameof(AdminPolicy.OutlookAddin))!.SetValue(registry, true);
+        Assert.True(AdminPolicy.Merge(registry, null).OutlookAddin);
+        Assert.True(AdminPolicy.Merge(registry, CompanyPolicy.Parse(new JsonObject(), "Acme")).OutlookAddin);
+    }
+
+    [Fact]
+    public async Task The_offline_guard_checks_every_redirect_hop()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add($"http://localhost:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                if (ctx.Request.Url!.AbsolutePath == "/moved") ctx.Response.Redirect($"http://localhost:{port}/ok");
+                else ctx.Response.OutputStream.Write("ok"u8);
+                ctx.Response.Close();
+            }
+        });
+        NetworkGuard.OfflineMode = true;
+        NetworkGuard.AllowHost("127.0.0.1", "test");
+        using var http = NetworkGuard.CreateHttpClient(TimeSpan.FromSeconds(10));
+        try
+        {
+            await Assert.ThrowsAsync<OfflineModeException>(() => http.GetStringAsync($"http://127.0.0.1:{port}/moved"));
+            NetworkGuard.AllowHost("localhost", "test");
+            Assert.Equal("ok", await http.GetStringAsync($"http://127.0.0.1:{port}/moved"));
+        }
+        finally { NetworkGuard.DisallowHost("localhost"); }
+    }
+
     [Fact]
     public async Task The_Outlook_add_in_writes_only_a_fetched_manifest_that_passes_its_checks()
     {

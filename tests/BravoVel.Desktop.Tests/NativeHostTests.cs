@@ -31,6 +31,11 @@ public class NativeHostTests
         var reply = JsonNode.Parse(NativeHost.Handle("""{"type":"pushEvents","events":[{"at":1,"hash":"a","site":"chat.example","kind":"prompt","action":"masked"},{"at":2,"hash":"b","site":"chat.example","kind":"prompt","action":"sent"}]}"""))!;
         Assert.Equal(2, reply["added"]!.GetValue<int>());
         Assert.All(BrowserEventStore.ReadAsHistory(), e => Assert.True(e.IsBrowser));
+
+        // While another program holds the events file, a push fails and the stored events stay.
+        using (new FileStream(BrowserEventStore.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.False(JsonNode.Parse(NativeHost.Handle("""{"type":"pushEvents","events":[{"at":3,"hash":"c","site":"chat.example"}]}"""))!["ok"]!.GetValue<bool>());
+        Assert.Equal(2, BrowserEventStore.ReadObjects().Count);
     }
 
     private static void Frame(Stream s, string json)
