@@ -35,12 +35,14 @@ public static class CommitScanner
     {
         var file = "";
         var line = 0;
+        var header = true;   // before a file's first hunk, where "+++ " names the file
         foreach (var raw in diff.Split('\n'))
         {
             var l = raw.TrimEnd('\r');
+            if (l.StartsWith("diff ", StringComparison.Ordinal)) header = true;
             // File headers are consumed here. Otherwise "+++ b/path" would be returned as an added
-            // line.
-            if (l.StartsWith("+++ ", StringComparison.Ordinal))
+            // line; inside a hunk, "+++ " is an added line that begins with "++ ".
+            if (header && l.StartsWith("+++ ", StringComparison.Ordinal))
             {
                 // "+++ b/src/a.cs" gives "src/a.cs". Any other form keeps everything after "+++ ".
                 file = l.StartsWith("+++ b/", StringComparison.Ordinal) ? l[6..] : l[4..];
@@ -50,7 +52,7 @@ public static class CommitScanner
             var h = Hunk.Match(l);
             // The diff is made with -U0 and has no context lines, so only '+' lines advance the
             // counter. "@@ -12,7 +13,9 @@" makes the next added line 13.
-            if (h.Success) { line = int.Parse(h.Groups[1].Value); continue; }
+            if (h.Success) { line = int.Parse(h.Groups[1].Value); header = false; continue; }
             if (l.StartsWith('+'))
             {
                 yield return (file, line, l[1..]);
@@ -130,9 +132,10 @@ public static class CommitScanner
             };
             using var p = Process.Start(psi);
             if (p is null) return null;
-            // Stdout is read to the end before waiting, so a full output pipe cannot stall git. If
-            // git is still running after 15 seconds, reading ExitCode throws and the catch returns
-            // null.
+            // Stderr is drained in the background and stdout is read to the end before waiting, so
+            // a full output pipe cannot stall git. If git is still running after 15 seconds,
+            // reading ExitCode throws and the catch returns null.
+            p.BeginErrorReadLine();
             var outText = p.StandardOutput.ReadToEnd();
             p.WaitForExit(15_000);
             return p.ExitCode == 0 ? outText : null;

@@ -57,8 +57,8 @@ public static class DocumentRedactor
         var output = Path.Combine(Path.GetDirectoryName(path)!,
             Path.GetFileNameWithoutExtension(path) + "_redacted_" + stamp + ext);
         var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        // Counts every finding, including overlapped ones that masking later skips, so totals can
-        // exceed the number of masked spans.
+        // Counts every finding, including overlapped ones that masking folds into one span, so totals
+        // can exceed the number of masked spans.
         void count(DetectionResult r) { foreach (var f in r.Findings) counts[f.DetectorName] = counts.GetValueOrDefault(f.DetectorName) + 1; }
         string? note = null;
 
@@ -112,12 +112,12 @@ public static class DocumentRedactor
         var sb = new StringBuilder(text.Length);
         var idx = 0;
         // At equal starts the most severe finding is applied; a finding that starts inside an
-        // already masked span is dropped.
+        // already masked span widens that mask to its own end.
         foreach (var f in r.Findings.OrderBy(f => f.Start).ThenByDescending(f => f.Severity))
         {
-            // With spans [5,15) and [10,20), the second is skipped and characters 15-19 are copied
-            // as they are.
-            if (f.Start < idx) continue;                              // already covered by a stronger finding
+            // With spans [5,15) and [10,20), the second widens the first mask, so characters 5-19
+            // become one placeholder.
+            if (f.Start < idx) { idx = Math.Max(idx, f.Start + f.Length); continue; }   // covered by a stronger finding
             sb.Append(text, idx, f.Start - idx)
               .Append(Detector.MaskValue(text.Substring(f.Start, f.Length), "full", f.DetectorId));
             idx = f.Start + f.Length;
@@ -168,7 +168,8 @@ public static class DocumentRedactor
                 {
                     var xml = RedactContainers(Encoding.UTF8.GetString(raw), XlsxSi, XlsxText, scan, detector, tally);
                     // Formula cells hold their visible value in <v>; strings are already covered above.
-                    if (name.StartsWith("xl/worksheets/")) xml = RedactNodes(xml, XlsxValue, scan, detector, tally);
+                    // Each <v> is scanned alone, so numbers and shared-string indexes never join.
+                    if (name.StartsWith("xl/worksheets/")) xml = RedactContainers(xml, XlsxValue, XlsxValue, scan, detector, tally);
                     newXml = xml;
                 }
                 else if (name == "docProps/core.xml")        // author + last editor are identity, not content
@@ -230,7 +231,7 @@ public static class DocumentRedactor
         var cursor = 0; var cover = 0;
         foreach (var f in r.Findings.OrderBy(f => f.Start).ThenByDescending(f => f.Severity))
         {
-            if (f.Start < cover) continue;                               // already handled by a stronger finding
+            if (f.Start < cover) { cursor = cover = Math.Max(cover, f.Start + f.Length); continue; }   // stronger mask widened
             for (var i = cursor; i < f.Start; i++) rebuilt[NodeAt(i)].Append(joined[i]);
             // The whole mask goes to the node holding the first masked character; later nodes in
             // the span may end up empty.
@@ -270,9 +271,9 @@ public static class DocumentRedactor
     private static readonly Regex PptPara  = new(@"<a:p\b[^>]*?(?:/>|>.*?</a:p>)", RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex PptText  = new(@"(<a:t(?:\s[^>]*)?>)([^<]*)(</a:t>)", RegexOptions.Compiled);
     /// <summary>
-    /// si is a shared-string item, is an inline string.
+    /// si is a shared-string item, is an inline string, text a cell comment.
     /// </summary>
-    private static readonly Regex XlsxSi   = new(@"<(?:si|is)\b[^>]*>.*?</(?:si|is)>", RegexOptions.Singleline | RegexOptions.Compiled);
+    private static readonly Regex XlsxSi   = new(@"<(?:si|is|text)\b[^>]*>.*?</(?:si|is|text)>", RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex XlsxText = new(@"(<t(?:\s[^>]*)?>)([^<]*)(</t>)", RegexOptions.Compiled);
     /// <summary>
     /// Matches only a bare &lt;v&gt; with no attributes.

@@ -25,8 +25,9 @@ public static class PdfRedactor
     {
         // OCR/rendering use Windows Runtime async APIs; run them off the caller's thread.
         var task = Task.Run(() => RedactAsync(pdf, scan, tally));
-        if (!task.Wait(TimeSpan.FromMinutes(5))) throw new InvalidOperationException("The PDF took too long to process.");
-        return task.Result;
+        // WaitAny does not throw, so a friendly error from the task reaches the caller unwrapped.
+        if (Task.WaitAny(new Task[] { task }, TimeSpan.FromMinutes(5)) < 0) throw new InvalidOperationException("The PDF took too long to process.");
+        return task.GetAwaiter().GetResult();
     }
 
     private static async Task<(byte[] redactedPdf, int pagesProcessed)> RedactAsync(
@@ -122,7 +123,7 @@ public static class PdfRedactor
 
         var ms = new MemoryStream();
         var offsets = new List<long>();
-        void W(string s) { var b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
+        void W(string s) { var b = Encoding.Latin1.GetBytes(s); ms.Write(b, 0, b.Length); }   // Latin1 keeps the header's high bytes
         void Begin(int id) { while (offsets.Count < id) offsets.Add(0); offsets[id - 1] = ms.Position; W($"{id} 0 obj\n"); }
 
         W("%PDF-1.4\n%\xE2\xE3\xCF\xD3\n");

@@ -39,6 +39,17 @@ public class DetectionTests
                 + "</Properties>");
     }
 
+    /// <summary>A zip package holding the given entries.</summary>
+    private static void WriteZip(string path, params (string Name, string Text)[] entries)
+    {
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (name, text) in entries)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
+            w.Write(text);
+        }
+    }
+
     [Fact]
     public void RunStaged_blocks_a_staged_key_and_passes_a_clean_change()
     {
@@ -63,6 +74,16 @@ public class DetectionTests
             File.WriteAllText(Path.Combine(repo, "readme.txt"), "Nothing secret here.\n");
             Git(repo, "add readme.txt");
             Assert.Equal(0, CommitScanner.RunStaged());
+
+            // A diff tool that prints long warnings on stderr: the scan still finishes and blocks.
+            File.WriteAllText(Path.Combine(dir.Path, "warn.sh"), "yes warning | head -c 200000 >&2\ncat \"$1\"\n");
+            Directory.CreateDirectory(Path.Combine(repo, ".git", "info"));
+            File.WriteAllText(Path.Combine(repo, ".git", "info", "attributes"), "*.txt diff=warn\n");
+            Git(repo, "config diff.warn.textconv \"sh '" + Path.Combine(dir.Path, "warn.sh") + "'\"");
+            Git(repo, "add config.txt");
+            var run = Task.Run(CommitScanner.RunStaged);
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "git diff stalled");
+            Assert.Equal(1, run.Result);
         }
         finally
         {
@@ -98,6 +119,23 @@ public class DetectionTests
         Assert.Single(SensitivityLabels.FromFile(d.OutputPath));
 
         Assert.Throws<InvalidOperationException>(() => DocumentRedactor.Redact(Path.Combine(dir.Path, "old.doc"), t => det.Scan(t), det));
+
+        // Overlapping findings (record number [0,15), card [5,24)) leave no tail of the card.
+        File.WriteAllText(txt, "MRN: 4012-8888-8888-1881");
+        Assert.Equal("[REDACTED:MEDICAL_RECORD_NUMBER]", File.ReadAllText(DocumentRedactor.Redact(txt, t => det.Scan(t, null), det, now).OutputPath));
+        WriteDocx(docx = Path.Combine(dir.Path, "mrn.docx"), [["MRN: 4012-", "8888-8888-1881"]]);
+        Assert.Equal("[REDACTED:MEDICAL_RECORD_NUMBER]\n\n", FileScanner.ExtractText(DocumentRedactor.Redact(docx, t => det.Scan(t, null), det, now).OutputPath));
+
+        // A sheet's numbers are scanned cell by cell (joined, these two read as a card); a comment is redacted.
+        var xlsx = Path.Combine(dir.Path, "book.xlsx");
+        WriteZip(xlsx, ("xl/worksheets/sheet1.xml", "<worksheet><sheetData><row r=\"1\"><c r=\"A1\"><v>40128888</v></c><c r=\"B1\"><v>88881881</v></c></row></sheetData></worksheet>"),
+            ("xl/comments1.xml", "<comments><commentList><comment ref=\"A1\"><text><r><t>key " + AwsKey + "</t></r></text></comment></commentList></comments>"));
+        using (var zip = ZipFile.OpenRead(DocumentRedactor.Redact(xlsx, t => det.Scan(t, null), det, now).OutputPath))
+        {
+            string part(string name) { using var rd = new StreamReader(zip.GetEntry(name)!.Open()); return rd.ReadToEnd(); }
+            Assert.Contains("<v>40128888</v></c><c r=\"B1\"><v>88881881</v>", part("xl/worksheets/sheet1.xml"));
+            Assert.Contains("<t>key [REDACTED:AWS_ACCESS_KEY]</t>", part("xl/comments1.xml"));
+        }
     }
 
     [Fact]
