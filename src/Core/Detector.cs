@@ -136,7 +136,7 @@ public sealed class Detector
 
     /// <summary>
     /// The text with each finding replaced by its mask. The most severe finding wins at equal
-    /// starts, and one starting inside an already masked span is skipped.
+    /// starts, and one starting inside an already masked span widens that mask to its own end.
     /// </summary>
     public string Mask(DetectionResult result)
     {
@@ -145,7 +145,8 @@ public sealed class Detector
         int idx = 0;
         foreach (var f in result.Findings.OrderBy(f => f.Start).ThenByDescending(f => f.Severity))
         {
-            if (f.Length <= 0 || f.Start < idx || f.Start >= text.Length) continue;
+            if (f.Length <= 0 || f.Start >= text.Length) continue;
+            if (f.Start < idx) { idx = Math.Max(idx, Math.Min(f.Start + f.Length, text.Length)); continue; }
             int len = Math.Min(f.Length, text.Length - f.Start);
             sb.Append(text, idx, f.Start - idx).Append(MaskValue(text.Substring(f.Start, len), f.Mask, f.DetectorId));
             idx = f.Start + len;

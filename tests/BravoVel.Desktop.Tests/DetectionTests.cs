@@ -196,6 +196,8 @@ public class DetectionTests
         var r = det.Scan("card 4012 8888 8888 1881, mail jane@acme.io.");
         Assert.Equal("card **** **** **** 1881, mail [REDACTED:EMAIL].", det.Mask(r));
         Assert.DoesNotContain(r.Findings, f => f.MaskedPreview.Contains("8888"));
+        // Overlapping findings (record number, card) leave no tail of the card.
+        Assert.DoesNotContain("1881", det.Mask(det.Scan("MRN: 4012-8888-8888-1881", null)));
     }
 
     [Theory]
