@@ -28,11 +28,17 @@ public class CompanyTests : IDisposable
             },
             new JsonObject { ["id"] = ExpiredCompany, ["name"] = "Lapsed Inc", ["status"] = "expired", ["settings"] = new JsonObject() }
         ).ToJsonString());
+        return CompanyConsoleServer.Start(FreePort(), file);
+    }
+
+    /// <summary>A loopback port that was free a moment ago.</summary>
+    private static int FreePort()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        return CompanyConsoleServer.Start(port, file);
+        return port;
     }
 
     /// <summary>A link leaves the console's host allowed through the offline guard; other tests start without it.</summary>
@@ -179,10 +185,7 @@ public class CompanyTests : IDisposable
     [Fact]
     public async Task The_offline_guard_checks_every_redirect_hop()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Prefixes.Add($"http://localhost:{port}/");
