@@ -27,7 +27,7 @@ public static class SelfTestSync
             var now = DateTimeOffset.UtcNow;
             var nowMs = now.ToUnixTimeMilliseconds();
 
-            // --- Per-browser heartbeat dedupe (review B-04) ----------------
+            // --- Per-browser heartbeat dedupe ----------------
             Check("Dedupe: extension on in Chrome → Chrome covered (the app skips its send / paste checks there)",
                 Heartbeat.CoverageFor([Entry("chrome")], "chrome.exe", now: now, feature: "promptGuard")
                     == BrowserCoverage.Covered);
@@ -129,8 +129,8 @@ public static class SelfTestSync
             // The only "enabled":false in the file comes from the p2 entry. Flipping it keeps the
             // JSON valid but should break the signature. Without that entry, Replace would change
             // nothing.
-            var tamperedB04 = rawFile.Replace("\"enabled\":false", "\"enabled\":true");
-            File.WriteAllText(Heartbeat.FilePath, tamperedB04);
+            var tamperedHeartbeats = rawFile.Replace("\"enabled\":false", "\"enabled\":true");
+            File.WriteAllText(Heartbeat.FilePath, tamperedHeartbeats);
             Heartbeat.Invalidate();
             Check("Heartbeats: a tampered file is ignored (no coverage, flagged)",
                 Heartbeat.ReadAll().Count == 0 && Heartbeat.LastRejected, "");
@@ -347,7 +347,7 @@ public static class SelfTestSync
                 .Replace("\"paused\":true", "\"paused\":false"));
             Check("App status: a tampered file is not believed", AppStatus.Read() is null, "");
 
-            // --- Protocol version (Behaviour B-13) --------------------------
+            // --- Protocol version --------------------------
             var hello = Json("""{"type":"hello","version":"1.9.0","protocol":2}""");
             Check("hello: protocol 2 and the rules version (version skew visible, B-13)",
                 (int?)hello["protocol"] == 2
