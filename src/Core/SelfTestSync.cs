@@ -63,11 +63,11 @@ public static class SelfTestSync
 
             // The clipboard toast skips only where a current heartbeat covers it.
             List<HeartbeatEntry> chromeOn = [Entry("chrome")];
-            var emailOn = new Dictionary<string, bool> { ["clickfixGuard"] = false };
+            var clickfixOff = new Dictionary<string, bool> { ["clickfixGuard"] = false };
             List<HeartbeatEntry> entries = [];
             // Features are judged one at a time: clickfixGuard off keeps the clipboard toast,
             // while promptGuard, absent from the map, still counts as covered.
-            entries.Add(Entry("chrome", features: emailOn));
+            entries.Add(Entry("chrome", features: clickfixOff));
             Check("Clipboard toast: kept when the extension's ClickFix guard is off there (prompt checks still covered)",
                 !Heartbeat.ShouldSkipClipboardToast(entries, now, "chrome")
                 && Heartbeat.CoverageFor(entries, "chrome", now: now, feature: "promptGuard") == BrowserCoverage.Covered);
@@ -160,11 +160,11 @@ public static class SelfTestSync
                     .SequenceEqual(["alpha@x.test", "shared.example", "app-only.test"]));
             // The base holds "one.test", and each side adds a different entry. A three-way merge
             // must keep both additions.
-            var merged2 = SharedSettings.Merge(Model(["one.test"]), Model(["one.test", "app-added.test"]),
+            var merged = SharedSettings.Merge(Model(["one.test"]), Model(["one.test", "app-added.test"]),
                 Model(["one.test", "browser-added.test"]), true);
             Check("Merge: an entry added on each side survives (no last-writer-wins loss)",
-                merged2.Allowlist.OrderBy(x => x).SequenceEqual(["app-added.test", "browser-added.test", "one.test"]),
-                string.Join(",", merged2.Allowlist));
+                merged.Allowlist.OrderBy(x => x).SequenceEqual(["app-added.test", "browser-added.test", "one.test"]),
+                string.Join(",", merged.Allowlist));
             // Each side dropped a different entry. Only "keep.test" is left unremoved by either
             // side, so only it survives.
             Check("Merge: an entry removed on one side is removed",
@@ -204,11 +204,11 @@ public static class SelfTestSync
             var ruleA = new CustomRule { Id = "p", Name = "Project", Pattern = "PRJ-\\d{4}", Severity = "high" };
             var ruleB = new CustomRule { Id = "p", Name = "Project", Pattern = "PRJ-\\d{4}", Severity = "critical" };
             const string customRuleLabel = "Merge: an edited custom rule replaces the old one";
-            var merged3 = SharedSettings.Merge(new SharedSettingsModel { CustomRules = [ruleA] },
+            var mergedRules = SharedSettings.Merge(new SharedSettingsModel { CustomRules = [ruleA] },
                 new SharedSettingsModel { CustomRules = [ruleB] },
                 new SharedSettingsModel { CustomRules = [ruleA] }, false).CustomRules;
             Check(customRuleLabel,
-                merged3 is { Count: 1 } && merged3[0].Severity == "critical", "");
+                mergedRules is { Count: 1 } && mergedRules[0].Severity == "critical", "");
 
             var firstSync = new SharedSettingsModel { MinSeverity = "medium", Allowlist = ["one.test"] };
             SharedSettings.SyncFromDesktop(null, firstSync, true);
@@ -311,7 +311,7 @@ public static class SelfTestSync
             // not kept in plain form.
             Check("Integrity: the per-install key is DPAPI-protected at rest and owner-only",
                 keyBytes.Length > 32 && SharedIntegrity.Key() is { Length: 32 } key
-                && !keyBytes.AsSpan().ToArray().SequenceEqual(key)
+                && !keyBytes.SequenceEqual(key)
                 && SharedIntegrity.IsOwnerOnly(SharedIntegrity.KeyPath), keyBytes.Length.ToString());
             Check("Integrity: shared files are owner-only",
                 SharedIntegrity.IsOwnerOnly(SharedSettings.FilePath)
@@ -404,7 +404,7 @@ public static class SelfTestSync
             }
 
             var ascFirst = Json("""{"type":"pullEvents","since":0,"limit":3,"order":"asc"}""");
-            Check($"pullEvents order:asc → oldest first with more:true",
+            Check("pullEvents order:asc → oldest first with more:true",
                 (string?)ascFirst["order"] == "asc" && (bool?)ascFirst["more"] == true
                 && (long)ascFirst["events"]![0]!["at"]! < (long)ascFirst["events"]![2]!["at"]!);
             // pages is the index of the page that ended the loop, so at least 2 means a third page
