@@ -23,15 +23,15 @@ public static class SelfTestPause
 
         // The duration arithmetic. 15 January is a winter (CET) date; the tomorrow cases show that the times
         // stay 06:00 across the clock change.
-        var d1500 = new DateTime(2026, 1, 15, 10, 0, 0, DateTimeKind.Local);
+        var dTen = new DateTime(2026, 1, 15, 10, 0, 0, DateTimeKind.Local);
         // Base instant in Unix milliseconds. The expected ends are 15 × 60 000 = 900 000, 60 × 60
         // 000 = 3 600 000 and 3 × 3 600 000 = 10 800 000 ms after it.
-        var ms = SitePauses.ToMs(d1500);
-        Check("Pause 15m ends 15 minutes later", SitePauses.UntilFor("15m", d1500) == ms + 900_000);
-        Check("Pause 1h ends 1 hour later", SitePauses.UntilFor("1h", d1500) == ms + 3_600_000);
-        Check("Pause 3h ends 3 hours later", SitePauses.UntilFor("3h", d1500) == ms + 10_800_000);
+        var ms = SitePauses.ToMs(dTen);
+        Check("Pause 15m ends 15 minutes later", SitePauses.UntilFor("15m", dTen) == ms + 900_000);
+        Check("Pause 1h ends 1 hour later", SitePauses.UntilFor("1h", dTen) == ms + 3_600_000);
+        Check("Pause 3h ends 3 hours later", SitePauses.UntilFor("3h", dTen) == ms + 10_800_000);
         // UntilFor returns null only for an unknown mode, so Value is safe to read for "tomorrow".
-        var tomorrowMs = SitePauses.UntilFor("tomorrow", d1500);
+        var tomorrowMs = SitePauses.UntilFor("tomorrow", dTen);
         var t1 = DateTimeOffset.FromUnixTimeMilliseconds(tomorrowMs!.Value).LocalDateTime;
         check("Pause 'tomorrow' at 10:00 ends next day 06:00", t1 == new DateTime(2026, 1, 16, 6, 0, 0), t1.ToString("o"));
         // Before 06:00, "tomorrow" means 06:00 on the same calendar day.
@@ -45,8 +45,8 @@ public static class SelfTestPause
         Check("Pause 'tomorrow' on 31 Dec crosses the year", SitePauses.NextSixAm(dNye) == new DateTime(2027, 1, 1, 6, 0, 0));
         // Until uses -1 for "until restart" and 0 for a tombstone, so neither can be mistaken for
         // a real end time.
-        Check("Pause 'restart' has no time (-1)", SitePauses.UntilFor("restart", d1500) == -1);
-        Check("Unknown pause mode rejected", SitePauses.UntilFor("forever", d1500) == null && SitePauses.Create("2d", false, d1500, SitePausePolicy.Default, "desktop") == null);
+        Check("Pause 'restart' has no time (-1)", SitePauses.UntilFor("restart", dTen) == -1);
+        Check("Unknown pause mode rejected", SitePauses.UntilFor("forever", dTen) == null && SitePauses.Create("2d", false, dTen, SitePausePolicy.Default, "desktop") == null);
 
         // IsActive.
         var now = SharedIo.NowMs();
@@ -91,26 +91,26 @@ public static class SelfTestPause
 
         // Policy: allowSitePause off kills pausing entirely, including pauses made before the policy arrived.
         var noPause = new SitePausePolicy(false, null, false);
-        Check("allowSitePause false: nothing offered", SitePauses.OfferedModes(noPause, d1500).Count == 0 && SitePauses.Create("15m", false, d1500, noPause, "desktop") == null);
+        Check("allowSitePause false: nothing offered", SitePauses.OfferedModes(noPause, dTen).Count == 0 && SitePauses.Create("15m", false, dTen, noPause, "desktop") == null);
         // The policy is applied when a pause is read, not only when it is made. A stored pause
         // stops working as soon as the policy forbids it.
         Check("allowSitePause false: existing pauses ignored", !SitePauses.IsActive(live, now, boot, noPause));
         // DisableOverride: nothing new can be made and existing pauses are ignored.
         var overridden = SitePausePolicy.WithOverrides(SitePausePolicy.Default, false, true);
-        Check("DisableOverride: no pausing, existing pauses ignored", SitePauses.OfferedModes(overridden, d1500).Count == 0 && !SitePauses.IsActive(live, now, boot, overridden));
+        Check("DisableOverride: no pausing, existing pauses ignored", SitePauses.OfferedModes(overridden, dTen).Count == 0 && !SitePauses.IsActive(live, now, boot, overridden));
         // ForceRedaction: leak warnings are never covered, so pausing is pointless and disabled.
         var forced = SitePausePolicy.WithOverrides(new SitePausePolicy(true, 60, false), true, false);
-        Check("ForceRedaction: no pausing and leak warnings never covered", SitePauses.OfferedModes(forced, d1500).Count == 0 && !SitePauses.Covers(live, false, now, boot, forced));
+        Check("ForceRedaction: no pausing and leak warnings never covered", SitePauses.OfferedModes(forced, dTen).Count == 0 && !SitePauses.Covers(live, false, now, boot, forced));
         // Record value equality: with both overrides off, the policy comes back equal to the one
         // passed in.
         Check("Overrides allowed: company policy unchanged", SitePausePolicy.WithOverrides(new SitePausePolicy(true, 60, false), false, false) == new SitePausePolicy(true, 60, false));
 
         // maxSitePauseMinutes: presets above the cap are not offered; a received pause is clamped.
-        Check("No cap: all five durations offered", SitePauses.OfferedModes(allOn, d1500).SequenceEqual(SitePauses.Modes));
+        Check("No cap: all five durations offered", SitePauses.OfferedModes(allOn, dTen).SequenceEqual(SitePauses.Modes));
         var cap60 = new SitePausePolicy(true, 60, false);
         // At 10:00, "tomorrow" lasts 20 h and "3h" lasts 180 min, both over 60. "restart" has no
         // known end, so it is never offered under a cap.
-        check("Cap 60 min at 10:00: 15m and 1h only", SitePauses.OfferedModes(cap60, d1500).SequenceEqual(new[] { "15m", "1h" }), string.Join(",", SitePauses.OfferedModes(cap60, d1500)));
+        check("Cap 60 min at 10:00: 15m and 1h only", SitePauses.OfferedModes(cap60, dTen).SequenceEqual(new[] { "15m", "1h" }), string.Join(",", SitePauses.OfferedModes(cap60, dTen)));
         var dFiveThirty = new DateTime(2026, 1, 15, 5, 30, 0, DateTimeKind.Local);
         // The length of "tomorrow" depends on the clock: at 05:30 it lasts only 30 min, which fits
         // in 60.
@@ -122,7 +122,7 @@ public static class SelfTestPause
         // An "until restart" entry with At = now gets a cap end of now + 3 600 000, so it is still
         // active.
         Check("Cap turns 'until restart' into at + cap", SitePauses.EffectiveUntil(bigRestart, cap60) == now + 3_600_000 && SitePauses.IsActive(bigRestart, now, boot, cap60));
-        var capped = SitePauses.Create("1h", false, d1500, new SitePausePolicy(true, 30, false), "desktop");
+        var capped = SitePauses.Create("1h", false, dTen, new SitePausePolicy(true, 30, false), "desktop");
         // A locally made pause over the cap is refused outright. Only received entries are
         // clamped.
         Check("1h not created under a 30 min cap", capped == null);
@@ -242,8 +242,8 @@ public static class SelfTestPause
             check("syncPauses ignores malformed entries", bad?["ok"]?.GetValue<bool>() == true && bad["pauses"]?["x.com"] == null, bad?.ToJsonString() ?? "");
 
             // The tray app side: another app's website pauses are picked up from the shared file.
-            var merged2 = SitePauses.Merge(new Dictionary<string, SitePauseEntry>(StringComparer.Ordinal), SharedSitePauses.Read(shared), true);
-            Check("Tray app merges website pauses from the shared file", merged2.Contains("example.org"));
+            var merged = SitePauses.Merge(new Dictionary<string, SitePauseEntry>(StringComparer.Ordinal), SharedSitePauses.Read(shared), true);
+            Check("Tray app merges website pauses from the shared file", merged.Contains("example.org"));
         }
         catch (Exception e)
         {
