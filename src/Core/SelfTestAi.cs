@@ -73,7 +73,7 @@ public static class SelfTestAi
         check($"tokenizer matches HF BERT tokenizer ({cases.Count} cases)", mismatches == 0, firstBad);
 
         // --- Decoding, merging, filtering (scripted logits) ---------------
-        var neutral = new (string v, string t)[] { ("priya", "PER"), ("raman", "PER"), ("kestrel", "ORG"), ("analytics", "ORG"),
+        var seeds = new (string v, string t)[] { ("priya", "PER"), ("raman", "PER"), ("kestrel", "ORG"), ("analytics", "ORG"),
             ("diabetes", "MED"), ("type", "MED"), ("1", "MED"),
             ("742", "ADDR"), ("evergreen", "ADDR"), ("terrace", "ADDR"),
             ("springfield", "LOC"), ("il", "LOC"), ("62704", "LOC") };
@@ -81,7 +81,7 @@ public static class SelfTestAi
         // tagged consistently. If two words share a piece id, the later word's tag wins. Any word
         // not listed scores as O.
         var idTag = new Dictionary<int, string>();
-        foreach (var (v, t) in neutral)
+        foreach (var (v, t) in seeds)
             foreach (var id in silent.Tokenize(v).Item1) idTag[id] = t;
         int L = AiDetector.Labels.Length;
 
@@ -105,10 +105,10 @@ public static class SelfTestAi
         }
 
         // Word pieces merge into one entity.
-        var det2 = new AiDetector(vocab, ScriptedLogits);
-        var text1 = "Priya Raman of Kestrel Analytics lives at 742 Evergreen Terrace, Springfield, IL 62704 and has type 1 diabetes. Springfield is nice.";
-        var r1 = det2.Analyze(text1, 1000);
-        var descr = string.Join(" | ", r1.Entities.Select(e => $"{e.Type}:{text1[e.Start..e.End]}"));
+        var scripted = new AiDetector(vocab, ScriptedLogits);
+        var sample = "Priya Raman of Kestrel Analytics lives at 742 Evergreen Terrace, Springfield, IL 62704 and has type 1 diabetes. Springfield is nice.";
+        var decoded = scripted.Analyze(sample, 1000);
+        var descr = string.Join(" | ", decoded.Entities.Select(e => $"{e.Type}:{sample[e.Start..e.End]}"));
         // LOC next to ADDR is absorbed by the address, a standalone LOC is
         // dropped.
         check("decode: entities, ADDR absorbs city/state/zip, LOC alone dropped",
@@ -119,7 +119,7 @@ public static class SelfTestAi
         var detR = det.Scan(mixed);
         // Passing the regex findings lets the AI step drop entities they already cover, such as
         // the email.
-        var aiF = AiDetector.ToFindings(mixed, det2.Analyze(mixed, 1000).Entities, new AiDetector.Options(), detR.Findings);
+        var aiF = AiDetector.ToFindings(mixed, scripted.Analyze(mixed, 1000).Entities, new AiDetector.Options(), detR.Findings);
         check("AI findings: ids/categories, regex wins on overlap",
               aiF.Select(f => f.DetectorId).OrderBy(x => x).SequenceEqual(new[] { "ai_medical", "ai_org", "ai_person_name" }) &&
               aiF.First(f => f.DetectorId == "ai_medical").Category == "phi" &&
@@ -132,10 +132,10 @@ public static class SelfTestAi
 
         // Threshold and disabled-type filtering.
         check("threshold / disabled types / allowlist",
-              AiDetector.ToFindings(mixed, det2.Analyze(mixed, 1000).Entities, new AiDetector.Options { Threshold = 0.9999999 }, detR.Findings).Count == 0 &&
-              !AiDetector.ToFindings(mixed, det2.Analyze(mixed, 1000).Entities,
+              AiDetector.ToFindings(mixed, scripted.Analyze(mixed, 1000).Entities, new AiDetector.Options { Threshold = 0.9999999 }, detR.Findings).Count == 0 &&
+              !AiDetector.ToFindings(mixed, scripted.Analyze(mixed, 1000).Entities,
                   new AiDetector.Options { DisabledTypes = new HashSet<string> { "medical" } }, detR.Findings).Any(f => f.DetectorId == "ai_medical") &&
-              !AiDetector.ToFindings(mixed, det2.Analyze(mixed, 1000).Entities,
+              !AiDetector.ToFindings(mixed, scripted.Analyze(mixed, 1000).Entities,
                   new AiDetector.Options { Allowlist = new[] { "kestrel" } }, detR.Findings).Any(f => f.DetectorId == "ai_org"), "");
 
         // --- Time budget: partial analysis, the result says so and keeps what it found
