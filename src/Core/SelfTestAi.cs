@@ -185,7 +185,7 @@ public static class SelfTestAi
             foreach (var c in corpus)
             {
                 var text = c!["text"]!.GetValue<string>();
-                var ents = real.Analyze(text, 5000).Entities.Where(e => e.Score >= 0.7).ToList();
+                var ents = real.Analyze(text, 5000).Entities.Where(e => e.Score >= AiDetector.DefaultThreshold).ToList();
                 foreach (var exp in c["expect"]!.AsArray()!)
                 {
                     planted++;
@@ -210,7 +210,7 @@ public static class SelfTestAi
             }
             // Example: 45 planted and 41 found passes (41 ≥ 40.5), while 40 found fails.
             check($"shared corpus with the real model ≥ 90% ({found}/{planted})",
-                  (double)found >= planted * 0.9, string.Join("; ", misses));
+                  found >= planted * 0.9, string.Join("; ", misses));
 
             // Latency: short message within budget; long text is measured.
             var shortText = "Can you write a short note to my landlord? Tell him Priya Raman moved out on Friday.";
