@@ -22,7 +22,7 @@ public sealed class AgeGuard
     /// Three or more of the same letter shrink to one, so "looool" becomes "lol". A doubled letter
     /// is left alone.
     /// </summary>
-    static readonly Regex Squeeze = new(@"(\p{L})\1{2,}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    static readonly Regex Squeeze = new(@"(\p{L})\1{2,}", Opts);
 
     static readonly HashSet<char> Delete =
     [
@@ -67,7 +67,7 @@ public sealed class AgeGuard
     {
         var entries = (list ?? []).Select(e => "(?:" + EntrySource(e) + ")").ToList();
         if (entries.Count == 0) return null;
-        return new Regex(@"(?<![\p{L}\p{N}])(?:" + string.Join("|", entries) + @")(?![\p{L}\p{N}])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        return new Regex(@"(?<![\p{L}\p{N}])(?:" + string.Join("|", entries) + @")(?![\p{L}\p{N}])", Opts);
     }
 
     sealed record Cat(string Id, string Label, HashSet<string> Bands, bool Always, bool SelfHarm, string[] VetoBy, Regex? Re);

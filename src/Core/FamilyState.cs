@@ -13,7 +13,7 @@ public sealed class FamilyState
     public string Band { get; set; } = "off";
     public string? PinHash { get; set; }
     public string? Salt { get; set; }
-    public int Iterations { get; set; } = 150_000;
+    public int Iterations { get; set; } = AgeGuard.PinIterations;
     public int Fails { get; set; }
     public long LockUntil { get; set; }
     public long UnlockUntil { get; set; }
