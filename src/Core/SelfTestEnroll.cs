@@ -130,28 +130,28 @@ public static class SelfTestEnroll
             // The token reaches the server exactly once, with the join, and is never stored.
             var handler = new StubHandler();
             using var client = new HttpClient(handler);
-            var link2 = new CompanyLink(Path.Combine(dir, "company.json"), client);
+            var company = new CompanyLink(Path.Combine(dir, "company.json"), client);
             // Points the client at a host that only the stub answers, so no request leaves the
             // process.
-            link2.State.Server = "https://enroll.test";
+            company.State.Server = "https://enroll.test";
             // The company id in this reply matches TestCompanyId, which is what lets the State.Id
             // check below pass.
             handler.Reply = (200, "{\"ok\":true,\"company\":{\"id\":\"VG-7K2M-Q9XD-4HTP\",\"name\":\"Rollout Ltd\",\"plan\":\"team\",\"status\":\"active\"},\"settings\":{},\"settingsUpdatedAt\":1760000000000,\"override\":null,\"syncHours\":6,\"enrollment\":{\"ok\":true}}");
 
-            var result = link2.LinkAsync(TestCompanyId, token: token).GetAwaiter().GetResult();
+            var result = company.LinkAsync(TestCompanyId, token: token).GetAwaiter().GetResult();
             // LastOrDefault gives null when nothing was sent, and the report then shows "no
             // request" instead of throwing.
             var body = handler.Bodies.LastOrDefault();
             report("LinkAsync with an enrollment link sends enrollToken and links",
                 result.Ok && body?["enrollToken"]?.GetValue<string>() == token
-                && link2.State.Id == TestCompanyId,
+                && company.State.Id == TestCompanyId,
                 body?.ToJsonString() ?? "no request");
             report("The token is not stored in company.json",
                 !File.ReadAllText(Path.Combine(dir, "company.json")).Contains(token), "");
 
             // A later sync must not resend it.
             handler.Reply = (200, handler.Reply.text);
-            link2.SyncAsync().GetAwaiter().GetResult();
+            company.SyncAsync().GetAwaiter().GetResult();
             report("A later sync does not send the token again",
                 handler.Bodies.Last()["enrollToken"] == null, "");
 
@@ -159,15 +159,15 @@ public static class SelfTestEnroll
             handler.Reply = (403, "{\"ok\":false,\"error\":\"enrollment_expired\"}");
             // A different company id with a refused token; the check at the end of this block
             // expects the link made above to survive both refusals.
-            var r2 = link2.LinkAsync("VG-AAAA-BBBB-CCCC", token: token).GetAwaiter().GetResult();
+            var expiredReply = company.LinkAsync("VG-AAAA-BBBB-CCCC", token: token).GetAwaiter().GetResult();
             report("Server enrollment_expired comes back as that error code",
-                !r2.Ok && r2.Error == "enrollment_expired", r2.Error ?? "");
+                !expiredReply.Ok && expiredReply.Error == "enrollment_expired", expiredReply.Error ?? "");
             handler.Reply = (403, "{\"ok\":false,\"error\":\"enrollment_revoked\"}");
             report("Server enrollment_revoked comes back as that error code",
-                link2.LinkAsync("VG-AAAA-BBBB-CCCC", token: token).GetAwaiter().GetResult().Error
+                company.LinkAsync("VG-AAAA-BBBB-CCCC", token: token).GetAwaiter().GetResult().Error
                 == "enrollment_revoked", "");
             report("Failed enrollment keeps the existing link",
-                link2.State.Id == TestCompanyId, "");
+                company.State.Id == TestCompanyId, "");
             NetworkGuard.DisallowHost("enroll.test");
         }
         catch (Exception ex) { report("Enrollment self-test", false, ex.ToString()); }
