@@ -213,8 +213,8 @@ public sealed class AgeGuard
         });
 
         // Drops any symbol the leet map did not replace.
-        var neu = Strip(string.Join(" ", tokens));
-        var words = neu.Length > 0 ? neu.Split(' ') : [];
+        var mapped = Strip(string.Join(" ", tokens));
+        var words = mapped.Length > 0 ? mapped.Split(' ') : [];
         var letters = new List<string>();
         // A run of three or more single letters is joined, so "b a d" becomes "bad". One or two
         // lone letters stay as separate words.
@@ -229,7 +229,7 @@ public sealed class AgeGuard
         var squeezed = Squeeze.Replace(joined, "$1");
 
         // Empty and duplicate forms are dropped. An empty result means there is nothing to match.
-        return new[] { stripped, neu, joined, squeezed }.Where(x => x.Length > 0).Distinct(StringComparer.Ordinal).ToList();
+        return new[] { stripped, mapped, joined, squeezed }.Where(x => x.Length > 0).Distinct(StringComparer.Ordinal).ToList();
     }
 
     static bool AnyMatch(Regex? re, List<string> vs) => re != null && vs.Any(v => re.IsMatch(v));
