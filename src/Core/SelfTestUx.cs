@@ -82,11 +82,11 @@ public static class SelfTestUx
         var redactionEnforced = personal with { StrictMode = true };
         check("Setup policy: forced redaction → no protection level", !SetupFlow.Applies(SetupFlow.Step.Protection, redactionEnforced), "");
 
-        var ownSettings = work with { SettingsLocked = true };
+        var settingsLocked = work with { SettingsLocked = true };
         // Locked settings remove startup, apps, industry, protection, devices and extras. Audience
         // and company are still asked.
-        check("Setup policy: settings locked → only welcome, who, company, browser, phone, look, done", Ids(SetupFlow.Steps(ownSettings)) ==
-            "welcome,audience,company,browser,phone,look,done", Ids(SetupFlow.Steps(ownSettings)));
+        check("Setup policy: settings locked → only welcome, who, company, browser, phone, look, done", Ids(SetupFlow.Steps(settingsLocked)) ==
+            "welcome,audience,company,browser,phone,look,done", Ids(SetupFlow.Steps(settingsLocked)));
 
         check("Setup policy: app list, USB + print modes and phone sync set by policy are skipped",
             !SetupFlow.Applies(SetupFlow.Step.Apps, personal with { AppsManaged = true })
@@ -298,7 +298,7 @@ public static class SelfTestUx
         // Walks the logical parents from each bound control until it reaches a page root. Reaching
         // null means the control hangs under no page. Reaching the window itself also ends the
         // loop with a non-null value, so it counts as inside.
-        List<string> offPages = bound.Where(kv => { DependencyObject d = kv.Value; while (d is not null && d != (DependencyObject)settings) { if (d is not FrameworkElement fe || !pages.Contains(fe)) { d = LogicalTreeHelper.GetParent(d); continue; } break; } return d is null; }).Select(kv => kv.Key).ToList();
+        List<string> offPages = bound.Where(kv => { DependencyObject d = kv.Value; while (d is not null && d != settings) { if (d is not FrameworkElement fe || !pages.Contains(fe)) { d = LogicalTreeHelper.GetParent(d); continue; } break; } return d is null; }).Select(kv => kv.Key).ToList();
         check("Settings: bound controls are part of the window", offPages.Count == 0, string.Join(", ", offPages));
         // Only Control elements are checked; other bound framework elements have no name
         // requirement.
