@@ -25,7 +25,7 @@ public sealed class AiModel : IDisposable
         var j = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
         // Only files listed under platforms.windows are taken. Each must have a sha256 and a size
         // under files, or the null-forgiving reads throw.
-        var files = ((JsonArray)j["platforms"]!["windows"]!.AsArray())
+        var files = j["platforms"]!["windows"]!.AsArray()
             .Select(n => n!.GetValue<string>()).ToList()
             .Select(n => new FileSpec(n, j["files"]![n]!["sha256"]!.GetValue<string>(), j["files"]![n]!["size"]!.GetValue<long>()))
             .ToList();

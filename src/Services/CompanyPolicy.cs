@@ -135,7 +135,7 @@ public sealed class CompanyPolicy
             AlwaysOn = ReadFlag("alwaysOn") ?? false,
             AdminMessage = ReadText("adminMessage"),
             MinimumSeverity = minSeverity is not null
-                              && ((ReadOnlySpan<string>)SharedSettings.Severities).Contains(minSeverity)
+                              && SharedSettings.Severities.Contains(minSeverity)
                 ? minSeverity : null,
             EnabledPacks = ReadList("enabledPacks"),
             DisabledCategories = ReadList("disabledCategories"),
