@@ -240,11 +240,10 @@ namespace BravoVel.Desktop.Services
         /// </summary>
         public static AdminPolicy Merge(AdminPolicy registry, CompanyPolicy? company)
         {
-            var reg = registry;
             var merged = new AdminPolicy();
             // Starting from a full copy keeps registry-only values such as AiModelUrl, which the
             // company layer never touches.
-            merged.CopyFrom(reg);
+            merged.CopyFrom(registry);
 
             // With no company policy the result is a plain copy. AlwaysOn, AdminMessage and
             // MinimumSeverity then keep their defaults, since ReadFrom never sets them.
@@ -253,32 +252,32 @@ namespace BravoVel.Desktop.Services
 
             // Example: HKLM ForceRedaction = 0 and company ForceRedaction = true gives merged
             // false, because the registry key was recorded.
-            if (!reg._registryKeys.Contains(nameof(ForceRedaction)))
+            if (!registry._registryKeys.Contains(nameof(ForceRedaction)))
                 merged.ForceRedaction = company.ForceRedaction;
-            if (!reg._registryKeys.Contains(nameof(LockSettings)))
+            if (!registry._registryKeys.Contains(nameof(LockSettings)))
                 merged.LockSettings = company.LockSettings;
-            if (!reg._registryKeys.Contains(nameof(DisableOverride)))
+            if (!registry._registryKeys.Contains(nameof(DisableOverride)))
                 merged.DisableOverride = company.DisableOverride;
-            if (!reg._registryKeys.Contains(nameof(MonitoredApps))
+            if (!registry._registryKeys.Contains(nameof(MonitoredApps))
                 && company.MonitoredApps is { Length: > 0 })
                 merged.MonitoredApps = company.MonitoredApps;
             // A null company OfflineMode leaves the seat value as it was, which may itself be
             // null.
-            if (!reg._registryKeys.Contains(nameof(OfflineMode)))
+            if (!registry._registryKeys.Contains(nameof(OfflineMode)))
             {
                 if (company.OfflineMode is not null)
                     merged.OfflineMode = company.OfflineMode;
             }
-            if (!reg._registryKeys.Contains(nameof(EnabledPacks)))
+            if (!registry._registryKeys.Contains(nameof(EnabledPacks)))
             {
                 if (company.EnabledPacks is { Length: > 0 })
                     merged.EnabledPacks = company.EnabledPacks;
             }
-            if (!reg._registryKeys.Contains(nameof(AiDetection)))
+            if (!registry._registryKeys.Contains(nameof(AiDetection)))
             {
                 if (company.AiDetection is not null) merged.AiDetection = company.AiDetection;
             }
-            if (!reg._registryKeys.Contains(nameof(AiThreshold)))
+            if (!registry._registryKeys.Contains(nameof(AiThreshold)))
             {
                 if (company.AiThreshold is not null) merged.AiThreshold = company.AiThreshold;
             }
@@ -294,11 +293,11 @@ namespace BravoVel.Desktop.Services
             // For string-valued device / age settings, company only overrides when
             // the seat hasn't explicitly set the key in the registry. Maintained
             // lists (Labels / PrintBlocked) already ran the union above.
-            if (!reg._registryKeys.Contains(nameof(UsbMode)) && company.UsbMode is not null)
+            if (!registry._registryKeys.Contains(nameof(UsbMode)) && company.UsbMode is not null)
                 merged.UsbMode = company.UsbMode;
-            if (!reg._registryKeys.Contains(nameof(PrintMode)) && company.PrintMode is not null)
+            if (!registry._registryKeys.Contains(nameof(PrintMode)) && company.PrintMode is not null)
                 merged.PrintMode = company.PrintMode;
-            if (!reg._registryKeys.Contains(nameof(AgeProtection)) && company.AgeProtection is not null)
+            if (!registry._registryKeys.Contains(nameof(AgeProtection)) && company.AgeProtection is not null)
                 merged.AgeProtection = company.AgeProtection;
 
             // Always-on / admin text / severity only come from the company layer.
