@@ -33,7 +33,7 @@ namespace BravoVel.Desktop.Services
         /// <summary>
         /// Same default of 6 as PolicyResponse.SyncHours, so both start from the same interval.
         /// </summary>
-        public int SyncHours { get; set; } = 6;
+        public int SyncHours { get; set; } = CompanyLink.DefaultSyncHours;
         /// <summary>
         /// Has no initializer, so it stays null until assigned, and readers must allow for a
         /// missing map.
@@ -70,7 +70,7 @@ namespace BravoVel.Desktop.Services
         JsonObject Settings = null,
         long? SettingsUpdatedAt = null,
         CompanyOverride Override = null,
-        int SyncHours = 6);
+        int SyncHours = CompanyLink.DefaultSyncHours);
 
     /// <summary>ผลลัพธ์สำเร็จ/ล้มเหลว พร้อมรหัสข้อผิดพลาด</summary>
     public sealed record CompanyResult(bool Ok, string Error = null)

@@ -9,5 +9,5 @@ public sealed class CompanyOverride
     [System.Text.Json.Serialization.JsonPropertyName("hash")]
     public string Hash { get; set; } = "";
     [System.Text.Json.Serialization.JsonPropertyName("iterations")]
-    public int Iterations { get; set; } = 210_000;
+    public int Iterations { get; set; } = CompanyLink.OverrideIterations;
 }
