@@ -160,7 +160,7 @@ public static class BrowserEventStore
             {
                 if (dn is JsonValue dv && dv.TryGetValue<string>(out var did)) detectors.Add(did);
                 else if (dn is JsonObject dobj
-                         && dobj["id"] is JsonValue did2 && did2.TryGetValue<string>(out var did3)) detectors.Add(did3);
+                         && dobj["id"] is JsonValue idNode && idNode.TryGetValue<string>(out var objId)) detectors.Add(objId);
             }
         string site = S("site");
         if (site.Length == 0) site = S("tabUrlHost");
