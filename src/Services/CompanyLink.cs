@@ -288,7 +288,7 @@ namespace BravoVel.Desktop.Services
             // settingsUpdatedAt may come as an integer, a number (truncated toward zero) or a date
             // string (converted to Unix milliseconds, assumed UTC without an offset). If absent,
             // it becomes 0.
-            long? sua = j["settingsUpdatedAt"] is JsonValue sv && sv.TryGetValue<long>(out var n) ? n
+            long? updatedAt = j["settingsUpdatedAt"] is JsonValue sv && sv.TryGetValue<long>(out var n) ? n
                 : j["settingsUpdatedAt"] is JsonValue sf && sf.TryGetValue<double>(out var d) ? (long)d
                 : j["settingsUpdatedAt"] is JsonValue st && st.TryGetValue<string>(out var t)
                     && DateTimeOffset.TryParse(t, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var dt)
@@ -312,7 +312,7 @@ namespace BravoVel.Desktop.Services
             return new PolicyResponse(true, null,
                 Js(c?["name"]), Js(c?["plan"]),
                 Js(c?["status"]) ?? "active",
-                Js(c?["endsAt"]), (settings ?? new JsonObject()).DeepClone() as JsonObject, sua ?? 0,
+                Js(c?["endsAt"]), (settings ?? new JsonObject()).DeepClone() as JsonObject, updatedAt ?? 0,
                 ov, hours);
         }
 
@@ -622,7 +622,7 @@ namespace BravoVel.Desktop.Services
             IEnumerable<HistoryEvent> events, DateTime? sinceUtc, DateTime untilUtc,
             int max = 100)
         {
-            var raw = new Regex(@"^[A-Za-z0-9_.:-]{1,64}$");
+            var safeToken = new Regex(@"^[A-Za-z0-9_.:-]{1,64}$");
             var result = new List<JsonObject>();
             foreach (var e in events)
             {
@@ -651,9 +651,9 @@ namespace BravoVel.Desktop.Services
                         : action.StartsWith("print-") ? "print" : "send",
                     ["action"] = action,
                     ["severity"] = SharedSettings.Severities.Contains(sev) ? sev : "medium",
-                    ["categories"] = new JsonArray(e.Categories.Where(c => raw.IsMatch(c)).Distinct().Take(20)
+                    ["categories"] = new JsonArray(e.Categories.Where(c => safeToken.IsMatch(c)).Distinct().Take(20)
                         .Select(c => (JsonNode)c).ToArray()),
-                    ["detectors"] = new JsonArray(e.DetectorIds.Where(d => raw.IsMatch(d)).Distinct().Take(50)
+                    ["detectors"] = new JsonArray(e.DetectorIds.Where(d => safeToken.IsMatch(d)).Distinct().Take(50)
                         .Select(d => (JsonNode)d).ToArray()),
                     ["count"] = Math.Clamp(e.Count, 0, 100000),
                 };
