@@ -156,9 +156,9 @@ public sealed class CompanyPolicy
             PrintBlockedApps = ReadList("printBlockedApps"),
             RequireOverrideReason = ReadFlag("requireOverrideReason") ?? false,
             AllowSitePause = ReadFlag("allowSitePause") ?? true,
-            MaxSitePauseMinutes = (s["maxSitePauseMinutes"] as JsonValue)?.TryGetValue<double>(out var mb) == true
-                && mb == Math.Floor(mb)
-                ? SitePauses.CleanCap((long)mb) : null,
+            MaxSitePauseMinutes = (s["maxSitePauseMinutes"] as JsonValue)?.TryGetValue<double>(out var minutes) == true
+                && minutes == Math.Floor(minutes)
+                ? SitePauses.CleanCap((long)minutes) : null,
             AgeProtection = AdminPolicy.IsAgeMode(ReadText("ageProtection"))
                 ? ReadText("ageProtection")!.Trim().ToLowerInvariant()
                 : null,
