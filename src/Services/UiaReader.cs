@@ -75,9 +75,9 @@ public static class UiaReader
 
                     // The focused element's Name is kept as a last resort, used only when UIA and
                     // MSAA both yield nothing.
-                    if (depth == 0) { try { fallback = node.Current.Name; } catch (Exception ex) { }}
+                    if (depth == 0) { try { fallback = node.Current.Name; } catch (Exception) { }}
                     AutomationElement? parent = null;
-                    try { parent = walker.GetParent(node); } catch (Exception ex) { }
+                    try { parent = walker.GetParent(node); } catch (Exception) { }
                     if (parent is null || parent == AutomationElement.RootElement) break;
                     try
                     {
@@ -86,12 +86,12 @@ public static class UiaReader
                         // depth 2 on, so panes one or two levels up are still examined.
                         if (pt == ControlType.Window || (pt == ControlType.Pane && depth >= 2)) break;
                     }
-                    catch (Exception ex) { break; }
+                    catch (Exception) { break; }
                     node = parent;
                 }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception) { }
 
         // Runs when UIA found no text or threw. Needs a non-zero hwnd.
         var legacy = LegacyValue(focusHwnd);
@@ -103,7 +103,7 @@ public static class UiaReader
 
     private static bool IsPassword(AutomationElement el)
     {
-        try { var c = el.Current; return c.IsPassword; } catch (Exception ex) { return false; }
+        try { return el.Current.IsPassword; } catch (Exception) { return false; }
     }
 
     /// <summary>Allow-list: only editable input surfaces count. Everything else is
@@ -123,7 +123,7 @@ public static class UiaReader
             }
             return false;
         }
-        catch (Exception ex) { return false; }
+        catch (Exception) { return false; }
     }
 
     private static bool IsEditable(AutomationElement el)
@@ -136,7 +136,7 @@ public static class UiaReader
                 && vp is ValuePattern v && !v.Current.IsReadOnly)
                 return true;
         }
-        catch (Exception ex) { }
+        catch (Exception) { }
         return false;
     }
 
@@ -152,7 +152,7 @@ public static class UiaReader
                 if (!string.IsNullOrEmpty(val)) { text = val; method = "value"; return true; }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception) { }
         try
         {
             if (el.TryGetCurrentPattern(TextPattern.Pattern, out var tp) && tp is TextPattern tpp)
@@ -162,7 +162,7 @@ public static class UiaReader
                 if (!string.IsNullOrWhiteSpace(all)) { text = all; method = "text"; return true; }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception) { }
         return false;
     }
 
@@ -175,7 +175,7 @@ public static class UiaReader
                 || obj is not Accessibility.IAccessible acc) return null;
             object? focus = null;
             var owner = acc;
-            try { focus = acc.accFocus; } catch (Exception ex) { }
+            try { focus = acc.accFocus; } catch (Exception) { }
             // Follows the accFocus chain at most four levels. It stops on self-reference or on a
             // non-IAccessible result.
             for (int depth = 0; depth < 4; depth++)
@@ -183,10 +183,10 @@ public static class UiaReader
                 if (focus is not Accessibility.IAccessible child) break;
                 string? val = null;
                 // 0 is CHILDID_SELF, the object's own value.
-                try { val = child.get_accValue(0); } catch (Exception ex) { }
+                try { val = child.get_accValue(0); } catch (Exception) { }
                 if (!string.IsNullOrEmpty(val)) return val;
                 object? deeper = null;
-                try { deeper = child.accFocus; } catch (Exception ex) { }
+                try { deeper = child.accFocus; } catch (Exception) { }
                 if (deeper is null || deeper == child) break;
                 owner = child;
                 focus = deeper;
@@ -196,10 +196,10 @@ public static class UiaReader
             if (focus is int childId)
             {
                 try { var v = owner.get_accValue(childId); if (!string.IsNullOrEmpty(v)) return v; }
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception) { }
         return null;
     }
 
@@ -218,7 +218,7 @@ public static class UiaReader
                 return true;
             }
         }
-        catch (Exception ex) { }
+        catch (Exception) { }
         return false;
     }
 }
