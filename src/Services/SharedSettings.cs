@@ -142,19 +142,19 @@ namespace BravoVel.Desktop.Services
             a ??= new SharedSettingsModel();
             b ??= new SharedSettingsModel();
             var keys = new List<string>();
-            void same(string name, object? x, object? y) { if (System.Text.Json.JsonSerializer.Serialize(x, Opts) != System.Text.Json.JsonSerializer.Serialize(y, Opts)) keys.Add(name); }
-            same("language", a.Language, b.Language);
-            same("minSeverity", a.MinSeverity, b.MinSeverity);
-            same("offlineMode", a.OfflineMode, b.OfflineMode);
+            void addIfChanged(string name, object? x, object? y) { if (System.Text.Json.JsonSerializer.Serialize(x, Opts) != System.Text.Json.JsonSerializer.Serialize(y, Opts)) keys.Add(name); }
+            addIfChanged("language", a.Language, b.Language);
+            addIfChanged("minSeverity", a.MinSeverity, b.MinSeverity);
+            addIfChanged("offlineMode", a.OfflineMode, b.OfflineMode);
             // Maps are compared as key-sorted pairs. Lists and rules are compared in order, and
             // rules are cloned so a null Id and an empty Id compare equal.
-            same("categories", a.Categories?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList(), b.Categories?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList());
-            same("packs", a.Packs?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList(), b.Packs?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList());
-            same("disabledDetectors", a.DisabledDetectors, b.DisabledDetectors);
-            same("allowlist", a.Allowlist, b.Allowlist);
-            same("customRules", a.CustomRules?.Select(CloneRule).ToList(), b.CustomRules?.Select(CloneRule).ToList());
-            same("confidentialTerms", a.ConfidentialTerms, b.ConfidentialTerms);
-            same("protectedLabels", a.ProtectedLabels, b.ProtectedLabels);
+            addIfChanged("categories", a.Categories?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList(), b.Categories?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList());
+            addIfChanged("packs", a.Packs?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList(), b.Packs?.OrderBy(k => k.Key, StringComparer.Ordinal).ToList());
+            addIfChanged("disabledDetectors", a.DisabledDetectors, b.DisabledDetectors);
+            addIfChanged("allowlist", a.Allowlist, b.Allowlist);
+            addIfChanged("customRules", a.CustomRules?.Select(CloneRule).ToList(), b.CustomRules?.Select(CloneRule).ToList());
+            addIfChanged("confidentialTerms", a.ConfidentialTerms, b.ConfidentialTerms);
+            addIfChanged("protectedLabels", a.ProtectedLabels, b.ProtectedLabels);
             return keys;
         }
 
@@ -251,7 +251,7 @@ namespace BravoVel.Desktop.Services
         /// </summary>
         private static string RuleKey(CustomRule r) => System.Text.Json.JsonSerializer.Serialize(new object?[] { r.Id ?? "", r.Name ?? "", r.Pattern ?? "", r.Severity ?? "high", string.IsNullOrEmpty(r.Mask) ? null : r.Mask, r.CaseSensitive });
 
-        internal static string ToJ<T>(T x) => System.Text.Json.JsonSerializer.Serialize(x, Opts);
+        internal static string ToJson<T>(T x) => System.Text.Json.JsonSerializer.Serialize(x, Opts);
 
         /// <summary>scalar フィールドの3ウェイマージ。</summary>
         private static T? Merge3<T>(T? b, T? l, T? r, bool localWins, bool hasBase)
@@ -259,10 +259,10 @@ namespace BravoVel.Desktop.Services
             // A null on one side means "not set", never "cleared", so the other side's value
             // survives.
             if (r == null) return l; if (l == null) return r;
-            if (ToJ(l) == ToJ(r)) return l;
+            if (ToJson(l) == ToJson(r)) return l;
             // If one side still equals the baseline, the other side changed it and wins.
-            if (hasBase && ToJ(l) == ToJ(b)) return r;
-            if (hasBase && ToJ(r) == ToJ(b)) return l;
+            if (hasBase && ToJson(l) == ToJson(b)) return r;
+            if (hasBase && ToJson(r) == ToJson(b)) return l;
             return localWins ? l : r;
         }
 
@@ -369,7 +369,7 @@ namespace BravoVel.Desktop.Services
         private static void WriteUnlocked(SharedSettingsModel settings, long updatedAt, string source)
         {
             // Keep only known keys on write.
-            var serviceProps = new SharedSettingsModel
+            var known = new SharedSettingsModel
             {
                 Language = settings.Language,
                 MinSeverity = settings.MinSeverity,
@@ -383,8 +383,8 @@ namespace BravoVel.Desktop.Services
                 ProtectedLabels = settings.ProtectedLabels,
             };
             // The signature is computed over the exact model that gets serialized.
-            var f = new SharedSettingsFile { UpdatedAt = updatedAt, Source = source, Settings = serviceProps,
-                                             Sig = SharedIntegrity.Sign(Canonical(updatedAt, source, serviceProps), FilePath) };
+            var f = new SharedSettingsFile { UpdatedAt = updatedAt, Source = source, Settings = known,
+                                             Sig = SharedIntegrity.Sign(Canonical(updatedAt, source, known), FilePath) };
             SharedIo.WriteAtomic(FilePath, System.Text.Json.JsonSerializer.Serialize(f, Opts));
             SharedIntegrity.RestrictToCurrentUser(FilePath);
         }
