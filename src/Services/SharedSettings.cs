@@ -292,8 +292,8 @@ namespace BravoVel.Desktop.Services
             foreach (var k in (l?.Keys ?? Enumerable.Empty<string>()).Concat(r?.Keys ?? Enumerable.Empty<string>()).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 bool? bv = (b != null && b.TryGetValue(k, out var x)) ? x : null;
-                bool? lv = (l != null && l.TryGetValue(k, out var y)) ? y : (bool?)null;
-                bool? rv = (r != null && r.TryGetValue(k, out var z)) ? z : (bool?)null;
+                bool? lv = (l != null && l.TryGetValue(k, out var y)) ? y : null;
+                bool? rv = (r != null && r.TryGetValue(k, out var z)) ? z : null;
                 // A key absent from the baseline is merged as if there were no baseline. A
                 // disagreement on a new key is then settled by localWins.
                 var m = Merge3(bv, lv, rv, localWins, hasBase && bv.HasValue);
