@@ -198,7 +198,7 @@ public sealed class OutlookAddin
 
         var state = ReadState();
         var seen = SeenInCache(WefCacheDir, AddinId);
-        var cOutlook = ClassicOutlookInstalled();
+        var classicOutlook = ClassicOutlookInstalled();
         var newOutlook = NewOutlookPresent();
         var summary = seen
             ? "Outlook has loaded BravoVel for Outlook on this PC."
@@ -209,12 +209,12 @@ public sealed class OutlookAddin
                     : "Not installed by BravoVel on this PC.";
         // The hint is appended only when Outlook has not loaded the add-in, since a load proves
         // the add-in works here.
-        if (!cOutlook && !seen)
+        if (!classicOutlook && !seen)
             summary += newOutlook
                 ? " New Outlook was found: it can't be set up silently; use \"Add from file\" or admin deployment."
                 : " Classic Outlook was not found on this PC.";
 
-        return new Status(registered, manifestOk, seen, cOutlook, newOutlook, state?.InstalledAt, summary);
+        return new Status(registered, manifestOk, seen, classicOutlook, newOutlook, state?.InstalledAt, summary);
     }
 
     // ---- Verification -------------------------------------------------------
