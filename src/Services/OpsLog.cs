@@ -112,8 +112,8 @@ public static class OpsLog
             foreach (var f in new[] { RotatedPath, FilePath })
                 if (File.Exists(f))
                 {
-                    using var infStream = File.OpenRead(f);
-                    infStream.CopyTo(outStream);
+                    using var inStream = File.OpenRead(f);
+                    inStream.CopyTo(outStream);
                 }
         }
     }
