@@ -1,5 +1,3 @@
-using BravoVel.Desktop.Services;
-
 namespace BravoVel.Desktop.Services;
 
 /// <summary>
