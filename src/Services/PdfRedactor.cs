@@ -130,7 +130,7 @@ public static class PdfRedactor
 
         int n = pages.Count;
         Begin(1); W("<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
-        Begin(2); W("<< /Type /Pages /Count " + n + " /Kids [" + string.Join(" ", Enumerable.Range(0, n).Select(i => (PageObj(i)) + " 0 R")) + "] >>\nendobj\n");
+        Begin(2); W("<< /Type /Pages /Count " + n + " /Kids [" + string.Join(" ", Enumerable.Range(0, n).Select(i => PageObj(i) + " 0 R")) + "] >>\nendobj\n");
 
         for (int i = 0; i < n; i++)
         {

@@ -55,7 +55,7 @@ public static class PdfText
             string dict = m.Groups[1].Value;
             int objAt = dict.LastIndexOf(" obj", StringComparison.Ordinal);
             if (objAt >= 0) dict = dict[(objAt + " obj".Length)..];
-            if (System.Text.RegularExpressions.Regex.IsMatch(dict, @"/Subtype\s*/Image")) continue;
+            if (Regex.IsMatch(dict, @"/Subtype\s*/Image")) continue;
             count++;
 
             if (dict.Contains("/FlateDecode", StringComparison.Ordinal))
