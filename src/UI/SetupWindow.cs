@@ -840,7 +840,7 @@ public sealed class SetupWindow : Window
             ["retail"] = "\uE7BF", ["other"] = "\uE821",
         };
 
-        var grid = new UniformGrid2(2);
+        var grid = new UniformColumnGrid(2);
         foreach (var ind in Core.Industry.All)
         {
             var d = ind;
@@ -1250,7 +1250,7 @@ public sealed class SetupWindow : Window
         var sp = Page("look");
 
         // Three modes side by side.
-        var grid = new UniformGrid2(3);
+        var grid = new UniformColumnGrid(3);
         foreach (var m in new[] { "system", "light", "dark" })
         {
             var mode = m;

@@ -7,13 +7,13 @@ namespace BravoVel.Desktop.UI;
 /// Equal star columns filled left to right, row by row. Unlike UniformGrid, each row takes the
 /// height of its own tallest cell, not of the tallest cell in the grid.
 /// </summary>
-public sealed class UniformGrid2
+public sealed class UniformColumnGrid
 {
     private readonly int _columns;
 
     public Grid Panel { get; } = new();
 
-    public UniformGrid2(int columns)
+    public UniformColumnGrid(int columns)
     {
         _columns = columns;
         for (int i = 0; i < columns; i++)
