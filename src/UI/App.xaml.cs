@@ -6,13 +6,6 @@ using BravoVel.Desktop.Services;
 using WpfApplication = System.Windows.Application;
 using WpfClipboard = System.Windows.Clipboard;
 using F = System.Windows.Forms;
-using NIcon = System.Drawing.Icon;
-using NSize = System.Drawing.Size;
-using KC = System.Windows.Input.Key;
-using MKeyInterop = System.Windows.Input.KeyInterop;
-using MM = System.Windows.Input.ModifierKeys;
-using MB = System.Windows.Input.MouseButton;
-using MEventArgs = System.Windows.Input.MouseButtonEventArgs;
 
 namespace BravoVel.Desktop.UI;
 
