@@ -327,7 +327,7 @@ public sealed partial class App
         }
 
         // A company set by policy outranks the link.
-        var pinned = EnrollmentLink.ManagedCompany().Item1;
+        var pinned = EnrollmentLink.ManagedCompany().CompanyId;
         // The policy company is compared exactly, so a link to any other ID is refused.
         if (pinned is not null && pinned != req.CompanyId)
         {

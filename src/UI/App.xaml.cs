@@ -28,15 +28,14 @@ public sealed partial class App : WpfApplication, IClipSyncHost
             foreach (var (detectorId, forMinutes) in _lastSnoozes)
                 updated.Snoozes[$"det:{detectorId}@{MonitorPolicy.Normalize(appName)}"] = forMinutes == -1 ? -1 : now + (long)forMinutes * 60_000L;
             _settings.Replace(updated);
-            OpsLog.Info("snooze", new { app = appName, detectors = _lastSnoozes.Select(s => s.Item1).ToArray() });
+            OpsLog.Info("snooze", new { app = appName, detectors = _lastSnoozes.Select(s => s.Detector).ToArray() });
             // Re-asking can name a new finding — resolve it like a fresh alert.
             var rest = result.WithoutSnoozed(updated, appName);
             // Every remaining finding is snoozed, so the text goes out without a further prompt.
             if (!rest.HasFindings) return AlertResult.SendAnyway;
             // Recurses until no findings remain or the user picks something other than snooze.
             // Each round snoozes more detectors, so the finding set only shrinks.
-            var sends = ResolveNotSensitive(ShowAlert(rest, appName, maskEdit), rest, appName, maskEdit);
-            return sends;
+            return ResolveNotSensitive(ShowAlert(rest, appName, maskEdit), rest, appName, maskEdit);
         }
         // Anything but NotSensitive, including the result of the pause check, passes through
         // unchanged.
