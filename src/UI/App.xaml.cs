@@ -213,7 +213,7 @@ public sealed partial class App : WpfApplication, IClipSyncHost
                 ClipThreatKind.BecFraud => ("financial", "bec_payment_fraud"),
                 _ => ("network", "clipboard_suspicious_url"),
             };
-            var title = Foreground.WindowTitle(80);
+            var title = Foreground.WindowTitle(HistoryStore.MaxTitle);
             var source = Foreground.ProcessName() ?? "clipboard";
             if (IsPausedFor(source, true))
                 return;
