@@ -258,13 +258,12 @@ public static partial class Ui
         }
 
         // The 16 px horizontal padding here is what the divider's -16 margin cancels out.
-        var border = new Border
+        return new Border
         {
             Background = Theme.SurfaceBrush, BorderBrush = Theme.BorderBrush, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6), Padding = new Thickness(16, 13, 16, 13),
             Margin = new Thickness(0, 0, 0, 4), Child = row, SnapsToDevicePixels = true
         };
-        return border;
     }
 
     /// <summary>Several rows sharing a single bordered card, separated by inset dividers.</summary>
