@@ -420,14 +420,13 @@ public static partial class Ui
     public static Border InfoBar(Info kind, string title, string? message = null, UIElement? action = null)
     {
         var p = Theme.P;
-        const string Success = Icons.Accept, Warning = Icons.Warning, Error = Icons.Error, Informational = Icons.Info;
         // The default arm also covers any undefined Info value cast from an integer.
-        var (glyph, base_) = kind switch
+        var (glyph, tint) = kind switch
         {
-            Info.Success => (Success, p.Green),
-            Info.Warning => (Warning, p.Amber),
-            Info.Error => (Error, p.Red),
-            _ => (Informational, p.AccentText)
+            Info.Success => (Icons.Accept, p.Green),
+            Info.Warning => (Icons.Warning, p.Amber),
+            Info.Error => (Icons.Error, p.Red),
+            _ => (Icons.Info, p.AccentText)
         };
 
         var grid = new Grid();
@@ -435,7 +434,7 @@ public static partial class Ui
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var iconBrush = Theme.Freeze(base_);
+        var iconBrush = Theme.Freeze(tint);
         var icon = Glyph(glyph, 16, iconBrush);
         icon.VerticalAlignment = VerticalAlignment.Top; icon.Margin = new Thickness(0, 2, 12, 0);
         grid.Children.Add(icon);
@@ -465,8 +464,8 @@ public static partial class Ui
         // text brush.
         var bar = new Border
         {
-            Background = p.HighContrast ? Theme.BgBrush : Theme.Freeze(Theme.WithAlpha(base_, (byte)(p.Dark ? 30 : 26))),
-            BorderBrush = p.HighContrast ? Theme.TextBrush : Theme.Freeze(Theme.WithAlpha(base_, (byte)(p.Dark ? 70 : 80))),
+            Background = p.HighContrast ? Theme.BgBrush : Theme.Freeze(Theme.WithAlpha(tint, (byte)(p.Dark ? 30 : 26))),
+            BorderBrush = p.HighContrast ? Theme.TextBrush : Theme.Freeze(Theme.WithAlpha(tint, (byte)(p.Dark ? 70 : 80))),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
             Padding = new Thickness(14, 11, 14, 11), Margin = new Thickness(0, 0, 0, 4),
             Child = grid
