@@ -275,7 +275,7 @@ public sealed class AlertWindow : Window
                     // index pushes them down.
                     var at = stack.Children.IndexOf(buttons);
                     stack.Children.Insert(at, reasonHint); stack.Children.Insert(at + 1, reasonBox);
-                    ((FrameworkElement)reasonBox).Focus();
+                    reasonBox.Focus();
                     return;
                 }
                 // Runs of whitespace collapse to one space and the ends are trimmed. For example,
@@ -284,7 +284,7 @@ public sealed class AlertWindow : Window
                 var reason = Regex.Replace(reasonBox.Text ?? "", @"\s+", " ").Trim();
                 // An empty reason keeps the dialog open, turns the hint into a red warning and
                 // puts focus back in the box.
-                if (reason.Length == 0) { reasonHint!.Text = Loc.T("alert.reasonNeeded"); reasonHint.Foreground = Theme.DangerTextBrush; ((FrameworkElement)reasonBox).Focus(); return; }
+                if (reason.Length == 0) { reasonHint!.Text = Loc.T("alert.reasonNeeded"); reasonHint.Foreground = Theme.DangerTextBrush; reasonBox.Focus(); return; }
                 // The reason is scrubbed before it is stored, so OverrideReason never holds the
                 // unscrubbed text when a scrubber is set.
                 if (ReasonScrubber is not null) reason = ReasonScrubber(reason);
@@ -332,7 +332,7 @@ public sealed class AlertWindow : Window
         Content = root;
         Loaded += (_, _) => Ui.Enter(root);                                // subtle open animation
         // Initial keyboard focus lands on the primary mask/remove button.
-        Loaded += (_, _) => { (forceRedaction ? mask : mask).Focus(); };
+        Loaded += (_, _) => { mask.Focus(); };
         // Escape counts as Edit, so dismissing the dialog with the keyboard never sends anything.
         KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(AlertResult.Edit); };
     }
