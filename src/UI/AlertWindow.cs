@@ -385,13 +385,12 @@ public sealed class AlertWindow : Window
         };
         stack.Children.Add(fullDetails);
 
-        var wrapper = new Border
+        return new Border
         {
             Background = Theme.SurfaceBrush, BorderBrush = Theme.BorderBrush, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6), Padding = new Thickness(12, 10, 12, 10),
             Margin = new Thickness(30, 2, 0, 6), Child = stack
         };
-        return wrapper;
     }
 
     /// <summary>
