@@ -123,7 +123,7 @@ public sealed class AboutWindow : Window
         else if (r.UpdateAvailable)
         { _updateStatus.Text = Loc.T("about.available", r.LatestVersion ?? "?"); _updateStatus.Foreground = Theme.AmberBrush; _download.Visibility = Visibility.Visible; }
         else
-        { _updateStatus.Text = Loc.T("about.upToDate", AppInfo.Version); _updateStatus.Foreground = (System.Windows.Media.Brush)Theme.Freeze(Theme.Green); _download.Visibility = Visibility.Collapsed; }
+        { _updateStatus.Text = Loc.T("about.upToDate", AppInfo.Version); _updateStatus.Foreground = Theme.Freeze(Theme.Green); _download.Visibility = Visibility.Collapsed; }
     }
 
     private static TextBlock Line(string s) => new() { Text = s, Foreground = Theme.TextBrush, FontSize = 12.5, Margin = new Thickness(0, 2, 0, 2), TextWrapping = TextWrapping.Wrap };
