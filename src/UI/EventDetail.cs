@@ -61,7 +61,7 @@ public sealed class EventDetail
         // before the desktop fields are filled.
         if (e.IsBrowser) return FromBrowser(e, rules);
 
-        var d = new EventDetail
+        return new EventDetail
         {
             SourceLabel = Loc.T("history.sourceDesktop"),
             Heading = e.App == "clipboard" ? "Clipboard warning" : "Sensitive data event",
@@ -70,7 +70,7 @@ public sealed class EventDetail
             WindowTitle = e.WindowTitle,
             ActionTaken = Explanations.ActionLabel(e.Action, e.Method) + (Explanations.ActionLabel(e.Action) != e.Action ? $"  ({e.Action})" : ""),
             Severity = SeverityExt.Parse(e.Severity),
-            Categories = Explanations.CategoryCounts(e, rules).Select(c => Cat(c.Item1, c.Item2, rules)).ToList(),
+            Categories = Explanations.CategoryCounts(e, rules).Select(c => Cat(c.Category, c.Count, rules)).ToList(),
             Detectors = e.DetectorIds.Select(d => (d, Explanations.DetectorName(d, rules))).ToList(),
             MaskedPreview = e.MaskedPreview,
             Policy = PolicyText(e.PolicyForceRedaction, e.PolicyDisableOverride),
@@ -80,7 +80,6 @@ public sealed class EventDetail
             Versions = $"app {e.AppVersion} · rules {e.RulesVersion}" + (e.Legacy ? " · migrated legacy event" : ""),
             Guidance = Explanations.ForEvent(e, rules),
         };
-        return d;
     }
 
     /// <summary>A browser-extension event from the shared mirror. The extension signs its own chain,
@@ -88,7 +87,7 @@ public sealed class EventDetail
     /// validated in the extension ("Verify my record").</summary>
     public static EventDetail FromBrowser(HistoryEvent e, RuleSet rules)
     {
-        var d = new EventDetail
+        return new EventDetail
         {
             SourceLabel = Loc.T("history.sourceBrowser"),
             Heading = "Browser extension event",
@@ -97,7 +96,7 @@ public sealed class EventDetail
             WindowTitle = string.Join(" · ", new[] { e.WindowTitle, e.Kind, e.Feature }.Where(x => !string.IsNullOrEmpty(x))),
             ActionTaken = Explanations.ActionLabel(e.Action) + (Explanations.ActionLabel(e.Action) != e.Action ? $"  ({e.Action})" : ""),
             Severity = SeverityExt.Parse(e.Severity),
-            Categories = Explanations.CategoryCounts(e, rules).Select(c => Cat(c.Item1, c.Item2, rules)).ToList(),
+            Categories = Explanations.CategoryCounts(e, rules).Select(c => Cat(c.Category, c.Count, rules)).ToList(),
             Detectors = e.DetectorIds.Select(d => (d, Explanations.DetectorName(d, rules))).ToList(),
             MaskedPreview = e.MaskedPreview,
             Policy = PolicyText(e.PolicyForceRedaction, e.PolicyDisableOverride),
@@ -107,7 +106,6 @@ public sealed class EventDetail
             ChainNote = "This hash belongs to the browser extension's own chain; verify it in the extension. The desktop integrity check covers desktop events only.",
             Guidance = Explanations.ForEvent(e, rules),
         };
-        return d;
     }
 
     /// <summary>A live finding — same layout, rules read from the current rule file (nothing recorded
