@@ -568,12 +568,12 @@ public sealed class SetupWindow : Window
 
         var langs = Loc.Languages;
         // A current language missing from the list selects the first entry.
-        var lang = Ui.Combo(langs.Select(l => l.Item2),
-            Math.Max(0, Array.FindIndex(langs, l => l.Item1 == Loc.Current)),
+        var lang = Ui.Combo(langs.Select(l => l.Name),
+            Math.Max(0, Array.FindIndex(langs, l => l.Code == Loc.Current)),
             Loc.T("setup.welcome.language"), width: 180);
         lang.SelectionChanged += (_, _) =>
         {
-            string code = langs[Math.Max(0, lang.SelectedIndex)].Item1;
+            string code = langs[Math.Max(0, lang.SelectedIndex)].Code;
             if (code == Loc.Current) return;
             // The language is saved and switched before the rebuild, so the rebuilt page reads in
             // the new language.
