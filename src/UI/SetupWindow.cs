@@ -744,9 +744,8 @@ public sealed class SetupWindow : Window
         {
             // Picking an audience refreshes the frame at once, because Context() carries the
             // audience and the rail and progress depend on it.
-            var r = Ui.Choice("audience", glyph, Loc.T("setup.audience." + SetupFlow.Id(a)),
+            return Ui.Choice("audience", glyph, Loc.T("setup.audience." + SetupFlow.Id(a)),
                 Loc.T("setup.audience." + SetupFlow.Id(a) + "Text"), _audience == a, () => { _audience = a; UpdateFrame(); }, null);
-            return r;
         }
         personal = Choice(Audience.Personal, "\uE77B");
         sp.Children.Add(personal);
