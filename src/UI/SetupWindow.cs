@@ -334,12 +334,9 @@ public sealed class SetupWindow : Window
             }
             else
                 dot = Ui.Glyph("\uE73E", 12, Theme.GreenBrush);
-            if (dot is FrameworkElement fe)
-            {
-                fe.HorizontalAlignment = HorizontalAlignment.Center;
-                fe.VerticalAlignment = VerticalAlignment.Center;
-                fe.Margin = new Thickness(4, 0, 0, 0);
-            }
+            dot.HorizontalAlignment = HorizontalAlignment.Center;
+            dot.VerticalAlignment = VerticalAlignment.Center;
+            dot.Margin = new Thickness(4, 0, 0, 0);
             item.Children.Add(dot);
 
             var label = new TextBlock
