@@ -533,9 +533,9 @@ public sealed class SetupWindow : Window
             tile.Margin = new Thickness(0, 0, 0, 16);
             sp.Children.Add(tile);
         }
-        var title_ = Ui.Title(title);
-        AutomationProperties.SetHeadingLevel(title_, AutomationHeadingLevel.Level1);
-        sp.Children.Add(title_);
+        var heading = Ui.Title(title);
+        AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level1);
+        sp.Children.Add(heading);
         if (subtitle != null)
         {
             var body = Ui.Body(subtitle, Theme.MutedBrush, 14);
