@@ -48,11 +48,11 @@ public static class Program
             try
             {
                 var settings = new SettingsStore().Load();
-                var tdet = Detector.LoadDefault();
+                var detector = Detector.LoadDefault();
                 // Applies the saved detector settings so command-line redaction uses the same
                 // configuration as the stored settings.
-                tdet.Configure(settings.DisabledDetectors, settings.Allowlist, settings.CustomRules, settings.ConfidentialTerms);
-                var r = DocumentRedactor.Redact(args[redactIdx + 1], t => tdet.Scan(t, null), tdet);
+                detector.Configure(settings.DisabledDetectors, settings.Allowlist, settings.CustomRules, settings.ConfidentialTerms);
+                var r = DocumentRedactor.Redact(args[redactIdx + 1], t => detector.Scan(t, null), detector);
                 Console.WriteLine(r.Count + " item(s) redacted -> " + r.OutputPath);
                 return 0;
             }
