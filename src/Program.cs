@@ -67,8 +67,8 @@ public static class Program
             return RunSelfTest();
         }
 
-        int ccArg = Array.FindIndex(args, a => a.Equals("--clipsync-test-server", StringComparison.OrdinalIgnoreCase));
-        if (ccArg >= 0 && ccArg + 1 < args.Length)
+        int serverArg = Array.FindIndex(args, a => a.Equals("--clipsync-test-server", StringComparison.OrdinalIgnoreCase));
+        if (serverArg >= 0 && serverArg + 1 < args.Length)
         {
             OpsLog.Enabled = false;
             bool have = AttachConsole(ATTACH_PARENT_PROCESS);
@@ -76,8 +76,8 @@ public static class Program
             {
                 // The optional third argument is seconds; when it is missing or not a number, 120
                 // is used.
-                int secs = ccArg + 2 < args.Length && int.TryParse(args[ccArg + 2], out var s) ? s : 120;
-                return ClipSyncTestServer.Run(args[ccArg + 1], secs);
+                int secs = serverArg + 2 < args.Length && int.TryParse(args[serverArg + 2], out var s) ? s : 120;
+                return ClipSyncTestServer.Run(args[serverArg + 1], secs);
             }
             finally { if (have) FreeConsole(); }
         }
