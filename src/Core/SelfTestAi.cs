@@ -44,7 +44,7 @@ public static class SelfTestAi
               man.Files.All(f => f.Sha256.Length == 64 && f.Size > 1000) &&
               man.BaseUrl.StartsWith("https://github.com/seldebex/bravovel-releases/"), "");
 
-        // --- Tokenizer vs HuggingFace BPE --------------------------------
+        // --- Tokenizer vs HuggingFace BERT -------------------------------
         var vocabPath = RepoFile("tests", "ai", "vocab.txt");
         var fixturePath = RepoFile("tests", "ai", "tokenizer-fixture.json");
         if (vocabPath == null || fixturePath == null)

@@ -31,12 +31,12 @@ public static class SelfTestSync
             Check("Dedupe: extension on in Chrome → Chrome covered (the app skips its send / paste checks there)",
                 Heartbeat.CoverageFor([Entry("chrome")], "chrome.exe", now: now, feature: "promptGuard")
                     == BrowserCoverage.Covered);
-            Check("Dedupe: extension only in Chrome → Edge / Firefox NOT covered (review B-04 repro A)",
+            Check("Dedupe: extension only in Chrome → Edge / Firefox NOT covered",
                 Heartbeat.CoverageFor([Entry("chrome")], "msedge", now: now, feature: "promptGuard")
                        == BrowserCoverage.None
                 && Heartbeat.CoverageFor([Entry("chrome")], "firefox", now: now, feature: "promptGuard")
                        == BrowserCoverage.None);
-            Check("Dedupe: extension switched off in Chrome → not covered, the app warns (review B-04 repro B)",
+            Check("Dedupe: extension switched off in Chrome → not covered, the app warns",
                 Heartbeat.CoverageFor([Entry("chrome", enabled: false, protecting: false)], "chrome", now: now,
                     feature: "promptGuard") == BrowserCoverage.Off);
             Check("Dedupe: on but not protecting (prompt guard off) → not covered",
@@ -226,7 +226,7 @@ public static class SelfTestSync
             var afterSync = SharedSettings.Read()!;
             // minSeverity is the same on every side, so only "allowlist" may show as applied.
             // Source is "desktop" because the desktop sync wrote last.
-            Check("Sync: app and browser 'Not sensitive' entries both survive (review B-06 repro)",
+            Check("Sync: app and browser 'Not sensitive' entries both survive",
                 (bool?)browserPushed["applied"] == true
                 && afterSync.Settings.Allowlist.OrderBy(x => x).SequenceEqual(["browser-not-sensitive.test", "one.test", "tray-not-sensitive.test"])
                 && conflictSync.AppliedKeys.SequenceEqual(["allowlist"])
@@ -349,7 +349,7 @@ public static class SelfTestSync
 
             // --- Protocol version --------------------------
             var hello = Json("""{"type":"hello","version":"1.9.0","protocol":2}""");
-            Check("hello: protocol 2 and the rules version (version skew visible, B-13)",
+            Check("hello: protocol 2 and the rules version (version skew visible)",
                 (int?)hello["protocol"] == 2
                 && !string.IsNullOrEmpty((string?)hello["rulesVersion"]), hello.ToJsonString());
 
