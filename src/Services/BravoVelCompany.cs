@@ -27,7 +27,7 @@ namespace BravoVel.Desktop.Services
         public long? OverrideBaseline { get; set; }
         public DateTime? LastReportAt { get; set; }
         public long? LinkChangedAt { get; set; }
-        // machine id + สะสมการใช้ AI
+        // machine id + accumulated AI use
         public string MachineId { get; set; } = "";
         public string Server { get; set; } = CompanyLink.DefaultServer;
         /// <summary>
@@ -41,7 +41,7 @@ namespace BravoVel.Desktop.Services
         public Dictionary<string, AiUseCount> AiUsage { get; set; }
     }
 
-    /// <summary>สะสมการใช้ AI</summary>
+    /// <summary>Accumulated AI use.</summary>
     public sealed class AiUseCount
     {
         public int V { get; set; }
@@ -49,7 +49,7 @@ namespace BravoVel.Desktop.Services
         public int F { get; set; }
     }
 
-    /// <summary>แถวรายงาน (ตรง shape ที่ server ต้องการ)</summary>
+    /// <summary>A report row, in the shape the server expects.</summary>
     public sealed record ReportRow(
         [property: JsonPropertyName("day")] string Day,
         [property: JsonPropertyName("site")] string Site,
@@ -59,7 +59,7 @@ namespace BravoVel.Desktop.Services
         [property: JsonPropertyName("action")] string Action,
         [property: JsonPropertyName("count")] int Count);
 
-    /// <summary>ผลจาก Policy sync</summary>
+    /// <summary>The result of a policy sync.</summary>
     public sealed record PolicyResponse(
         bool Ok,
         string Error,
@@ -72,7 +72,7 @@ namespace BravoVel.Desktop.Services
         CompanyOverride Override = null,
         int SyncHours = CompanyLink.DefaultSyncHours);
 
-    /// <summary>ผลลัพธ์สำเร็จ/ล้มเหลว พร้อมรหัสข้อผิดพลาด</summary>
+    /// <summary>Success or failure, with an error code.</summary>
     public sealed record CompanyResult(bool Ok, string Error = null)
     {
         /// <summary>
@@ -86,7 +86,7 @@ namespace BravoVel.Desktop.Services
         /// </summary>
         public static CompanyResult Fail(string error) => new(false, error);
 
-        /// <summary>คำอธิบายข้อผิดพลาดแบบอ่านง่าย</summary>
+        /// <summary>A readable description of the error.</summary>
         public string Message => Ok ? "" : CompanyLink.ErrorText(Error);
     }
 }

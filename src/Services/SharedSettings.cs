@@ -52,7 +52,7 @@ namespace BravoVel.Desktop.Services
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
-        // ── ローカル設定 ⇄ 共有モデル ────────────────────────────────────
+        // ── Local settings ⇄ shared model ──────────────────────────────────
         public static SharedSettingsModel FromApp(AppSettings s) => new SharedSettingsModel
         {
             Language = s.Language,
@@ -67,7 +67,7 @@ namespace BravoVel.Desktop.Services
             ProtectedLabels = s.ProtectedLabels.ToList()
         };
 
-        /// <summary>共有値を適用した新しい AppSettings を返す。LockSettings 時は不一致として扱い適用しない。</summary>
+        /// <summary>Returns new AppSettings with the shared values applied. Under LockSettings they count as a mismatch and are not applied.</summary>
         public static (AppSettings Settings, List<string> Applied) ApplyTo(AppSettings current, SharedSettingsModel shared, AdminPolicy? policy)
         {
             var s = current.Clone();
@@ -109,13 +109,13 @@ namespace BravoVel.Desktop.Services
             Id = r.Id ?? "", Name = r.Name ?? "", Pattern = r.Pattern ?? "", Severity = r.Severity ?? "high", Mask = r.Mask, CaseSensitive = r.CaseSensitive
         };
 
-        // ── 比較・差分 ──────────────────────────────────────────────
+        // ── Comparison and differences ───────────────────────────────────
 
-        /// <summary>2 つの共有値が同一内容か（並びの大小差を吸収）。</summary>
+        /// <summary>Whether two sets of shared values hold the same content (ignoring differences in order).</summary>
         public static bool SameSettings(SharedSettingsModel? a, SharedSettingsModel? b)
             => a != null && b != null && Canon(a) == Canon(b);
 
-        /// <summary>キーを正規化した比較用の文字列表現。</summary>
+        /// <summary>A string form for comparison, with the keys normalised.</summary>
         public static string Canon(SharedSettingsModel m)
         {
             // Map keys are sorted ordinally so insertion order does not affect equality. List
@@ -136,7 +136,7 @@ namespace BravoVel.Desktop.Services
             return System.Text.Json.JsonSerializer.Serialize(c, Opts);
         }
 
-        /// <summary>a → b で値が変わるキー名を返す。</summary>
+        /// <summary>Returns the names of the keys whose value changes from a to b.</summary>
         public static List<string> Diff(SharedSettingsModel a, SharedSettingsModel b)
         {
             a ??= new SharedSettingsModel();
@@ -164,7 +164,7 @@ namespace BravoVel.Desktop.Services
         private static readonly System.Text.RegularExpressions.Regex LangRe = new(@"^(auto|[a-z]{2,3}(-[A-Za-z]{2,4})?)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         private static readonly System.Text.RegularExpressions.Regex IdRe = new(@"^[A-Za-z0-9_.-]{1,60}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
-        /// <summary>先頭 200 件のうち IdRe に合うキーだけを残す（キーの大文字小文字は区別しない）。</summary>
+        /// <summary>Keeps only the keys among the first 200 that match IdRe (keys are compared ignoring case).</summary>
         internal static Dictionary<string, bool>? NormClampMap(Dictionary<string, bool>? d)
         {
             if (d == null) return null;
@@ -174,7 +174,7 @@ namespace BravoVel.Desktop.Services
                 .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>前後の空白を除き、空・長すぎる項目を捨て、短すぎる項目は記録して捨て、重複を除く。</summary>
+        /// <summary>Trims each entry, drops empty and too-long entries, records and drops too-short ones, and removes duplicates.</summary>
         private static List<string>? ClampList(List<string>? l, string key, int min, StringComparer cmp, List<string>? dropped)
         {
             if (l == null) return null;
@@ -199,7 +199,7 @@ namespace BravoVel.Desktop.Services
 
         private static void AddDrop(string code, List<string>? dropped) => dropped?.Add(code);
 
-        /// <summary>共有値をサニタイズ（値・長さなどの上限）して新しいモデルを返す。不正な共有値が適用されないように。</summary>
+        /// <summary>Returns a new model with the shared values sanitised (limits on values, lengths and so on), so that invalid shared values are never applied.</summary>
         public static SharedSettingsModel Clean(SharedSettingsModel m, List<string>? dropped = null)
         {
             var dest = new SharedSettingsModel();
@@ -241,7 +241,7 @@ namespace BravoVel.Desktop.Services
             return dest;
         }
 
-        // ── 3 ウェイマージ ───────────────────────────────────────────
+        // ── Three-way merge ────────────────────────────────────────────
 
         private static string ItemKey(string list, string v) => list == "disabledDetectors" ? v.Trim() : v.Trim().ToLowerInvariant();
 
@@ -253,7 +253,7 @@ namespace BravoVel.Desktop.Services
 
         internal static string ToJson<T>(T x) => System.Text.Json.JsonSerializer.Serialize(x, Opts);
 
-        /// <summary>scalar フィールドの3ウェイマージ。</summary>
+        /// <summary>Three-way merge of a scalar field.</summary>
         private static T? Merge3<T>(T? b, T? l, T? r, bool localWins, bool hasBase)
         {
             // A null on one side means "not set", never "cleared", so the other side's value
@@ -302,7 +302,7 @@ namespace BravoVel.Desktop.Services
             return outp;
         }
 
-        /// <summary>desktop baseline + desktop local + network remote を 3 ウェイマージする。</summary>
+        /// <summary>Three-way merges the desktop baseline, the desktop's local values and the remote values.</summary>
         public static SharedSettingsModel Merge(SharedSettingsModel? baseline, SharedSettingsModel local, SharedSettingsModel remote, bool localWins)
         {
             var b = baseline ?? new SharedSettingsModel();
@@ -322,11 +322,11 @@ namespace BravoVel.Desktop.Services
             };
         }
 
-        // ── 整合情報の正規化（署名対象は更新日時/送信元/設定本体） ──────
+        // ── Canonical form for integrity (signed: update time, source, settings) ──
         public static string Canonical(long updatedAt, string source, SharedSettingsModel? settings)
             => "shared-settings" + "|" + updatedAt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + source + "|" + (settings == null ? "null" : Canon(settings));
 
-        /// <summary>直近の読込でファイルを却下したときの理由コード。</summary>
+        /// <summary>The reason code when the last read rejected the file.</summary>
         public static string? LastRejected { get; private set; }
 
         public static SharedSettingsFile? Read()
@@ -353,7 +353,7 @@ namespace BravoVel.Desktop.Services
             }
         }
 
-        /// <summary>ファイルに書かれている updatedAt（署名は確かめない）。読めないときは 0。</summary>
+        /// <summary>The updatedAt written in the file (the signature is not checked). 0 when it cannot be read.</summary>
         private static long StoredUpdatedAt()
         {
             try
@@ -365,7 +365,7 @@ namespace BravoVel.Desktop.Services
             catch { return 0L; }
         }
 
-        /// <summary>ロック済みの中で署名を付けて書く。</summary>
+        /// <summary>Writes the file with its signature, inside a lock already held.</summary>
         private static void WriteUnlocked(SharedSettingsModel settings, long updatedAt, string source)
         {
             // Keep only known keys on write.
@@ -389,8 +389,8 @@ namespace BravoVel.Desktop.Services
             SharedIntegrity.RestrictToCurrentUser(FilePath);
         }
 
-        /// <param name="ifUpdatedAt">渡すと、共有ファイルの日付がこの値と違っていたら書かない（間に入った更新を消さないよう）。</param>
-        /// <returns>書けたか／先に相手からの更新があった</returns>
+        /// <param name="ifUpdatedAt">When given, nothing is written if the shared file's date differs from this value (so an update made in between is not lost).</param>
+        /// <returns>Whether it was written, and whether the other side had updated the file first.</returns>
         public static (bool Written, bool VersionMoved) TryWrite(SharedSettingsModel settings, long updatedAt, string source, long? ifUpdatedAt = null)
             => SharedIo.WithLock(FilePath, () =>
             {
@@ -416,7 +416,7 @@ namespace BravoVel.Desktop.Services
         /// </summary>
         public sealed record SyncResult(SharedSettingsModel Merged, List<string> AppliedKeys, List<string> WrittenKeys, long? WrittenAt, List<string> Dropped);
 
-        /// <summary>手元の操作を反映し、共有ファイルと突き合わせてから書き戻す。整合した内容と変化のあった設定を返す。</summary>
+        /// <summary>Applies the local change, reconciles it with the shared file and writes it back. Returns the reconciled content and the settings that changed.</summary>
         public static SyncResult SyncFromDesktop(SharedSettingsModel? baseline, SharedSettingsModel local, bool localChange)
             => SharedIo.WithLock(FilePath, () =>
             {
